@@ -1,0 +1,6 @@
+using SytaNor.Core.Modelo;
+
+namespace SytaNor.Core.Api;
+
+/// <summary>Saldo disponible de una nota de credito.</summary>
+public sealed record NotaCreditoSaldo(string Ncf, ClienteRef Cliente, decimal Total, decimal SaldoDisponible);
