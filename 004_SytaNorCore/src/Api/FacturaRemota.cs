@@ -1,4 +1,3 @@
-using SytaNor.Core.Modelo;
 
 namespace SytaNor.Core.Api;
 

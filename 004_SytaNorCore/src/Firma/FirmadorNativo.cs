@@ -108,7 +108,7 @@ public sealed class FirmadorNativo : IFirmador, IDisposable
                        bytes,
                        passphrase,
                        X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet)
-                   .FirstOrDefault(c => c.HasPrivateKey)
+                   .Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey)
                ?? throw new FirmadorException("INVALID_CERTIFICATE",
                    "El .p12 no contiene llave privada y certificado");
             // This is null when the key is not RSA, and the check after the catch blocks then
@@ -157,6 +157,8 @@ public sealed class FirmadorNativo : IFirmador, IDisposable
     /// Suelta la llave y el certificado: el <c>.p12</c> no queda residente en memoria. Las firmas
     /// posteriores fallan con <c>FirmadorException(NO_CERTIFICATE)</c>; idempotente.
     /// </summary>
+    public void OlvidarCertificado() => Descargar();
+
     public void Descargar()
     {
         lock (_bloqueo)
@@ -367,7 +369,7 @@ public sealed class FirmadorNativo : IFirmador, IDisposable
         };
         // NaN, infinities and negative values are rejected, as well as absent or non-numeric
         // values.
-        if (monto is null || !double.IsFinite(monto!.Value) || monto.Value < 0)
+        if (monto is null || double.IsNaN(monto!.Value) || double.IsInfinity(monto.Value) || monto.Value < 0)
             throw new FirmadorException("INVALID_DOCUMENT",
                 "ECF.Encabezado.Totales.MontoTotal es requerido y debe ser un número ≥ 0");
         return monto.Value;

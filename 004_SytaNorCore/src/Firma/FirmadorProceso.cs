@@ -37,6 +37,8 @@ public sealed class FirmadorProceso : IFirmador, IDisposable
         _espera = espera ?? TimeSpan.FromSeconds(30);
     }
 
+    public bool CertificadoCargado => _cert is not null;
+
     public void OlvidarCertificado() => _cert = null;
 
     public Task<JsonObject> SaludAsync(CancellationToken ct = default) =>

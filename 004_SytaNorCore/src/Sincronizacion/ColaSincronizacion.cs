@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SytaNor.Core.Modelos;
 
 namespace SytaNor.Core.Sincronizacion;
 

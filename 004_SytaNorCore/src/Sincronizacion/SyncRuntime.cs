@@ -41,7 +41,7 @@ public interface IAlmacenSubida
     /// The default body returns an empty list, so a store that does not override it never offers
     /// quotes for upload and needs no change.
     /// </summary>
-    IReadOnlyList<CotizacionSubida> CotizacionesPorSubir() => Array.Empty<CotizacionSubida>();
+    IReadOnlyList<CotizacionSubida> CotizacionesPorSubir();
     int PendientesDeSubir();
     /// <summary>
     /// The tipo and uuid together name the element being marked. Detalle is optional and defaults
@@ -51,5 +51,5 @@ public interface IAlmacenSubida
     void ErrorDeSubida(string tipo, string uuid, string mensaje);
     /// <summary>Paridad Python <c>_muebleria_venta</c>: envío de muebles asociable a la venta vía su
     /// <c>Referencia</c> (= uuid; <c>null</c> si no lo tiene). Almacén sin muebles → <c>null</c>.</summary>
-    JsonElement? MuebleriaDeVenta(string ventaUuid) => null;
+    JsonElement? MuebleriaDeVenta(string ventaUuid);
 }

@@ -26,12 +26,3 @@ public sealed record LineaCarrito(
     public string DescripcionVista => string.IsNullOrEmpty(Presentacion)
         ? Descripcion : $"{Descripcion} ({Presentacion})";
 }
-
-/// <summary>Cálculo de líneas y total — 1:1 con el legacy do_carrito.php (ADR-0001).</summary>
-public sealed record LineaCalculada(
-    LineaCarrito Origen,
-    decimal PrecioNetoUnitario,
-    decimal Base,
-    decimal DescuentoMonto,
-    decimal Impuesto,
-    decimal Total);

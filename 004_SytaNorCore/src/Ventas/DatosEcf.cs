@@ -13,5 +13,5 @@ public sealed record DatosEcf(
     bool EsCredito,
     string FechaVencimientoSecuencia,
     string TipoIngresos = "01",
-    IReadOnlySet<long>? Servicios = null
+    ISet<long>? Servicios = null
 );

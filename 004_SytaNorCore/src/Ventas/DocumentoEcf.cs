@@ -15,11 +15,11 @@ public static partial class DocumentoEcf
     /// <summary>
     /// Only 9 to 11 plain digits count; dashes or spaces send the buyer to the placeholder id.
     /// </summary>
-    [GeneratedRegex("^[0-9]{9,11}$")]
-    private static partial Regex RncValido();
+    private static readonly Regex RncValidoRegex = new("^[0-9]{9,11}$");
+    private static Regex RncValido() => RncValidoRegex;
 
     /// <summary>Tipo de comprobante derivado del eNCF (las posiciones 2-3).</summary>
-    public static int TipoDe(string encf) => int.Parse(encf.AsSpan(1, 2), CultureInfo.InvariantCulture);
+    public static int TipoDe(string encf) => int.Parse(encf.Substring(1, 2), CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Arma el documento <c>ECF</c> completo. La estructura es la de DGII:

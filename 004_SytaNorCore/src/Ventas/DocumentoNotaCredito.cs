@@ -8,12 +8,12 @@ public sealed record DatosNotaCredito(string Encf, DateOnly FechaEmision,
     string RncComprador, string NombreComprador,
     TotalesDevolucion Totales,
     string EncfModificado, DateOnly FechaModificado, decimal TotalModificado,
-    IReadOnlySet<long>? Servicios = null);
+    ISet<long>? Servicios = null);
 
 public static partial class DocumentoNotaCredito
 {
-    [GeneratedRegex(@"^[0-9]{9,11}$")]
-    private static partial Regex RncValido();
+    private static readonly Regex RncValidoRegex = new(@"^[0-9]{9,11}$");
+    private static Regex RncValido() => RncValidoRegex;
 
     /// <summary>
     /// InvariantCulture keeps the dd-MM-yyyy output independent of the thread culture.

@@ -58,8 +58,7 @@ public interface IAlmacenVentas
 
     /// <summary>De qué productos es un servicio: los que no se venden por
     /// unidades, y por tanto no llevan tarjeta de inventario.</summary>
-    IReadOnlySet<long> ProductosServicio(IEnumerable<long> ids)
-        => new HashSet<long>();
+    ISet<long> ProductosServicio(IEnumerable<long> ids);
 }
 
 /// <summary>No quedan NCF libres del tipo apuntado.</summary>

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace SytaNor.Core.Ventas;
 
 /// <summary>Resultado de leer el peso de la balanza.</summary>
-public sealed record ResultadoPeso(bool Ok, decimal Peso, string Estado, string Mensaje)
+public sealed record ResultadoPeso(bool Ok, decimal Peso, string Estado = "ok", string Mensaje = "")
 {
     /// <summary>Un error con su estado.</summary>
     public static ResultadoPeso Error(string estado, string mensaje) => new(false, 0, estado, mensaje);

@@ -57,8 +57,8 @@ public sealed partial class ServicioVenta
     private static TimeZoneInfo BuscarZonaRd()
     {
         foreach (var id in new[] { "America/Santo_Domingo", "SA Western Standard Time" })
-            if (TimeZoneInfo.TryFindSystemTimeZoneById(id, out var zona))
-                return zona;
+            try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
+            catch (TimeZoneNotFoundException) { }
         // Fixed UTC-4 offset with no adjustment rules, so converted times never shift for daylight
         // saving.
         return TimeZoneInfo.CreateCustomTimeZone("RD", TimeSpan.FromHours(-4), "RD", "RD");

@@ -170,7 +170,7 @@ public sealed partial class ServicioVenta
                                               pres.Id, pres.Nombre, pres.Factor));
                 else
                     list.Add(new LineaCarrito(id, desc, l.Precio ?? p.PrecioNivel(nivelLinea),
-                                              l.Cantidad, l.DescuentoPct, exento ? 0m : p.ImpuestoPct, UnidadDgii: 43));
+                                              l.Cantidad, l.DescuentoPct, exento ? 0m : p.ImpuestoPct, UnidadMedida: 43));
             }
             else
             {
@@ -178,7 +178,7 @@ public sealed partial class ServicioVenta
                     throw new VentaException("Producto libre sin descripción o precio.");
                 // A free line without a tax percentage defaults to 18. Exempt types force 0.
                 list.Add(new LineaCarrito(null, l.Descripcion.Trim(), l.Precio.Value, l.Cantidad,
-                                          l.DescuentoPct, exento ? 0m : (l.ImpuestoPct ?? 18m), UnidadDgii: 43));
+                                          l.DescuentoPct, exento ? 0m : (l.ImpuestoPct ?? 18m), UnidadMedida: 43));
             }
         }
         return list;

@@ -73,11 +73,11 @@ public sealed partial class ServicioVenta
                 electronica
                     ? DocumentoEcf.Construir(new DatosEcf(n.Encf, DateOnly.FromDateTime(fecha.DateTime),
                         cert!.Emisor.Rnc, cert.Emisor.RazonSocial, b.Empresa?.Direccion ?? "N/D",
-                        RncComprador: cliente?.RncCedula, RazonSocialComprador: cliente?.NombreFiscal,
-                        Totales: tot, HayCredito: pagos.Saldo > 0.005m, VencimientoFinal: n.VencimientoSecuencia,
-                        TipoEcfFinal: "01", Catalogo: _ventas.ProductosServicio(tot.Lineas.Select(l => l.Origen.ProductoId).OfType<long>())))
+                        RncComprador: cliente?.RncCedula, NombreComprador: cliente?.NombreFiscal,
+                        Totales: tot, EsCredito: pagos.Saldo > 0.005m, FechaVencimientoSecuencia: n.VencimientoSecuencia,
+                        TipoIngresos: "01", Servicios: _ventas.ProductosServicio(tot.Lineas.Select(l => l.Origen.ProductoId).OfType<long>())))
                     : DocumentoTradicional(n.VencimientoSecuencia),
-                Referencias: s.Referencias, PagosTarjeta: tarjetas));
+                Referencias: s.Referencias, Tarjetas: tarjetas));
 
         // Las ventas tradicionales no se firman: ya salió su número y queda
         // FIRMADA al instante. ECF sí firma, y si falla queda pendiente.

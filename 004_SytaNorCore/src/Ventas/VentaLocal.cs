@@ -35,4 +35,7 @@ public sealed record VentaLocal(
 
     /// <summary>Venta ya firmada.</summary>
     public const string Firmada = "FIRMADA";
+
+    /// <summary>Quedó saldo a crédito del cliente (misma regla que la factura de origen).</summary>
+    public bool EsCredito => Pagos.Saldo > 0.05m;
 }
