@@ -48,6 +48,7 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
     }
 
     public string ToString(string formato, IFormatProvider? proveedor) => _dia.ToString(formato, proveedor);
+    public string ToString(string formato) => _dia.ToString(formato, CultureInfo.CurrentCulture);
     public override string ToString() => _dia.ToString("d", CultureInfo.CurrentCulture);
 
     public int CompareTo(DateOnly otra) => _dia.CompareTo(otra._dia);

@@ -509,10 +509,11 @@ public sealed class FirmadorNativo : IFirmador, IDisposable
     /// <summary>Envuelve el documento canónico con <c>Signature</c> (insertada antes de <c>&lt;/ECF&gt;</c>).</summary>
     private static string Firmar(string ecf, RSA llave, X509Certificate2 cert)
     {
-        // The digest covers the ECF exactly as serialized, without the XML declaration and before
-        // Signature is inserted. That is the content the enveloped-signature transform gives back,
-        // so ecf must not change between hashing and insertion.
-        var digestValue = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(ecf)));
+        // The digest covers the ECF as C14N renders it (empty elements as start/end pairs), without
+        // the XML declaration and before Signature is inserted. That is the content the
+        // enveloped-signature transform gives back, so ecf must not change between hashing and insertion.
+        var digestValue = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(
+            System.Text.RegularExpressions.Regex.Replace(ecf, "<([^<>/]+)/>", "<$1></$1>"))));
 
         // These SignedInfo bytes are what RSA signs. Empty elements are written as start/end pairs
         // and the namespace is declared on SignedInfo because that is how C14N renders this

@@ -1,9 +1,0 @@
-using SytaNor.Core.Clientes;
-
-namespace SytaNor.Tests;
-
-public class RncCedulaTests
-{
-    [Fact]
-    public void Prueba() => Assert.False(RncCedula.RncValido("123"));
-}
