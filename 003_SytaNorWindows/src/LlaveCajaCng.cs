@@ -27,7 +27,22 @@ public sealed class LlaveCajaCng : ILlaveCaja
     {
         using var k = AbrirOCrear();
         using var rsa = new RSACng(k);
-        return rsa.ExportSubjectPublicKeyInfoPem();
+        return Pem(rsa.ExportParameters(false));
+    }
+
+    /// <summary>
+    /// SubjectPublicKeyInfo in PEM, as ExportSubjectPublicKeyInfoPem (.NET 7+) writes it: 64-character
+    /// base64 lines, LF, no trailing newline. net48 lacks that call, so BouncyCastle encodes the DER.
+    /// </summary>
+    internal static string Pem(RSAParameters p)
+    {
+        var der = Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(
+            new Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters(false,
+                new Org.BouncyCastle.Math.BigInteger(1, p.Modulus), new Org.BouncyCastle.Math.BigInteger(1, p.Exponent)))
+            .GetDerEncoded();
+        var b64 = Convert.ToBase64String(der);
+        var lineas = Enumerable.Range(0, (b64.Length + 63) / 64).Select(i => b64.Substring(i * 64, Math.Min(64, b64.Length - i * 64)));
+        return "-----BEGIN PUBLIC KEY-----\n" + string.Join("\n", lineas) + "\n-----END PUBLIC KEY-----";
     }
 
     public byte[] Descifrar(byte[] envuelto)
