@@ -1356,7 +1356,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         // Tarjetas defaults to null, so rows without it still read. An empty card list is stored
         // as null.
         var d = new DatosVenta(t, p, venta.DescuentoGlobalPct, venta.ClienteNombre, venta.ClienteRnc,
-            res is null ? null : new Dictionary<long, string>(res),
+            res is null ? null : res.ToDictionary(k => k.Key, k => k.Value),
             venta.Tarjetas is { Count: > 0 } tj ? [.. tj] : null);
 
         Ejecutar(c, tx, """
@@ -1994,7 +1994,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
     /// Cuáles categorías tienen algo que mostrar: las que no tienen ningún producto
     /// activo no se dibujan.
     /// </summary>
-    public IReadOnlySet<long> CategoriasConProductos()
+    public ISet<long> CategoriasConProductos()
     {
         using var c = Abrir();
         using var cmd = Cmd(c, "SELECT DISTINCT categoria_id FROM productos WHERE activo = 1 AND categoria_id IS NOT NULL");
@@ -2033,7 +2033,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
     /// Cuáles de estos productos llevan el sello de servicio. Solo un producto ya
     /// guardado aquí puede estarlo.
     /// </summary>
-    public IReadOnlySet<long> ProductosServicio(IEnumerable<long> ids)
+    public ISet<long> ProductosServicio(IEnumerable<long> ids)
     {
         // Duplicates are removed, and an empty input returns without a query. Ids are longs, so
         // the IN list holds only digits.
