@@ -3,7 +3,7 @@ namespace SytaNor.Impresion;
 /// <summary>Página de códigos de la impresora.</summary>
 public enum CodigoPagina
 {
-    Pc850,
+    Cp850,
     Ascii,
 }
 
@@ -16,4 +16,16 @@ public enum Intensidad
     Normal,
     Oscura,
     MuyOscura
+}
+
+/// <summary>Lee la intensidad guardada en la configuración ("impresion_intensidad").</summary>
+public static class IntensidadImpresion
+{
+    /// <summary>"oscura" y "muy_oscura"; cualquier otro valor, o ninguno, es Normal.</summary>
+    public static Intensidad Leer(string? valor) => valor switch
+    {
+        "oscura" => Intensidad.Oscura,
+        "muy_oscura" => Intensidad.MuyOscura,
+        _ => Intensidad.Normal,
+    };
 }

@@ -111,7 +111,8 @@ public sealed class ServicioImpresion : IDisposable
             try
             {
                 using var doc = new PrintDocument();
-                doc.PrinterSettings.PrinterName = impresora;
+                // Mono throws NullReferenceException for a name CUPS does not know; IsValid then rejects it.
+                try { doc.PrinterSettings.PrinterName = impresora; } catch (NullReferenceException) { }
                 if (!doc.PrinterSettings.IsValid)
                     throw new InvalidOperationException($"La impresora \"{impresora}\" no existe en este equipo.");
 
