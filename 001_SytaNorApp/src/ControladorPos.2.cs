@@ -4,8 +4,6 @@ using SytaNor.Core;
 using SytaNor.Core.Api;
 using SytaNor.Core.Sincronizacion;
 using SytaNor.Core.Ventas;
-using SytaNor.Datos.Locales;
-using SytaNor.Datos.Remotos;
 
 namespace SytaNor.App;
 

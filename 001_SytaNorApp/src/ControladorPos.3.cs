@@ -8,7 +8,9 @@ namespace SytaNor.App;
 
 internal sealed partial class ControladorPos
 {
-    private sealed partial record LineaPantalla;
+    private sealed partial record LineaPantalla(long? ProductoId, decimal Cantidad, decimal DescuentoPct,
+        string? Descripcion, decimal? Precio, decimal? ImpuestoPct, long? PresentacionId = null, int? Nivel = null,
+        decimal? Monto = null, decimal? Peso = null, decimal? TotalBalanza = null, bool EnOferta = false);
 
     /// <summary>
     /// Lineas, Pagos and Referencias are nullable, so a request may arrive without them. Uuid, Tipo
@@ -17,7 +19,7 @@ internal sealed partial class ControladorPos
     private sealed record SolicitudPantalla(List<LineaPantalla>? Lineas, decimal DescuentoGlobalPct, long? ClienteId,
         Dictionary<long, decimal>? Pagos, Dictionary<long, string>? Referencias, string? Uuid = null, string? Tipo = null,
         List<PagoTarjeta>? Tarjetas = null);
-    private sealed record LineaDev(int Indice, decimal Cantidad);
+    private sealed record LineaDev(int Linea, decimal Cantidad);
 
     /// <summary>
     /// TipoNota defaults to null and can be left out.
@@ -25,7 +27,7 @@ internal sealed partial class ControladorPos
     private sealed record SolicitudDevPantalla(string? Encf, List<LineaDev>? Lineas, string? Motivo,
         string? Reembolso, string? Referencia, string? TipoNota = null);
 
-    private sealed record AbonoPantalla(string? Uuid, long FacturaId, decimal Monto);
+    private sealed record AbonoPantalla(string? Uuid, long FacturaId, decimal Monto, string? Encf = null);
 
     /// <summary>
     /// ClienteId and FormaPagoId are not nullable, so they always carry a value. Abonos may be
@@ -47,4 +49,22 @@ internal sealed partial class ControladorPos
             this.Nombre = Nombre;
         }
     }
+
+    /// <summary>El usuario que entró con su PIN y lo que su perfil le deja hacer; se manda a la página.</summary>
+    private sealed record Cajero(long Id, string Nombre, bool Supervisor, HashSet<string>? permisos)
+    {
+        /// <summary>El supervisor puede todo; los demás, lo que traiga su perfil.</summary>
+        public bool Puede(string permiso) => Supervisor || permisos?.Contains(permiso) == true;
+
+        /// <summary>Una pantalla se abre con el permiso que la cubre en <see cref="Pantallas"/>.</summary>
+        public bool PuedePantalla(string pantalla) =>
+            Supervisor || (Pantallas.TryGetValue(pantalla, out var permiso) && Puede(permiso));
+    }
+}
+
+/// <summary>La acción necesita el PIN de un supervisor: la página lo pide y la repite con la autorización.</summary>
+sealed class RequiereSupervisorException(string accion, string mensaje) : Exception(mensaje)
+{
+    /// <summary>Qué se autoriza (DEVOLUCION, DESCUENTO, GAVETA, PRECIO, INVENTARIO o PANTALLA).</summary>
+    public string Accion { get; } = accion;
 }

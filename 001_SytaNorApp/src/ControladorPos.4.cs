@@ -17,6 +17,11 @@ internal sealed partial class ControladorPos
 {
     private sealed partial record PrecioCambiado
     {
+        private ProductoLocal yc;
+        private decimal yd, ye;
+        private long yf;
+        private string yg;
+
         /// <summary>
         /// Properties are init-only, so a recorded price change cannot be altered after it is
         /// created.

@@ -13,7 +13,7 @@ namespace SytaNor.App;
 internal sealed partial class ControladorPos
 {
     /// <summary>Atiende una acción de la pantalla con sus datos y devuelve lo que se le manda al JavaScript.</summary>
-    private async Task<object?> EjecutarAsync(string accion, JsonElement d)
+    internal async Task<object?> EjecutarAsync(string accion, JsonElement d)
     {
         // All three readers fall back instead of failing when d is not an object, the key is
         // missing, or the value has another JSON kind. Texto gives "", Cifra gives 0 and Entero
@@ -411,7 +411,7 @@ internal sealed partial class ControladorPos
                 var cotizacion = tz.Base.Cotizacion(Texto("uuid")) ?? throw new ArgumentException("La cotización no existe.");
                 var rnc = cotizacion.ClienteId is { } clienteId ? tz.Base.Cliente(clienteId)?.RncCedula : null;
                 return await ConFormato(Texto("formato"), () => ImprimirReporteAsync(Tickets.Cotizacion(cotizacion,
-                    JsonSerializer.Deserialize<List<LineaSubida>>(cotizacion.Lineas, BrariVikJson.Opciones) ?? new List<LineaSubida>(),
+                    tz.Base.LineasCotizacion(cotizacion.Uuid),
                     vs.Config(), rnc)));
             }
             case "cargarCotizacion":
@@ -806,7 +806,7 @@ internal sealed partial class ControladorPos
                     totales.Descuento,
                     totales.Itbis,
                     totales.Total,
-                    lineas = totales.Lineas.Select(l => new { l.Descuento, l.Itbis, l.Total }),
+                    lineas = totales.Lineas.Select(l => new { Descuento = l.DescuentoMonto, Itbis = l.Impuesto, l.Total }),
                 };
             }
             case "autorizarDescuento":

@@ -14,7 +14,7 @@ internal sealed partial class ControladorPos
     /// Dispatches an action name sent by the POS JavaScript with its JSON payload. Any name not
     /// matched below falls through to an ArgumentException.
     /// </summary>
-    async Task<object?> Ejecutar(string accion, JsonElement d)
+    async Task<object?> MuebleriaAsync(string accion, JsonElement d)
     {
         var ventas = App.Ventas;
         switch (accion)
@@ -134,8 +134,8 @@ internal sealed partial class ControladorPos
                     nota = NullSiVacio(Tx(d, "nota")),
                     lineas = totalesSep.Lineas.Select(l => new
                     {
-                        producto_id = l.ProductoId, nombre = l.Nombre,
-                        cantidad = l.Cantidad, precio_unitario = l.Precio, itbis = l.Itbis, total = l.Total,
+                        producto_id = l.Origen.ProductoId, nombre = l.Origen.Descripcion,
+                        cantidad = l.Origen.Cantidad, precio_unitario = l.Origen.Precio, itbis = l.Impuesto, total = l.Total,
                     }),
                     abono = abono > 0 ? new
                     {

@@ -17,7 +17,8 @@ namespace SytaNor.App;
 sealed partial class ControladorPos(Composicion app)
 {
     private Composicion App => app;
-    static readonly HashSet<string> PermisosInventario = ["inventario", "inv_entrada", "inv_salida", "inv_conteo"];
+    private Composicion tz => app;
+    static readonly HashSet<string> PermisosInventario = ["inventario", "inv_entrada", "inv_salida", "inv_conteo", "inv_productos"];
     Cajero? _cajero;
     /// <summary>
     /// The mapping ignores case. Null and unknown types fall back to the general "inventario"
@@ -103,6 +104,9 @@ sealed partial class ControladorPos(Composicion app)
         ["exportar_backup"] = "backup",
         ["listas_precios"] = "precio",
         ["cuadre"] = "cuadre",
+        ["devolucion"] = "devolucion",
+        ["cortex"] = "cuadre",
+        ["movimiento"] = "cuadre",
     };
     DateTimeOffset? _cierreConfirmado;
     /// <summary>
@@ -273,6 +277,12 @@ sealed partial class ControladorPos(Composicion app)
             r.DevolucionesEfectivo
         };
     }
+
+    static object ResumenCot(SytaNor.Datos.CotizacionLocal q) => new
+    {
+        q.Uuid, q.Numero, q.Origen, q.ErpNumero, q.ClienteId, q.ClienteNombre, q.Fecha, q.ValidoHasta,
+        q.Estado, q.Vencida, q.Total, q.FacturaUuid, q.SyncError
+    };
 
     static object ResumenDev(SytaNor.Core.Ventas.DevolucionLocal d) => new
     {

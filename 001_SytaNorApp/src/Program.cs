@@ -98,8 +98,11 @@ sealed class Composicion : IDisposable
         var db = new BaseLocal(Path.Combine(dataPerfil, "sytanor.db"));
         // La llave de la caja depende del perfil: el perfil 2 usa la suya propia,
         // los demás comparten la llave base.
-        var caja = new Core.Servicios.ServicioCaja(db, new IdentidadPerfil(new IdentidadEquipoWindows(), perfil),
-            perfil == 2 ? new LlaveCajaCng("K-POS.Caja.v1.c2") : new LlaveCajaCng("K-POS.Caja.v1"),
+        // Fuera de Windows no hay WMI ni CNG: sus sustitutos de stubs/ (llave en archivo en la raíz).
+        bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        ILlaveCaja Llave(string nombre) => windows ? new LlaveCajaCng(nombre) : new LlaveCajaArchivo(Carpeta, nombre);
+        var caja = new Core.Servicios.ServicioCaja(db, new IdentidadPerfil(windows ? new IdentidadEquipoWindows() : new IdentidadEquipoLinux(), perfil),
+            perfil == 2 ? Llave("K-POS.Caja.v1.c2") : Llave("K-POS.Caja.v1"),
             new ProtectorDpapi(), _ => http, Version)
         {
             Subida = new SytaNor.Core.Sincronizacion.SubidaVentas(db),
@@ -158,7 +161,7 @@ sealed class Composicion : IDisposable
     {
         var h = new HttpClient(new HttpClientHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             ServerCertificateCustomValidationCallback = (req, _, _, errores) =>
                 errores == System.Net.Security.SslPolicyErrors.None ||
                 EsDominioDesarrollo(req.RequestUri?.Host ?? "")
@@ -179,6 +182,10 @@ sealed class Composicion : IDisposable
     // Si cambió la serie del certificado, el firmador suelta el anterior.
     public void TrasSincronizar(Core.Servicios.EstadoCaja e)
     {
+        // El logo de la empresa se trae ya, para que el ticket no espere la red al imprimir.
+        if (e.Vinculada)
+            try { _ = Impresion.PrecargarLogoAsync(Ventas.Config().Empresa?.LogoUrl ?? ""); }
+            catch (VentaException) { /* sin bootstrap todavía */ }
         // _serieCertificado starts null, so nothing is released while there has never been a
         // certificate. The first sync that brings serial "A" releases once. A later "A" does
         // nothing, and "B" or null releases again.
@@ -311,8 +318,6 @@ sealed class PuenteWeb
 
     private async Task<object?> EjecutarAsync(string accion, JsonElement d)
     {
-        // Operaciones del mostrador: las atiende ControladorPos.
-        if (ControladorPos.Acciones.Contains(accion)) return await _pos.EjecutarAsync(accion, d);
         // A JSON null yields "". A number or boolean makes GetString throw
         // InvalidOperationException, which is reported as OPERACION_INVALIDA.
         string Campo(string n) => d.ValueKind == JsonValueKind.Object &&
@@ -453,7 +458,8 @@ sealed class PuenteWeb
                     return true;
                 }
             default:
-                throw new ArgumentException("Acción desconocida: " + accion);
+                // Operaciones del mostrador: las atiende ControladorPos, que rechaza las desconocidas.
+                return await _pos.EjecutarAsync(accion, d);
         }
     }
 

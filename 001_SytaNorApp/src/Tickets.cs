@@ -397,7 +397,7 @@ internal static class Tickets
             contado = contado ?? 0,
             diferencia = (contado ?? r.Esperado) - r.Esperado,
             formas_pago = (from f in r.PorFormaPago
-                           select new ReporteFormaPago { descripcion = f.Descripcion, total = f.Total }).ToList(),
+                           select new ReporteFormaPago { descripcion = f.Etiqueta, total = f.Monto }).ToList(),
             layout = layout,
         };
     }
