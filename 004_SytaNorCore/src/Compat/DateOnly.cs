@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace System;
 
@@ -6,6 +8,7 @@ namespace System;
 /// El <c>DateOnly</c> de .NET 6+ para net48: una fecha sin hora sobre <see cref="DateTime"/>,
 /// solo con lo que llaman los archivos.
 /// </summary>
+[JsonConverter(typeof(DateOnlyJson))]
 public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
 {
     private readonly DateTime _dia;
@@ -62,4 +65,14 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
     public static bool operator >(DateOnly a, DateOnly b) => a._dia > b._dia;
     public static bool operator <=(DateOnly a, DateOnly b) => a._dia <= b._dia;
     public static bool operator >=(DateOnly a, DateOnly b) => a._dia >= b._dia;
+}
+
+/// <summary>En JSON, como el de .NET: <c>"yyyy-MM-dd"</c>.</summary>
+internal sealed class DateOnlyJson : JsonConverter<DateOnly>
+{
+    public override DateOnly Read(ref Utf8JsonReader lector, Type tipo, JsonSerializerOptions opciones)
+        => DateOnly.ParseExact(lector.GetString()!, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    public override void Write(Utf8JsonWriter escritor, DateOnly valor, JsonSerializerOptions opciones)
+        => escritor.WriteStringValue(valor.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 }

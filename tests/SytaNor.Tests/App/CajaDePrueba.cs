@@ -3,7 +3,9 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using System.Windows.Forms;
 using SytaNor.App;
+using SytaNor.KErp;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,31 +22,66 @@ sealed class CajaDePrueba : IDisposable
     internal static void CarpetaTemporal() => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
         Path.Combine(Path.GetTempPath(), "kpos-pruebas-" + Guid.NewGuid().ToString("N")));
 
+    /// <summary>El hilo de la interfaz, con su bucle de mensajes, como el del programa.</summary>
+    static readonly Lazy<Control> Ui = new(() =>
+    {
+        Control? c = null;
+        using var listo = new ManualResetEventSlim();
+        var hilo = new Thread(() =>
+        {
+            c = new Control();
+            c.CreateControl();
+            listo.Set();
+            System.Windows.Forms.Application.Run();
+        }) { IsBackground = true };
+        hilo.SetApartmentState(ApartmentState.STA);
+        hilo.Start();
+        listo.Wait();
+        return c!;
+    });
+
     readonly StringWriter _salida = new();
+    readonly TextWriter _publicado;
     readonly TextWriter _consola = Console.Out;
-    readonly WebView2 _web = new();
+    WebView2 _web = null!;
     int _id;
 
     public Composicion App { get; }
-    public PuenteWeb Puente { get; }
+    public PuenteWeb Puente { get; private set; } = null!;
+    /// <summary>El sustituto de K-ERP de esta caja, alojado en el proceso (null hasta vincular).</summary>
+    public ServidorKErp? Erp { get; private set; }
 
     public CajaDePrueba()
     {
         SqliteConnection.ClearAllPools();
         if (Directory.Exists(Composicion.Carpeta)) Directory.Delete(Composicion.Carpeta, true);
-        Console.SetOut(_salida);
+        Console.SetOut(_publicado = TextWriter.Synchronized(_salida));
         App = Composicion.Crear();
-        _web.EnsureCoreWebView2Async().Wait();
-        Puente = new PuenteWeb(_web.CoreWebView2, App, _web);
+        EnUi(() =>
+        {
+            _web = new WebView2();
+            _web.CreateControl();
+            _web.EnsureCoreWebView2Async().Wait();
+            Puente = new PuenteWeb(_web.CoreWebView2, App, _web);
+        });
     }
 
+    static void EnUi(Action a) => Ui.Value.Invoke(a);
+
     /// <summary>Lo que la página recibió (respuestas y eventos), en orden.</summary>
-    public List<JsonElement> Publicado() => _salida.ToString()
+    public List<JsonElement> Publicado() => Texto()
         .Split(['\n'], StringSplitOptions.RemoveEmptyEntries)
         .Select(l => JsonDocument.Parse(l).RootElement.Clone()).ToList();
 
+    string Texto() { lock (_publicado) return _salida.ToString(); }
+
+    /// <summary>El mensaje llega en el hilo de la interfaz, como el de la página.</summary>
     public Task EnviarCrudoAsync(string json, string origen = "https://sytanor.app/index.html")
-        => Puente.RecibirAsync(new CoreWebView2WebMessageReceivedEventArgs(origen, json));
+    {
+        Task t = null!;
+        EnUi(() => t = Puente.RecibirAsync(new CoreWebView2WebMessageReceivedEventArgs(origen, json)));
+        return t;
+    }
 
     /// <summary>Manda una acción y devuelve su respuesta <c>{id, ok, datos|error}</c>.</summary>
     public async Task<JsonElement> EnviarAsync(string accion, object? datos = null)
@@ -62,6 +99,35 @@ sealed class CajaDePrueba : IDisposable
         return r.TryGetProperty("datos", out var d) ? d : default;
     }
 
+    /// <summary>
+    /// Vincula la caja a un K-ERP nuevo como lo haría el cajero y espera el estado que la
+    /// sincronización en segundo plano publica al terminar.
+    /// </summary>
+    public async Task<JsonElement> VincularAsync()
+    {
+        Erp = new ServidorKErp(ServidorKErp.DatosPorDefecto);
+        Erp.Iniciar();
+        await OkAsync("vincular", new { servidor = Erp.Direccion, codigo = Erp.CodigoEmparejamiento });
+        return await EventoAsync("estado");
+    }
+
+    /// <summary>El primer evento con ese nombre que llegue (espera hasta 60 s).</summary>
+    public async Task<JsonElement> EventoAsync(string evento)
+    {
+        for (var limite = DateTime.Now.AddSeconds(60); DateTime.Now < limite; await Task.Delay(100))
+            foreach (var m in Publicado())
+                if (m.TryGetProperty("evento", out var e) && e.GetString() == evento)
+                    return m.GetProperty("datos");
+        throw new TimeoutException("No llegó el evento " + evento);
+    }
+
+    /// <summary>Vincula y entra con el PIN de un usuario de los datos del sustituto (1 supervisora, 2 cajero).</summary>
+    public async Task<JsonElement> EntrarAsync(long usuarioId = 2, string? pin = null)
+    {
+        if (Erp is null) await VincularAsync();
+        return await OkAsync("login", new { usuarioId, pin = pin ?? (usuarioId switch { 1 => "1234", 2 => "1111", _ => "2222" }) });
+    }
+
     /// <summary>El error de una respuesta rechazada.</summary>
     public async Task<JsonElement> ErrorAsync(string accion, object? datos = null)
     {
@@ -74,6 +140,7 @@ sealed class CajaDePrueba : IDisposable
     {
         Console.SetOut(_consola);
         App.Dispose();
-        _web.Dispose();
+        EnUi(_web.Dispose);
+        Erp?.Dispose();
     }
 }
