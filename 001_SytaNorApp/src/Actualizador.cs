@@ -9,7 +9,7 @@ namespace SytaNor.App;
 /// <c>{version, url, sha256}</c>. Si la versión es más nueva, se baja el instalador y se comprueba
 /// su SHA-256; aplicar lo ejecuta y cierra la caja, y el instalador la vuelve a abrir.
 /// </summary>
-sealed class Actualizador(HttpClient http, Func<string?> direccion)
+sealed class Actualizador(Func<HttpClient> http, Func<string?> direccion)
 {
     sealed record Publicacion(string Version, string Url, string Sha256);
 
@@ -37,7 +37,7 @@ sealed class Actualizador(HttpClient http, Func<string?> direccion)
         try
         {
             _error = null;
-            var pub = JsonSerializer.Deserialize<Publicacion>(await http.GetStringAsync(url),
+            var pub = JsonSerializer.Deserialize<Publicacion>(await http().GetStringAsync(url),
                           new JsonSerializerOptions(JsonSerializerDefaults.Web))
                       ?? throw new InvalidDataException("Respuesta vacía.");
             _revisada = DateTimeOffset.Now;
@@ -49,7 +49,7 @@ sealed class Actualizador(HttpClient http, Func<string?> direccion)
             }
             var carpeta = Path.Combine(Composicion.Carpeta, "actualizaciones");
             Directory.CreateDirectory(carpeta);
-            var bytes = await http.GetByteArrayAsync(new Uri(new Uri(url), pub.Url));
+            var bytes = await http().GetByteArrayAsync(new Uri(new Uri(url), pub.Url));
             // Un instalador que no es el publicado no se guarda.
             if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))
                     .Equals(pub.Sha256, StringComparison.OrdinalIgnoreCase))

@@ -38,7 +38,8 @@ internal sealed partial class ControladorPos
             if (App.Ventas.Producto(l.ProductoId!.Value) is { } p)
                 _preciosMuebleria.Add((p.Id, CalculoVenta.R2(p.PrecioNivel(mue.NivelPlazos))));
         var (totales, _) = App.Ventas.Cotizar(Lineas(s), s.DescuentoGlobalPct, s.ClienteId, s.Tipo);
-        var inicial = Math.Min(totales.Total, CalculoVenta.R2((s.Pagos ?? []).Values.Sum()));
+        // Lo cobrado de verdad: lo dado a crédito (04) y el cambio no son inicial.
+        var inicial = CalculoVenta.R2(totales.Total - DistribucionPagos.Netear(s.Pagos ?? [], totales.Total, App.Ventas.FormasPago()).Saldo);
         var financiado = CalculoVenta.R2(totales.Total - inicial);
         if (financiado <= 0) throw new ArgumentException("No queda nada que financiar: véndalo al contado.");
         var calendario = TicketsMuebleria.Calendario(frecuencia, primera, cuotas, financiado);

@@ -150,7 +150,7 @@ sealed partial class ControladorPos(Composicion app)
     readonly Dictionary<string, JsonElement> _separadosCargados = [];
     readonly Dictionary<string, JsonElement> _planesCargados = [];
     static readonly string[] Frecuencias = ["weekly", "biweekly", "monthly"];
-    static readonly string[] Tandas = ["Domingo", "Lunes", "Martes", "Miércoles", "Jueves", "Viernes", "Sábado"];
+    static readonly string[] Tandas = ["MANANA", "TARDE", "CUALQUIERA"];
 
     string? _formatoForzado;
 

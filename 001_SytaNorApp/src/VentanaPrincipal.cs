@@ -23,7 +23,7 @@ sealed class VentanaPrincipal : Form
     public VentanaPrincipal(Composicion app)
     {
         App = app;
-        Actualizador = new Actualizador(app.Http, () => App.Base.LeerConfig("actualizaciones_url"));
+        Actualizador = new Actualizador(() => App.Http, () => App.Base.LeerConfig("actualizaciones_url"));
         Text = "K-POS";
         ClientSize = new System.Drawing.Size(1024, 700);
         Controls.Add(_web);

@@ -44,7 +44,8 @@ public sealed partial class ServidorKErp
     object Bootstrap(Peticion p)
     {
         var d = p.Dispositivo;
-        var empresa = _datos["empresa"]!;
+        var empresa = _datos["empresa"]!.DeepClone();
+        empresa["logo_url"] ??= Direccion + "logo.png";
         var ambiente = Txt(empresa["ambiente_fe"]);
         var turno = Documentos("turnos").Values.Where(t => t.CajaId == d.CajaId && t.Estado != "CERRADO")
             .OrderByDescending(t => t.Recibido).FirstOrDefault();

@@ -19,7 +19,7 @@ public sealed partial class ServidorKErp
             foreach (var doc in (p.Cuerpo?[tipo] as JsonArray ?? []).OfType<JsonObject>())
                 if (Txt(doc["uuid"]) is { } uuid)
                     // Un reenvío (la caja no llegó a marcarlo) recibe la misma respuesta, sin aplicarse dos veces.
-                    r[uuid] = Documentos(tipo).TryGetValue(uuid, out var ya) ? ya.Resultado : Recibir(tipo, uuid, doc, p.Dispositivo);
+                    r[uuid] = Documentos(tipo).TryGetValue(uuid, out var ya) ? Reenvio(tipo, ya, doc) : Recibir(tipo, uuid, doc, p.Dispositivo);
         }
         return respuesta;
     }
@@ -34,6 +34,7 @@ public sealed partial class ServidorKErp
             switch (tipo)
             {
                 case "ventas" or "devoluciones":
+                    if (tipo == "ventas") VentaMuebleria(uuid, doc, d);
                     Consumir(d, Txt(doc["encf"]), uuid);
                     MoverStock(doc, tipo == "ventas" ? -1 : 1);
                     if (doc["xml"] is not null) resultado["ecf"] = new JsonObject { ["estado"] = "RECIBIDO", ["encf"] = Txt(doc["encf"]) };
@@ -45,7 +46,8 @@ public sealed partial class ServidorKErp
                     resultado["id"] = AltaCliente(doc).Id;
                     break;
                 case "cotizaciones":
-                    var id = LngN(doc["erp_id"]) ?? Documentos(tipo).Values.Select(x => Lng(x.Resultado["id"])).DefaultIfEmpty(0).Max() + 1;
+                    var id = LngN(doc["erp_id"]) ?? Documentos(tipo).Values.Select(x => Lng(x.Resultado["id"]))
+                        .Concat(Lista("cotizaciones").Select(x => Lng(x["id"]))).DefaultIfEmpty(0).Max() + 1;
                     resultado["id"] = id;
                     resultado["numero"] = "COT-" + id.ToString("D6");
                     break;

@@ -20,6 +20,9 @@ public sealed class ErrorKErp(int status, string codigo, string mensaje) : Excep
     public string Codigo { get; } = codigo;
 }
 
+/// <summary>Respuesta que no es JSON: los bytes tal cual con su tipo de contenido.</summary>
+public sealed record Archivo(byte[] Bytes, string Tipo);
+
 /// <summary>
 /// Marca un método <c>object M(Peticion p)</c> de <see cref="ServidorKErp"/> como ruta. El patrón es
 /// relativo a <c>/api/pos/</c> salvo que empiece con "/"; <c>{nombre}</c> toma un segmento.
@@ -144,9 +147,11 @@ public sealed partial class ServidorKErp : IDisposable
         catch (Exception e) { (status, cuerpo) = (500, Error("ERROR_INTERNO", e.Message)); }
         try
         {
-            var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(cuerpo, Salida));
+            // Una ruta que da bytes (un archivo) los manda tal cual; lo demás sale como JSON.
+            var bytes = (cuerpo as Archivo)?.Bytes ?? cuerpo as byte[] ?? Encoding.UTF8.GetBytes(JsonSerializer.Serialize(cuerpo, Salida));
             ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.ContentType = (cuerpo as Archivo)?.Tipo
+                ?? (cuerpo is byte[] ? "application/octet-stream" : "application/json; charset=utf-8");
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
