@@ -68,7 +68,7 @@ internal sealed partial class ControladorPos
             App.Base.GuardarConfig(clave, null);
             throw;
         }
-        finally { _existenciaDeOtraTienda = false; }
+        finally { _existenciaDeOtraTienda = false; _preciosMuebleria.Clear(); }
 
         var venta = App.Base.Venta(s.Uuid!)!;
         Registro.Info("Mueblería", $"Venta a plazos {venta.Numero}: {cuotas} cuotas {frecuencia} de RD$ {financiado:N2} por {cajero.Nombre}");
