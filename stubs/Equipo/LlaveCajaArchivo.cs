@@ -10,7 +10,6 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using SytaNor.Core.Abstracciones;
 
 namespace SytaNor.Windows;
@@ -28,13 +27,8 @@ public sealed class LlaveCajaArchivo : ILlaveCaja
     public LlaveCajaArchivo(string carpeta, string nombre = "K-POS.Caja.v1")
         => _archivo = Path.Combine(carpeta, nombre + ".key");
 
-    public string PemPublica()
-    {
-        var der = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(Publica(AbrirOCrear())).GetDerEncoded();
-        var b64 = Convert.ToBase64String(der);
-        var lineas = Enumerable.Range(0, (b64.Length + 63) / 64).Select(i => b64.Substring(i * 64, Math.Min(64, b64.Length - i * 64)));
-        return "-----BEGIN PUBLIC KEY-----\n" + string.Join("\n", lineas) + "\n-----END PUBLIC KEY-----";
-    }
+    /// <summary>El mismo PEM que escribe la llave CNG.</summary>
+    public string PemPublica() => LlaveCajaCng.Pem(DotNetUtilities.ToRSAParameters(Publica(AbrirOCrear())));
 
     public byte[] Descifrar(byte[] envuelto)
     {
