@@ -332,6 +332,8 @@ sealed class PuenteWeb
             case "actualizacion":
                 return Ventana().Actualizador.Estado();
             case "buscarActualizacion":
+                // Con "url" la dirección queda guardada en la caja; sin ella se usa la guardada.
+                if (NuloSiVacio(Campo("url")) is { } url) app.Base.GuardarConfig("actualizaciones_url", url);
                 return await Ventana().Actualizador.BuscarAsync();
             case "aplicarActualizacion":
                 Ventana().Actualizador.AplicarYReiniciar();

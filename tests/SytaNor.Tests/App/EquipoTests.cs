@@ -90,7 +90,10 @@ public class EquipoTests
         using var erp = new ServidorKErp(ServidorKErp.DatosPorDefecto) { CarpetaActualizaciones = carpeta };
         erp.Iniciar();
         using var http = new HttpClient();
-        var act = new Actualizador(() => http, () => erp.Direccion + "actualizaciones/feed.json");
+        // La dirección la guarda el puente; sin ventana no busca, pero la deja en la caja.
+        using var caja = new CajaDePrueba();
+        await caja.ErrorAsync("buscarActualizacion", new { url = erp.Direccion + "actualizaciones/feed.json" });
+        var act = new Actualizador(() => http, () => caja.App.Base.LeerConfig("actualizaciones_url"));
         byte[] instalador = [0x4D, 0x5A, 1, 2, 3];
         File.WriteAllBytes(Path.Combine(carpeta, "K-POS-9.0.0.exe"), instalador);
         void Feed(string version, byte[] suma) => File.WriteAllText(Path.Combine(carpeta, "feed.json"),
