@@ -1,8 +1,7 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using SytaNor.KErp;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.App;
 
@@ -12,7 +11,6 @@ namespace SytaNor.Tests.App;
 /// </summary>
 public class ClientesDevolucionesCotizacionesTests
 {
-    static readonly string Cola = Path.Combine(Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras", "POS80.prn");
     const long Efectivo = 1, Credito = 4, NotaCredito = 5;
 
     /// <summary>Vinculada, con el usuario dentro, impresoras puestas y un turno abierto.</summary>
@@ -35,26 +33,6 @@ public class ClientesDevolucionesCotizacionesTests
         {
             lineas, descuentoGlobalPct = 0, clienteId, pagos, referencias, uuid, tipo, cotizacion, imprimir = false,
         })).GetProperty("venta");
-
-    /// <summary>Corre la acción con la cola de tickets vacía y espera hasta que lo que llega contenga <paramref name="esperado"/>.</summary>
-    static async Task<JsonElement> ImprimeAsync(CajaDePrueba caja, string esperado, string accion, object datos)
-    {
-        File.Delete(Cola);
-        var r = await caja.OkAsync(accion, datos);
-        var salio = "";
-        for (int i = 0; i < 150 && !salio.Contains(esperado); i++, await Task.Delay(100))
-            if (File.Exists(Cola)) try { salio = Texto(File.ReadAllBytes(Cola)); } catch (IOException) { }
-        Assert.Contains(esperado, salio);
-        return r;
-    }
-
-    /// <summary>El texto de un trabajo PostScript (las cadenas de cada renglón), o los bytes tal cual si es crudo (la gaveta).</summary>
-    static string Texto(byte[] b)
-    {
-        var s = Encoding.GetEncoding("ISO-8859-1").GetString(b);
-        return !s.StartsWith("%!PS") ? s : string.Join("\n", Regex.Matches(s, @"\[([^\]]*)\]\s*TJ|(\((?:\\.|[^\\)])*\))\s*Tj").Cast<Match>()
-            .Select(m => string.Concat(Regex.Matches(m.Value, @"\(((?:\\.|[^\\)])*)\)").Cast<Match>().Select(c => Regex.Replace(c.Groups[1].Value, @"\\([()\\])", "$1")))));
-    }
 
     const string Pulso = "\x1Bp\0";
 
@@ -91,18 +69,18 @@ public class ClientesDevolucionesCotizacionesTests
         Assert.False(remota.GetProperty("esLocal").GetBoolean());
         Assert.Equal(743.4m, D(remota, "total"));
 
-        var electronica = (await ImprimeAsync(caja, "NOTA DE CREDITO ELECTRONICA", "devolver", new
+        var electronica = (await ImprimeAsync(caja, "POS80", "devolver", new
         {
             encf = S(e32, "encf"), lineas = new[] { new { linea = 0, cantidad = 1 } }, motivo = "Mango roto", reembolso = "CREDITO",
-        })).GetProperty("devolucion");
+        }, "NOTA DE CREDITO ELECTRONICA")).GetProperty("devolucion");
         Assert.StartsWith("E34", S(electronica, "encf"));
         Assert.Equal("FIRMADA", S(electronica, "estado"));
 
         await caja.OkAsync("buscarFacturaDevolucion", new { texto = S(b02, "numero") });
-        var papel = (await ImprimeAsync(caja, Pulso, "devolver", new
+        var papel = (await ImprimeAsync(caja, "POS80", "devolver", new
         {
             encf = S(b02, "encf"), lineas = new[] { new { linea = 0, cantidad = 3 } }, motivo = "No era la medida", reembolso = "EFECTIVO", tipoNota = "B04",
-        })).GetProperty("devolucion");
+        }, Pulso)).GetProperty("devolucion");
         Assert.StartsWith("B04", S(papel, "encf"));
 
         await caja.OkAsync("devolver", new { encf = ajena, lineas = new[] { new { linea = 0, cantidad = 1 } }, motivo = "Tubo rajado", reembolso = "CREDITO" });
@@ -113,7 +91,7 @@ public class ClientesDevolucionesCotizacionesTests
 
         var reintento = await caja.OkAsync("reintentarFirmaDevolucion", new { uuid = S(electronica, "uuid") });
         Assert.Equal("FIRMADA", S(reintento.GetProperty("devolucion"), "estado"));
-        await ImprimeAsync(caja, "COPIA", "reimprimirDevolucion", new { uuid = S(electronica, "uuid") });
+        await ImprimeAsync(caja, "POS80", "reimprimirDevolucion", new { uuid = S(electronica, "uuid") }, "COPIA");
         Assert.Equal(3, (await caja.OkAsync("devolucionesTurno")).GetArrayLength());
     }
 
@@ -161,12 +139,12 @@ public class ClientesDevolucionesCotizacionesTests
             abonos = new[] { new { facturaId = factura.GetProperty("id").GetInt64(), monto, encf = S(factura, "encf") } },
         };
         Assert.Contains("1,392.40", S(await caja.ErrorAsync("cobrar", Cobro(1500)), "mensaje"));
-        var r = await ImprimeAsync(caja, Pulso, "cobrar", Cobro(400));
+        var r = await ImprimeAsync(caja, "POS80", "cobrar", Cobro(400), Pulso);
         Assert.True(r.GetProperty("impresion").GetProperty("ok").GetBoolean());
         var cobro = r.GetProperty("cobro");
         Assert.Equal(992.4m, D(cobro.GetProperty("abonos")[0], "saldo"));
         Assert.Equal(992.4m, D(await caja.OkAsync("cobrosPendientes", new { clienteId = 2 }), "total"));
-        await ImprimeAsync(caja, "RECIBO DE COBRO (COPIA)", "imprimirRecibo", new { cobro });
+        await ImprimeAsync(caja, "POS80", "imprimirRecibo", new { cobro }, "RECIBO DE COBRO (COPIA)");
     }
 
     [Fact]
@@ -180,7 +158,7 @@ public class ClientesDevolucionesCotizacionesTests
                 solicitud = new { lineas = new[] { L(producto, precio, cantidad) }, descuentoGlobalPct = 0 },
                 pantalla = new { carrito = new[] { L(producto, precio, cantidad) } }, imprimir, nota = "Entrega en obra",
             };
-            var r = imprimir ? await ImprimeAsync(caja, "COTIZACI", "guardarCotizacion", datos) : await caja.OkAsync("guardarCotizacion", datos);
+            var r = imprimir ? await ImprimeAsync(caja, "POS80", "guardarCotizacion", datos, "COTIZACI") : await caja.OkAsync("guardarCotizacion", datos);
             return S(r.GetProperty("cotizacion"), "uuid");
         }
         var aprobada = await GuardarAsync(1, 450, 2, imprimir: true);
@@ -191,7 +169,7 @@ public class ClientesDevolucionesCotizacionesTests
         Assert.True((await caja.OkAsync("rechazarCotizacion", new { uuid = rechazada })).GetBoolean());
         Assert.True((await caja.OkAsync("eliminarCotizacion", new { uuid = borrada })).GetBoolean());
         Assert.False((await caja.OkAsync("eliminarCotizacion", new { uuid = aprobada })).GetBoolean());
-        await ImprimeAsync(caja, "Entrega en obra", "imprimirCotizacion", new { uuid = aprobada });
+        await ImprimeAsync(caja, "POS80", "imprimirCotizacion", new { uuid = aprobada }, "Entrega en obra");
 
         // Al aprobarla sube, y K-ERP la ofrece con su número junto a la que se aprobó en la oficina.
         var erp = await caja.OkAsync("cotizacionesErp", new { texto = "" });

@@ -6,23 +6,13 @@ using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 using SytaNor.App;
 using SytaNor.KErp;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.App;
 
 /// <summary>El equipo de la caja: impresoras, gaveta, balanza, actualizaciones y varias cajas en un PC.</summary>
 public class EquipoTests
 {
-    static readonly string Colas = Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras";
-
-    /// <summary>Corre el trabajo sobre el archivo de la cola borrado y devuelve lo que le llegó.</summary>
-    static async Task<byte[]> Salio(string cola, Func<Task> trabajo)
-    {
-        var archivo = Path.Combine(Colas, cola + ".prn");
-        File.Delete(archivo);
-        await trabajo();
-        for (int i = 0; i < 100 && !File.Exists(archivo); i++) await Task.Delay(100);
-        return File.ReadAllBytes(archivo);
-    }
 
     static JsonElement Json(object o) => JsonSerializer.SerializeToElement(o, new JsonSerializerOptions(JsonSerializerDefaults.Web));
 

@@ -1,6 +1,5 @@
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.App;
 
@@ -10,7 +9,6 @@ namespace SytaNor.Tests.App;
 /// </summary>
 public class InventarioTests
 {
-    static readonly string Cola = Path.Combine(Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras", "POS80.prn");
     const string Martillo = "7460000000011", Destornillador = "7460000000028";
 
     static object Ajuste(string tipo, params (long Producto, decimal Cantidad)[] lineas) => new
@@ -26,22 +24,6 @@ public class InventarioTests
         await caja.OkAsync("guardarImpresoras", new { ticket = "POS80", matricial = "MATRICIAL" });
         return caja;
     }
-
-    /// <summary>Corre la acción con la cola de tickets vacía y espera a que lo impreso contenga cada texto.</summary>
-    static async Task<JsonElement> ImprimeAsync(CajaDePrueba caja, string accion, object datos, params string[] esperado)
-    {
-        File.Delete(Cola);
-        var r = await caja.OkAsync(accion, datos);
-        var salio = "";
-        for (int i = 0; i < 150 && !esperado.All(salio.Contains); i++, await Task.Delay(100))
-            if (File.Exists(Cola)) try { salio = Texto(File.ReadAllBytes(Cola)); } catch (IOException) { }
-        Assert.All(esperado, e => Assert.Contains(e, salio));
-        return r;
-    }
-
-    /// <summary>Las cadenas de un trabajo PostScript, seguidas (cairo parte cada renglón en letras).</summary>
-    static string Texto(byte[] b) => string.Concat(Regex.Matches(Encoding.GetEncoding("ISO-8859-1").GetString(b), @"\(((?:\\.|[^\\)])*)\)")
-        .Cast<Match>().Select(m => m.Groups[1].Value));
 
     static async Task<JsonElement> ProductoAsync(CajaDePrueba caja, string codigo) => await caja.OkAsync("productoPorCodigo", new { codigo });
 
@@ -63,7 +45,7 @@ public class InventarioTests
         Assert.Equal(("REQUIERE_SUPERVISOR", "INVENTARIO"), (error.GetProperty("codigo").GetString(), error.GetProperty("accion").GetString()));
 
         var token = (await caja.OkAsync("autorizar", new { accion = "INVENTARIO", pin = "1234" })).GetProperty("token").GetString();
-        var r = await ImprimeAsync(caja, "invAjustar", new { ajuste = entrada, autorizacion = token, imprimir = true },
+        var r = await ImprimeAsync(caja, "POS80", "invAjustar", new { ajuste = entrada, autorizacion = token, imprimir = true },
             "ENTRADA DE INVENTARIO", "EI-000001", "Queda: 30");
         var linea = r.GetProperty("r").GetProperty("movimientos")[0].GetProperty("lineas")[0];
         Assert.Equal(30m, linea.GetProperty("existencia").GetDecimal());
@@ -99,7 +81,7 @@ public class InventarioTests
             uuid = Guid.NewGuid().ToString(), codigo = "MANG-50", descripcion = "MANGUERA 50 PIES", precio = 900, impuesto_id = 1,
             unidad_medida_id = unidad, categoria_id = categoria, controla_stock = true, existencia_inicial = 12,
         };
-        var creado = await ImprimeAsync(caja, "invGuardarProducto", new { producto, imprimir = true }, "ENTRADA DE INVENTARIO", "MANGUERA 50 PIES");
+        var creado = await ImprimeAsync(caja, "POS80", "invGuardarProducto", new { producto, imprimir = true }, "ENTRADA DE INVENTARIO", "MANGUERA 50 PIES");
         var id = creado.GetProperty("r").GetProperty("producto").GetProperty("id").GetInt64();
         var enCaja = await ProductoAsync(caja, "MANG-50");
         Assert.Equal((id, 900m, 12m), (enCaja.GetProperty("id").GetInt64(), enCaja.GetProperty("precio").GetDecimal(), enCaja.GetProperty("stock").GetDecimal()));
@@ -129,6 +111,6 @@ public class InventarioTests
 
         var igual = (await caja.OkAsync("invAjustar", new { ajuste = Ajuste("CONTEO", (1, 20), (2, 45)) })).GetProperty("r");
         Assert.True(igual.GetProperty("sin_diferencias").GetBoolean());
-        await ImprimeAsync(caja, "invImprimirAjuste", new { ajuste = r }, "SALIDA DE INVENTARIO", "COPIA", "Queda: 20");
+        await ImprimeAsync(caja, "POS80", "invImprimirAjuste", new { ajuste = r }, "SALIDA DE INVENTARIO", "COPIA", "Queda: 20");
     }
 }

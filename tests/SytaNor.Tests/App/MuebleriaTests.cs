@@ -1,6 +1,5 @@
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.App;
 
@@ -10,7 +9,6 @@ namespace SytaNor.Tests.App;
 /// </summary>
 public class MuebleriaTests
 {
-    static readonly string Colas = Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras";
     const long Efectivo = 1, Credito = 4, JuanPerez = 2, Pintura = 6, Destornillador = 2;
     static string Hoy => DateTime.Today.ToString("yyyy-MM-dd");
 
@@ -36,25 +34,6 @@ public class MuebleriaTests
         plan = new { frecuencia, cuotas = 4, primera = primera ?? Hoy }, entrega,
     };
 
-    /// <summary>Corre la acción con la cola vacía y espera hasta que lo impreso contenga <paramref name="esperado"/>.</summary>
-    static async Task<JsonElement> ImprimeAsync(CajaDePrueba caja, string cola, string esperado, string accion, object datos)
-    {
-        var archivo = Path.Combine(Colas, cola + ".prn");
-        File.Delete(archivo);
-        var r = await caja.OkAsync(accion, datos);
-        var salio = "";
-        for (int i = 0; i < 150 && !salio.Contains(esperado); i++, await Task.Delay(100))
-            if (File.Exists(archivo)) try { salio = Texto(File.ReadAllBytes(archivo)); } catch (IOException) { }
-        Assert.Contains(esperado, salio);
-        return r;
-    }
-
-    /// <summary>El texto de un trabajo PostScript: las cadenas de cada renglón, con sus letras en octal (\363 = ó) de vuelta.</summary>
-    static string Texto(byte[] b) => Regex.Replace(string.Join("\n", Regex.Matches(Encoding.GetEncoding("ISO-8859-1").GetString(b),
-            @"\[([^\]]*)\]\s*TJ|(\((?:\\.|[^\\)])*\))\s*Tj").Cast<Match>()
-        .Select(m => string.Concat(Regex.Matches(m.Value, @"\(((?:\\.|[^\\)])*)\)").Cast<Match>().Select(c => c.Groups[1].Value)))),
-        @"\\([0-7]{3})", o => ((char)Convert.ToInt32(o.Groups[1].Value, 8)).ToString());
-
     static string S(JsonElement e, string p) => e.GetProperty(p).GetString()!;
     static decimal D(JsonElement e, string p) => e.GetProperty(p).GetDecimal();
 
@@ -65,8 +44,8 @@ public class MuebleriaTests
         var credito = await caja.OkAsync("mGuardarCredito", new { clienteId = JuanPerez, credito = new { garante = "PEDRO PEREZ", ingreso = 35000 } });
         Assert.Equal("PEDRO PEREZ", S(credito.GetProperty("credito"), "garante"));
 
-        var vendida = await ImprimeAsync(caja, "POS80", "COPIA DE LA TIENDA", "mVender",
-            Plazos(new { direccion = "Los Mina, calle 3 #8", fecha = Hoy, tanda = "MANANA", armado = true }));
+        var vendida = await ImprimeAsync(caja, "POS80", "mVender",
+            Plazos(new { direccion = "Los Mina, calle 3 #8", fecha = Hoy, tanda = "MANANA", armado = true }), "COPIA DE LA TIENDA");
         Assert.Equal(2000m, D(vendida.GetProperty("plan"), "financiado"));
         Assert.Equal(1186m, D(vendida.GetProperty("plan"), "inicial"));
 
@@ -76,10 +55,10 @@ public class MuebleriaTests
         Assert.Equal(2000m, D(cuenta, "debe"));
         Assert.Equal(35000m, D(cuenta.GetProperty("credito"), "ingreso"));
         Assert.Equal([500m, 500m, 500m, 500m], plan.GetProperty("cuotas").EnumerateArray().Select(q => D(q, "monto")));
-        await ImprimeAsync(caja, "POS80", "COPIA DE LA TIENDA", "mImprimirPlan", new { planUuid = S(plan, "uuid"), cliente = "JUAN PEREZ" });
+        await ImprimeAsync(caja, "POS80", "mImprimirPlan", new { planUuid = S(plan, "uuid"), cliente = "JUAN PEREZ" }, "COPIA DE LA TIENDA");
 
-        var pago = await ImprimeAsync(caja, "POS80", "RECIBO DE PAGO", "mCobrarCuota",
-            new { planUuid = S(plan, "uuid"), monto = 700, formaPagoId = Efectivo, pagoUuid = Guid.NewGuid().ToString() });
+        var pago = await ImprimeAsync(caja, "POS80", "mCobrarCuota",
+            new { planUuid = S(plan, "uuid"), monto = 700, formaPagoId = Efectivo, pagoUuid = Guid.NewGuid().ToString() }, "RECIBO DE PAGO");
         var cuotas = pago.GetProperty("r").GetProperty("plan").GetProperty("cuotas");
         Assert.Equal("PAGADA", S(cuotas[0], "estado"));
         Assert.Equal(300m, D(cuotas[1], "falta"));
@@ -88,7 +67,7 @@ public class MuebleriaTests
         Assert.Equal(1000m + 1186m + 700m, D(await caja.OkAsync("resumen"), "esperado"));
 
         await caja.OkAsync("guardarConfigVenta", new { impresoMuebleria = "matricial" });
-        await ImprimeAsync(caja, "MATRICIAL", "ESTADO DE CUENTA", "mImprimirEstado", new { clienteId = JuanPerez });
+        await ImprimeAsync(caja, "MATRICIAL", "mImprimirEstado", new { clienteId = JuanPerez }, "ESTADO DE CUENTA");
         var entregas = (await caja.OkAsync("mEntregas", new { estado = "ACTIVAS" })).GetProperty("entregas");
         Assert.Equal(S(plan.GetProperty("factura"), "numero"), S(entregas[0].GetProperty("factura"), "numero"));
 
@@ -114,10 +93,10 @@ public class MuebleriaTests
         using var caja = await AbiertaAsync();
         var uuid = Guid.NewGuid().ToString();
         var lineas = new[] { new { productoId = Pintura, cantidad = 1, descuentoPct = 0, precio = 1450 } };
-        var separado = await ImprimeAsync(caja, "POS80", "RECIBO DE ABONO", "mSeparar", new
+        var separado = await ImprimeAsync(caja, "POS80", "mSeparar", new
         {
             uuid, clienteId = JuanPerez, lineas, descuentoGlobalPct = 0, abono = 500, formaPagoId = Efectivo, abonoUuid = Guid.NewGuid().ToString(),
-        });
+        }, "RECIBO DE ABONO");
         Assert.Equal(1211m, D(separado.GetProperty("r").GetProperty("separado"), "falta"));
         var entrega = new { direccion = "Los Mina, calle 3 #8", fecha = Hoy, tanda = "TARDE" };
         Assert.Contains("saldado", S(await caja.ErrorAsync("mEntregaSeparado", new { uuid, entrega }), "mensaje"));
@@ -132,7 +111,7 @@ public class MuebleriaTests
         await caja.OkAsync("mEstadoEntrega", new { uuid = S(conduce, "uuid"), estado = "EN_CAMINO", chofer = "LUIS" });
         var entregada = await caja.OkAsync("mEstadoEntrega", new { uuid = S(conduce, "uuid"), estado = "ENTREGADA" });
         Assert.Equal("LUIS", S(entregada, "chofer"));
-        await ImprimeAsync(caja, "POS80", "en la tarde", "mImprimirConduce", new { entrega = entregada });
+        await ImprimeAsync(caja, "POS80", "mImprimirConduce", new { entrega = entregada }, "en la tarde");
         Assert.Empty((await caja.OkAsync("mCuenta", new { clienteId = JuanPerez })).GetProperty("separados").EnumerateArray());
 
         var otro = Guid.NewGuid().ToString();
@@ -143,8 +122,8 @@ public class MuebleriaTests
         var cancelar = new { uuid = otro, devolver = 600, motivo = "Se mudó" };
         Assert.Equal("REQUIERE_SUPERVISOR", S(await caja.ErrorAsync("mCancelarSeparado", cancelar), "codigo"));
         var token = S(await caja.OkAsync("autorizar", new { accion = "DEVOLUCION", pin = "1234" }), "token");
-        var cancelado = await ImprimeAsync(caja, "POS80", "CANCELACION DE SEPARADO", "mCancelarSeparado",
-            new { cancelar.uuid, cancelar.devolver, cancelar.motivo, autorizacion = token });
+        var cancelado = await ImprimeAsync(caja, "POS80", "mCancelarSeparado",
+            new { cancelar.uuid, cancelar.devolver, cancelar.motivo, autorizacion = token }, "CANCELACION DE SEPARADO");
         Assert.Equal(200m, D(cancelado.GetProperty("r").GetProperty("separado"), "abonado"));
         Assert.Equal(1000m + 500m + 1211m + 800m - 600m, D(await caja.OkAsync("resumen"), "esperado"));
     }
@@ -156,23 +135,23 @@ public class MuebleriaTests
         var entrante = (await caja.OkAsync("mTraslados")).GetProperty("traslados").EnumerateArray().Single();
         Assert.Equal("Tienda Norte", S(entrante.GetProperty("origen"), "nombre"));
 
-        var enviado = await ImprimeAsync(caja, "POS80", "COPIA DE LA TIENDA", "mEnviarTraslado", new
+        var enviado = await ImprimeAsync(caja, "POS80", "mEnviarTraslado", new
         {
             uuid = Guid.NewGuid().ToString(), destinoId = 2, lineas = new[] { new { producto_id = Pintura, cantidad = 3 } },
-        });
+        }, "COPIA DE LA TIENDA");
         Assert.Equal("EN_TRANSITO", S(enviado.GetProperty("traslado"), "estado"));
         Assert.Contains("No hay 100", S(await caja.ErrorAsync("mEnviarTraslado", new
         {
             uuid = Guid.NewGuid().ToString(), destinoId = 2, lineas = new[] { new { producto_id = Pintura, cantidad = 100 } },
         }), "mensaje"));
 
-        var recibido = await ImprimeAsync(caja, "POS80", "Faltó 1", "mRecibirTraslado", new
+        var recibido = await ImprimeAsync(caja, "POS80", "mRecibirTraslado", new
         {
             uuid = S(entrante, "uuid"),
             lineas = new object[] { new { producto_id = Pintura, cantidad = 3 }, new { producto_id = Destornillador, cantidad = 10 } },
-        });
+        }, "Faltó 1");
         Assert.Equal("RECIBIDO", S(recibido.GetProperty("traslado"), "estado"));
-        await ImprimeAsync(caja, "POS80", "RECIBO DE TRASLADO", "mImprimirTraslado", new { traslado = recibido.GetProperty("traslado") });
+        await ImprimeAsync(caja, "POS80", "mImprimirTraslado", new { traslado = recibido.GetProperty("traslado") }, "RECIBO DE TRASLADO");
 
         var existencias = (await caja.OkAsync("mExistencias", new { productos = new[] { Pintura } })).GetProperty("productos").GetProperty("6");
         Assert.Equal([18m - 3m + 3m, 8m], existencias.GetProperty("almacenes").EnumerateArray().Select(a => D(a, "cantidad")));

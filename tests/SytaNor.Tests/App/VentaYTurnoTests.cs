@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SytaNor.KErp;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.App;
 
@@ -10,7 +11,6 @@ namespace SytaNor.Tests.App;
 /// </summary>
 public class VentaYTurnoTests
 {
-    static readonly string Pos80 = Path.Combine(Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras", "POS80.prn");
     static readonly byte[] Pulso = [0x1B, 0x70, 0, 25, 250];
 
     /// <summary>El cajero 2 dentro, con las impresoras puestas y un turno abierto con fondo de 1,000.</summary>
@@ -27,16 +27,6 @@ public class VentaYTurnoTests
 
     static object Linea(long productoId, decimal cantidad, decimal precio, decimal descuentoPct = 0) =>
         new { productoId, cantidad, descuentoPct, precio };
-
-    /// <summary>Borra POS80.prn, corre el trabajo y espera a que la cola deje en el archivo lo esperado.</summary>
-    static async Task<byte[]> Pos80Async(Func<Task> trabajo, Func<byte[], bool> listo)
-    {
-        File.Delete(Pos80);
-        await trabajo();
-        for (var limite = DateTime.Now.AddSeconds(30); DateTime.Now < limite; await Task.Delay(100))
-            if (File.Exists(Pos80) && File.ReadAllBytes(Pos80) is { } b && listo(b)) return b;
-        return File.Exists(Pos80) ? File.ReadAllBytes(Pos80) : [];
-    }
 
     static bool EsPostScript(byte[] b) => b.Length > 4 && System.Text.Encoding.ASCII.GetString(b, 0, 4) == "%!PS";
 
@@ -63,7 +53,7 @@ public class VentaYTurnoTests
         await caja.OkAsync("entrarPantalla", new { pantalla = "cortex", autorizacion = await SupervisoraAsync(caja, "PANTALLA") });
         var colmado = await caja.OkAsync("resumenColmado");
         Assert.Equal(1L, colmado.GetProperty("masVendidos")[0].GetProperty("productoId").GetInt64());
-        var corte = await Pos80Async(() => caja.OkAsync("corteX"), EsPostScript);
+        var corte = await Salio("POS80", () => caja.OkAsync("corteX"), EsPostScript);
         Assert.True(EsPostScript(corte));
 
         // Sin PIN no se cierra; esta caja cuadra en la estación, y el desglose debe sumar lo contado.
@@ -152,7 +142,7 @@ public class VentaYTurnoTests
         Assert.Equal("Ana Supervisora", (await caja.OkAsync("cambiarPrecio", new { productoId = 2, precio = 100, autorizacion = await SupervisoraAsync(caja, "PRECIO") })).GetProperty("supervisor").GetString());
 
         JsonElement ecf = default;
-        var pulso = await Pos80Async(async () => ecf = await caja.OkAsync("vender", new
+        var pulso = await Salio("POS80", async () => ecf = await caja.OkAsync("vender", new
         {
             uuid, tipo = "32", lineas,
             pagos = new Dictionary<string, decimal> { ["1"] = 500, ["3"] = total - 500 },
@@ -166,7 +156,7 @@ public class VentaYTurnoTests
         Assert.True(ecf.GetProperty("impresion").GetProperty("ok").GetBoolean());
 
         JsonElement papel = default;
-        var ticket = await Pos80Async(async () => papel = await caja.OkAsync("vender", new
+        var ticket = await Salio("POS80", async () => papel = await caja.OkAsync("vender", new
         {
             uuid = Guid.NewGuid().ToString(), tipo = "B02", lineas = new[] { Linea(1, 1, 450) },
             pagos = new Dictionary<string, decimal> { ["3"] = 531 }, tarjetas = new[] { new { tarjetaId = 2, monto = 531m } },

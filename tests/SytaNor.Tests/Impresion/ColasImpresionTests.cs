@@ -1,4 +1,5 @@
 using SytaNor.Impresion;
+using static SytaNor.Tests.ColasDePrueba;
 
 namespace SytaNor.Tests.Impresion;
 
@@ -8,20 +9,9 @@ namespace SytaNor.Tests.Impresion;
 /// </summary>
 public sealed class ColasImpresionTests : IDisposable
 {
-    static readonly string Salida = Environment.GetEnvironmentVariable("KPOS_IMPRESORAS") ?? "/var/spool/kpos-impresoras";
     readonly ServicioImpresion _s = new(Path.Combine(Path.GetTempPath(), "kpos-logos"), new HttpClient());
 
     public void Dispose() => _s.Dispose();
-
-    /// <summary>Corre el trabajo sobre el archivo borrado y devuelve lo que llegó a la cola.</summary>
-    static async Task<byte[]> Salio(string cola, Func<Task> trabajo)
-    {
-        var archivo = Path.Combine(Salida, cola + ".prn");
-        File.Delete(archivo);
-        await trabajo();
-        for (int i = 0; i < 100 && !File.Exists(archivo); i++) await Task.Delay(100);
-        return File.ReadAllBytes(archivo);
-    }
 
     [Theory]
     [InlineData(0)]
