@@ -18,6 +18,8 @@ public class MuebleriaTests
         var caja = new CajaDePrueba();
         await caja.EntrarAsync(usuario);
         await caja.OkAsync("guardarImpresoras", new { ticket = "POS80", matricial = "MATRICIAL" });
+        // Sin gaveta: su pulso, que sale tras el recibo de un cobro en efectivo, reemplazaría el recibo en POS80.prn.
+        await caja.OkAsync("guardarGaveta", new { activa = false });
         await caja.OkAsync("guardarConfigVenta", new { modoMuebleria = true, impresoMuebleria = impreso });
         await caja.OkAsync("abrirTurno", new { fondo = 1000 });
         return caja;
