@@ -87,7 +87,7 @@ public sealed partial class ServidorKErp
             sync = _datos["sync"],
             categorias = _datos["categorias"],
             mas_vendidos = Documentos("ventas").Values
-                .SelectMany(v => (v.Datos["lineas"] as JsonArray ?? []).OfType<JsonObject>())
+                .SelectMany(v => Lineas(v.Datos))
                 .Where(l => l["producto_id"] is not null).GroupBy(l => Lng(l["producto_id"]))
                 .OrderByDescending(g => g.Sum(l => Dec(l["cantidad"]))).Take(20).Select(g => g.Key).ToList(),
             numeracion = new { factura = Ultimo("ventas"), nota = Ultimo("devoluciones") },

@@ -25,7 +25,7 @@ public sealed partial class ServidorKErp
         if (!Documentos("clientes").TryGetValue(uuid, out var doc))
         {
             var (id, existente) = AltaCliente(c);
-            Documentos("clientes")[uuid] = doc = Nuevo(p, c.DeepClone().AsObject(),
+            Documentos("clientes")[uuid] = doc = Nuevo(p.Dispositivo, c.DeepClone().AsObject(),
                 new JsonObject { ["ok"] = true, ["reintentar"] = false, ["id"] = id, ["existente"] = existente });
         }
         var cliente = Registro("clientes", Lng(doc.Resultado["id"]))?.DeepClone().AsObject()
@@ -90,9 +90,9 @@ public sealed partial class ServidorKErp
         var (nota, saldo) = SaldoNota(p.Ruta["ncf"], venta);
         var ncf = Txt(nota.Datos["encf"])!;
         if (monto > saldo)
-            throw new ErrorKErp(422, "SALDO_INSUFICIENTE", $"La nota de crédito {ncf} tiene RD$ {saldo.ToString("N2", CultureInfo.InvariantCulture)} disponible.");
+            throw new ErrorKErp(422, "SALDO_INSUFICIENTE", $"La nota de crédito {ncf} tiene RD$ {Monto(saldo)} disponible.");
         var expira = Ahora() + DuracionReserva;
-        Documentos("reservas")[venta + "|" + ncf] = Nuevo(p,
+        Documentos("reservas")[venta + "|" + ncf] = Nuevo(p.Dispositivo,
             new JsonObject { ["ncf"] = ncf, ["venta_uuid"] = venta, ["monto"] = monto, ["expira_en"] = expira.ToString("o") }, new JsonObject());
         return new { ncf, monto, saldo_disponible = saldo - monto, expira_en = expira };
     }
@@ -186,7 +186,7 @@ public sealed partial class ServidorKErp
             var monto = Math.Round(Dec(a["monto"]), 2);
             if (monto <= 0 || monto > saldo)
                 throw new ErrorKErp(422, "ABONO_INVALIDO",
-                    $"El abono a la factura {numero} debe ser mayor que cero y no pasar de su saldo (RD$ {saldo.ToString("N2", CultureInfo.InvariantCulture)}).");
+                    $"El abono a la factura {numero} debe ser mayor que cero y no pasar de su saldo (RD$ {Monto(saldo)}).");
             abonos.Add(new JsonObject
             {
                 ["uuid"] = Guid.NewGuid().ToString(), ["factura_id"] = id, ["numero"] = numero, ["encf"] = Txt(v.Datos["encf"]),
@@ -196,17 +196,17 @@ public sealed partial class ServidorKErp
         if (abonos.Count == 0) throw new ErrorKErp(422, "DATOS_INVALIDOS", "Indique a qué facturas abona.");
 
         var total = abonos.OfType<JsonObject>().Sum(x => Dec(x["monto"]));
-        var recibo = "RC-" + (Documentos("cobros").Count + 1).ToString("D6", CultureInfo.InvariantCulture);
+        var recibo = Numero("cobros", "RC");
         var movimiento = Txt(forma["codigo"]) == "01" ? Txt(c["movimiento_uuid"]) : null;
-        var resultado = JsonSerializer.SerializeToNode(new
+        var resultado = Nodo(new
         {
             uuid, recibo, fecha = Ahora(), cliente = ClienteRef(clienteId),
             forma_pago = new { id = Lng(forma["id"]), codigo = Txt(forma["codigo"]), descripcion = Txt(forma["descripcion"]) },
             referencia = Txt(c["referencia"]), total, movimiento = movimiento is null ? null : new { uuid = movimiento, monto = total }, abonos,
-        }, Salida)!.AsObject();
-        Documentos("cobros")[uuid] = Nuevo(p, c.DeepClone().AsObject(), resultado);
+        });
+        Documentos("cobros")[uuid] = Nuevo(p.Dispositivo, c.DeepClone().AsObject(), resultado);
         if (movimiento is not null)
-            Documentos("movimientos")[movimiento] = Nuevo(p, new JsonObject
+            Documentos("movimientos")[movimiento] = Nuevo(p.Dispositivo, new JsonObject
             {
                 ["uuid"] = movimiento, ["turno_uuid"] = turno, ["tipo"] = "INGRESO", ["monto"] = total,
                 ["descripcion"] = "Cobro CxC " + recibo, ["user_id"] = LngN(c["user_id"]), ["fecha"] = Ahora().ToString("o"),
@@ -244,7 +244,7 @@ public sealed partial class ServidorKErp
         var lineas = Lineas(x).ToList();
         var valido = Dia(x["valido_hasta"]);
         var descuento = x["descuento"] is { } d ? Dec(d) : lineas.Sum(l => Dec(l["descuento"]));
-        return JsonSerializer.SerializeToNode(new
+        return Nodo(new
         {
             id, uuid = Txt(x["uuid"]), numero, fecha = Dia(x["fecha"]), valido_hasta = valido,
             vencida = string.CompareOrdinal(valido, Hoy()) < 0, cliente = ClienteRef(LngN(x["cliente_id"])), nota = Txt(x["nota"]),
@@ -259,7 +259,7 @@ public sealed partial class ServidorKErp
                 descuento = Dec(l["cantidad"]) == 0 ? 0 : Math.Round(Dec(l["descuento"]) / Dec(l["cantidad"]), 2),
                 impuesto = Dec(l["impuesto"]), total = Dec(l["total"]),
             }),
-        }, Salida)!.AsObject();
+        });
     }
 
     /// <summary>Un documento ya recibido que vuelve: una cotización trae su estado nuevo (APROBADA → FACTURADA); lo demás es un reenvío.</summary>
@@ -271,15 +271,8 @@ public sealed partial class ServidorKErp
 
     // ---- Ayudas.
 
-    Documento Nuevo(Peticion p, JsonObject datos, JsonObject resultado) => new()
-    {
-        Dispositivo = p.Dispositivo.Uuid, CajaId = p.Dispositivo.CajaId, Recibido = Ahora(), Datos = datos, Resultado = resultado,
-    };
-
     object? ClienteRef(long? id) => id is { } i && Registro("clientes", i) is { } c
         ? new { id = i, nombre = Txt(c["nombre"]), rnc_cedula = Txt(c["rnc_cedula"]) } : null;
-
-    static IEnumerable<JsonObject> Lineas(JsonObject doc) => (doc["lineas"] as JsonArray ?? []).OfType<JsonObject>();
 
     /// <summary>El día en República Dominicana (yyyy-MM-dd) de una fecha ISO; una que ya es un día queda igual.</summary>
     static string Dia(JsonNode? n) => Txt(n) is { Length: > 10 } s

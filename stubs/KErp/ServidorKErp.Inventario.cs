@@ -42,7 +42,7 @@ public sealed partial class ServidorKErp
         {
             producto = InvConExistencia(producto),
             movimientos = InvMovimientos().Reverse()
-                .SelectMany(m => (m["lineas"] as JsonArray ?? []).Where(l => Lng(l!["producto_id"]) == id).Select(l => new
+                .SelectMany(m => Lineas(m).Where(l => Lng(l["producto_id"]) == id).Select(l => new
                 {
                     id = Lng(m["id"]), numero_documento = Txt(m["numero_documento"]), fecha = Txt(m["fecha"]), tipo = Txt(m["tipo"]),
                     motivo = Txt(m["motivo"]), cantidad = Dec(l!["cantidad"]), existencia = Dec(l["existencia"]),
@@ -71,7 +71,7 @@ public sealed partial class ServidorKErp
                     [(producto, inicial, Dec(producto["costo"]))])),
                 ["sin_diferencias"] = false, ["ya_existia"] = false,
             };
-        Documentos("inv_productos")[uuid] = InvDocumento(p, c, new JsonObject { ["producto_id"] = id, ["ajuste"] = ajuste?.DeepClone() });
+        Documentos("inv_productos")[uuid] = Nuevo(p.Dispositivo, c.DeepClone().AsObject(), new JsonObject { ["producto_id"] = id, ["ajuste"] = ajuste?.DeepClone() });
         return new { producto = InvConExistencia(producto), ya_existia = false, ajuste };
     }
 
@@ -110,7 +110,7 @@ public sealed partial class ServidorKErp
         var tipo = Txt(a["tipo"])?.ToUpperInvariant();
         if (tipo is not ("ENTRADA" or "SALIDA" or "CONTEO"))
             throw new ErrorKErp(422, "TIPO_INVALIDO", "El ajuste debe ser ENTRADA, SALIDA o CONTEO.");
-        var lineas = (a["lineas"] as JsonArray ?? []).OfType<JsonObject>().GroupBy(l => Lng(l["producto_id"])).Select(g =>
+        var lineas = Lineas(a).GroupBy(l => Lng(l["producto_id"])).Select(g =>
         {
             var producto = InvProducto(g.Key.ToString(CultureInfo.InvariantCulture));
             if (!Bool(producto["controla_stock"]))
@@ -135,7 +135,7 @@ public sealed partial class ServidorKErp
                     movimientos.Add(InvMovimiento(siguiente++, movimiento, motivo ?? "Conteo físico", estas));
         }
         var resultado = new JsonObject { ["uuid"] = uuid, ["movimientos"] = movimientos, ["sin_diferencias"] = movimientos.Count == 0, ["ya_existia"] = false };
-        Documentos("inv_ajustes")[uuid] = InvDocumento(p, a, resultado);
+        Documentos("inv_ajustes")[uuid] = Nuevo(p.Dispositivo, a.DeepClone().AsObject(), resultado);
         return resultado;
     }
 
@@ -149,8 +149,8 @@ public sealed partial class ServidorKErp
         foreach (var (producto, cantidad, costo) in lineas)
         {
             var pid = Lng(producto["id"]);
-            var existencia = InvExistencia(pid) + (tipo == "ENTRADA" ? cantidad : -cantidad);
-            Publicar("stock", pid, new JsonObject { ["producto_id"] = pid, ["cantidad"] = existencia });
+            MoverExistencia(AlmacenCatalogo, pid, tipo == "ENTRADA" ? cantidad : -cantidad);
+            var existencia = InvExistencia(pid);
             total += cantidad * costo;
             hechas.Add(new JsonObject
             {
@@ -233,9 +233,4 @@ public sealed partial class ServidorKErp
     }
 
     static JsonObject InvCuerpo(Peticion p) => p.Cuerpo as JsonObject ?? throw new ErrorKErp(422, "DATOS_INVALIDOS", "Faltan los datos.");
-
-    static Documento InvDocumento(Peticion p, JsonObject datos, JsonObject resultado) => new()
-    {
-        Dispositivo = p.Dispositivo.Uuid, CajaId = p.Dispositivo.CajaId, Recibido = Ahora(), Datos = datos.DeepClone().AsObject(), Resultado = resultado,
-    };
 }

@@ -43,7 +43,7 @@ public sealed partial class ServidorKErp
         var credito = Documentos(MCreditos).TryGetValue(id, out var ya) ? ya.Datos : new JsonObject();
         foreach (var kv in nuevo.ToList()) credito[kv.Key] = kv.Value?.DeepClone();
         credito["actualizado_en"] = Ahora().ToString("o", CultureInfo.InvariantCulture);
-        Documentos(MCreditos)[id] = DocMueb(p.Dispositivo, credito);
+        Documentos(MCreditos)[id] = Nuevo(p.Dispositivo, credito);
         return new { cliente = ClienteMueb(long.Parse(id, CultureInfo.InvariantCulture)), credito };
     }
 
@@ -56,7 +56,7 @@ public sealed partial class ServidorKErp
             if (long.TryParse(t, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && Registro("productos", id) is { } prod)
             {
                 var tiendas = Lista("almacenes").Select(a => new { id = Lng(a["id"]), nombre = Txt(a["nombre"]), cantidad = ExistenciaMueb(Lng(a["id"]), id) }).ToList();
-                productos[id.ToString(CultureInfo.InvariantCulture)] = NodoMueb(new
+                productos[id.ToString(CultureInfo.InvariantCulture)] = Nodo(new
                 {
                     id, descripcion = Txt(prod["descripcion"]), total = tiendas.Sum(x => x.cantidad), almacenes = tiendas,
                 });
@@ -84,16 +84,16 @@ public sealed partial class ServidorKErp
         var uuid = Documentos(MPlanes).Values.FirstOrDefault(x => Txt(x.Datos["venta_uuid"]) == venta)?.Datos["uuid"]?.GetValue<string>()
             ?? Guid.NewGuid().ToString();
         var factura = new JsonObject { ["numero"] = Txt(doc["numero"]), ["encf"] = Txt(doc["encf"]), ["fecha"] = Txt(doc["fecha"]) };
-        Documentos(MPlanes)[uuid] = DocMueb(d, NodoMueb(new
+        Documentos(MPlanes)[uuid] = Nuevo(d, Nodo(new
         {
             uuid, venta_uuid = venta, cliente_id = cliente, vendedor_id = LngN(m["vendedor_id"]), factura,
             total = Dec(doc["total"]), inicial = Dec(plan["inicial"]), financiado, frecuencia = Txt(plan["frecuencia"]),
             mora_pct = Dec(plan["mora_pct"]), dias_gracia = Lng(plan["dias_gracia"]),
-            productos = string.Join(", ", LineasMueb(doc).Select(l => Txt(l["descripcion"]))),
+            productos = string.Join(", ", Lineas(doc).Select(l => Txt(l["descripcion"]))),
             cuotas = cuotas.Select(q => new { numero = Lng(q["numero"]), fecha = Txt(q["fecha"]), monto = Dec(q["monto"]), pagado = 0m, mora_pagada = 0m }),
         }));
         if (m["entrega"] is JsonObject e)
-            NuevaEntrega(d, e, cliente, LineasMueb(doc).Where(l => l["producto_id"] is not null), (JsonObject)factura.DeepClone(), null, venta);
+            NuevaEntrega(d, e, cliente, Lineas(doc).Where(l => l["producto_id"] is not null), (JsonObject)factura.DeepClone(), null, venta);
     }
 
     /// <summary>Pago a un plan: va a las cuotas más viejas, primero a la mora de cada una y luego a la cuota.</summary>
@@ -111,7 +111,7 @@ public sealed partial class ServidorKErp
         var monto = R2Mueb(Dec(c["monto"]));
         var debe = Dec(VistaPlan(plan)["debe"]);
         if (monto <= 0 || monto > debe)
-            throw new ErrorKErp(422, "PAGO_INVALIDO", $"El pago debe ser mayor que cero y no pasar de lo que debe el plan (RD$ {MontoMueb(debe)}).");
+            throw new ErrorKErp(422, "PAGO_INVALIDO", $"El pago debe ser mayor que cero y no pasar de lo que debe el plan (RD$ {Monto(debe)}).");
 
         var hoy = Hoy();
         decimal resto = monto, mora = 0, capital = 0;
@@ -125,23 +125,23 @@ public sealed partial class ServidorKErp
             q["pagado"] = Dec(q["pagado"]) + k;
             if (Dec(q["pagado"]) >= Dec(q["monto"]) && q["pagada_en"] is null) q["pagada_en"] = hoy;
             (resto, mora, capital) = (resto - m - k, mora + m, capital + k);
-            aplicado.Add(NodoMueb(new { numero = Lng(q["numero"]), mora = m, capital = k }));
+            aplicado.Add(Nodo(new { numero = Lng(q["numero"]), mora = m, capital = k }));
             if (resto <= 0) break;
         }
         var cliente = Txt(Registro("clientes", Lng(plan["cliente_id"]))?["nombre"]);
         var movimiento = EfectivoMueb(p, forma, turno, Txt(c["movimiento_uuid"]), "INGRESO", monto,
             $"Cuota factura {Txt(plan["factura"]?["numero"])} · {cliente}", LngN(c["user_id"]));
-        var resultado = NodoMueb(new
+        var resultado = Nodo(new
         {
             plan = VistaPlan(plan),
             pago = new
             {
-                uuid, numero = NumeroMueb(MPagosPlan, "PC"), fecha = Ahora(), monto, mora, capital, referencia = Txt(c["referencia"]),
+                uuid, numero = Numero(MPagosPlan, "PC"), fecha = Ahora(), monto, mora, capital, referencia = Txt(c["referencia"]),
                 forma_pago = new { id = Lng(forma["id"]), codigo = Txt(forma["codigo"]), descripcion = Txt(forma["descripcion"]) },
                 aplicado, movimiento,
             },
         });
-        Documentos(MPagosPlan)[uuid] = DocMueb(p.Dispositivo, c.DeepClone().AsObject(), resultado);
+        Documentos(MPagosPlan)[uuid] = Nuevo(p.Dispositivo, c.DeepClone().AsObject(), resultado);
         return resultado;
     }
 
@@ -159,13 +159,13 @@ public sealed partial class ServidorKErp
             var atrasada = f + m > 0 && string.CompareOrdinal(Txt(q["fecha"]), hoy) < 0;
             if (atrasada) (atrasadas, vencido) = (atrasadas + 1, vencido + f);
             (falta, mora, pagado) = (falta + f, mora + m, pagado + Dec(q["pagado"]));
-            cuotas.Add(NodoMueb(new
+            cuotas.Add(Nodo(new
             {
                 numero = Lng(q["numero"]), fecha = Txt(q["fecha"]), monto = Dec(q["monto"]), pagado = Dec(q["pagado"]), mora = m, falta = f,
                 estado = f + m <= 0 ? "PAGADA" : atrasada ? "ATRASADA" : "PENDIENTE",
             }));
         }
-        return NodoMueb(new
+        return Nodo(new
         {
             uuid = Txt(plan["uuid"]), venta_uuid = Txt(plan["venta_uuid"]), cliente_id = Lng(plan["cliente_id"]),
             cliente = Txt(Registro("clientes", Lng(plan["cliente_id"]))?["nombre"]), factura = plan["factura"]?.DeepClone(),
@@ -200,15 +200,15 @@ public sealed partial class ServidorKErp
         if (Documentos(MSeparados).TryGetValue(uuid, out var ya)) return ya.Resultado;
         var cliente = Lng(c["cliente_id"]);
         if (Registro("clientes", cliente) is null) throw new ErrorKErp(422, "CLIENTE_NO_ENCONTRADO", "El cliente no existe en K-ERP.");
-        var lineas = LineasMueb(c).ToList();
+        var lineas = Lineas(c).ToList();
         var total = R2Mueb(Dec(c["total"]));
         if (lineas.Count == 0 || total <= 0 || Math.Abs(lineas.Sum(l => Dec(l["total"])) - total) > 0.05m)
             throw new ErrorKErp(422, "DATOS_INVALIDOS", "Las líneas del separado no cuadran con su total.");
         var vence = Txt(c["vence"]) ?? DateTime.ParseExact(Hoy(), "yyyy-MM-dd", CultureInfo.InvariantCulture)
             .AddDays(Lng(_datos["muebleria"]?["vence_separado"])).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        var s = NodoMueb(new
+        var s = Nodo(new
         {
-            uuid, numero = NumeroMueb(MSeparados, "SEP"), cliente_id = cliente, fecha = Ahora(), total, vence, nota = Txt(c["nota"]),
+            uuid, numero = Numero(MSeparados, "SEP"), cliente_id = cliente, fecha = Ahora(), total, vence, nota = Txt(c["nota"]),
             user_id = LngN(c["user_id"]), vendedor_id = LngN(c["vendedor_id"]), almacen_id = AlmacenDe(p.Dispositivo), estado = "ACTIVO",
             lineas = lineas.Select(l => new
             {
@@ -218,8 +218,8 @@ public sealed partial class ServidorKErp
             abonos = Array.Empty<object>(),
         });
         var abono = c["abono"] is JsonObject a ? Abonar(p, s, a) : null;
-        var resultado = NodoMueb(new { separado = VistaSeparado(s), abono });
-        Documentos(MSeparados)[uuid] = DocMueb(p.Dispositivo, s, resultado);
+        var resultado = Nodo(new { separado = VistaSeparado(s), abono });
+        Documentos(MSeparados)[uuid] = Nuevo(p.Dispositivo, s, resultado);
         return resultado;
     }
 
@@ -230,7 +230,7 @@ public sealed partial class ServidorKErp
         if (Txt(c["uuid"]) is { } u && Documentos(MAbonos).TryGetValue(u, out var ya)) return ya.Resultado;
         var s = SeparadoMueb(p.Ruta["uuid"]);
         var abono = Abonar(p, s, c);
-        var resultado = NodoMueb(new { separado = VistaSeparado(s), abono });
+        var resultado = Nodo(new { separado = VistaSeparado(s), abono });
         Documentos(MAbonos)[Txt(c["uuid"])!].Resultado = resultado;
         return resultado;
     }
@@ -246,17 +246,17 @@ public sealed partial class ServidorKErp
         var monto = R2Mueb(Dec(a["monto"]));
         var falta = Dec(VistaSeparado(s)["falta"]);
         if (monto <= 0 || monto > falta)
-            throw new ErrorKErp(422, "ABONO_INVALIDO", $"El abono debe ser mayor que cero y no pasar de lo que falta (RD$ {MontoMueb(falta)}).");
-        var numero = NumeroMueb(MAbonos, "AB");
+            throw new ErrorKErp(422, "ABONO_INVALIDO", $"El abono debe ser mayor que cero y no pasar de lo que falta (RD$ {Monto(falta)}).");
+        var numero = Numero(MAbonos, "AB");
         var movimiento = EfectivoMueb(p, forma, turno, Txt(a["movimiento_uuid"]), "INGRESO", monto,
             $"Abono separado {Txt(s["numero"])} · {Txt(Registro("clientes", Lng(s["cliente_id"]))?["nombre"])}", LngN(a["user_id"]) ?? LngN(s["user_id"]));
-        var abono = NodoMueb(new
+        var abono = Nodo(new
         {
             uuid, numero, fecha = Ahora(), monto, referencia = Txt(a["referencia"]), movimiento,
             forma_pago = new { id = Lng(forma["id"]), codigo = Txt(forma["codigo"]), descripcion = Txt(forma["descripcion"]) },
         });
         ((JsonArray)s["abonos"]!).Add(abono.DeepClone());
-        Documentos(MAbonos)[uuid] = DocMueb(p.Dispositivo, a.DeepClone().AsObject());
+        Documentos(MAbonos)[uuid] = Nuevo(p.Dispositivo, a.DeepClone().AsObject());
         return abono;
     }
 
@@ -272,7 +272,7 @@ public sealed partial class ServidorKErp
         var devolver = R2Mueb(Dec(c["devolver"]));
         var abonado = Dec(VistaSeparado(s)["abonado"]);
         if (devolver < 0 || devolver > abonado)
-            throw new ErrorKErp(422, "DEVOLUCION_INVALIDA", $"No se puede devolver más de lo abonado (RD$ {MontoMueb(abonado)}).");
+            throw new ErrorKErp(422, "DEVOLUCION_INVALIDA", $"No se puede devolver más de lo abonado (RD$ {Monto(abonado)}).");
         if (devolver > 0)
         {
             var turno = Txt(c["turno_uuid"]);
@@ -300,9 +300,9 @@ public sealed partial class ServidorKErp
             return Txt(c["uuid"]) == ya ? VistaEntrega(Documentos(MEntregas)[ya].Datos)
                 : throw new ErrorKErp(409, "ENTREGA_YA_AGENDADA", $"El separado {Txt(s["numero"])} ya tiene su entrega.");
         if (Txt(s["estado"]) != "ACTIVO" || Dec(vista["falta"]) > 0)
-            throw new ErrorKErp(409, "SEPARADO_NO_SALDADO", $"El separado {Txt(s["numero"])} se entrega cuando esté saldado (falta RD$ {MontoMueb(Dec(vista["falta"]))}).");
+            throw new ErrorKErp(409, "SEPARADO_NO_SALDADO", $"El separado {Txt(s["numero"])} se entrega cuando esté saldado (falta RD$ {Monto(Dec(vista["falta"]))}).");
         if (string.CompareOrdinal(Txt(c["fecha"]) ?? "", Hoy()) < 0) throw new ErrorKErp(422, "DATOS_INVALIDOS", "El día de la entrega ya pasó.");
-        var e = NuevaEntrega(p.Dispositivo, c, Lng(s["cliente_id"]), LineasMueb(s),
+        var e = NuevaEntrega(p.Dispositivo, c, Lng(s["cliente_id"]), Lineas(s),
             null, new JsonObject { ["uuid"] = Txt(s["uuid"]), ["numero"] = Txt(s["numero"]) }, null);
         s["entrega_uuid"] = Txt(e["uuid"]);
         return VistaEntrega(e);
@@ -336,8 +336,8 @@ public sealed partial class ServidorKErp
         var almacen = LngN(e["almacen_id"]) ?? AlmacenDe(d);
         if (!Lista("almacenes").Any(a => Lng(a["id"]) == almacen)) throw new ErrorKErp(422, "ALMACEN_DESCONOCIDO", $"El almacén {almacen} no existe.");
         var uuid = Txt(e["uuid"]) ?? Guid.NewGuid().ToString();
-        var numero = Documentos(MEntregas).TryGetValue(uuid, out var ya) ? Txt(ya.Datos["numero"]) : NumeroMueb(MEntregas, "CON");
-        var entrega = NodoMueb(new
+        var numero = Documentos(MEntregas).TryGetValue(uuid, out var ya) ? Txt(ya.Datos["numero"]) : Numero(MEntregas, "CON");
+        var entrega = Nodo(new
         {
             uuid, numero, estado = "PENDIENTE", fecha = Txt(e["fecha"]), tanda = Txt(e["tanda"]) ?? "CUALQUIERA", armado = Bool(e["armado"]),
             direccion, sector = Txt(e["sector"]), referencia = Txt(e["referencia"]), recibe = Txt(e["recibe"]), telefono = Txt(e["telefono"]),
@@ -345,7 +345,7 @@ public sealed partial class ServidorKErp
             lineas = lineas.Select(l => new { producto_id = LngN(l["producto_id"]), descripcion = Txt(l["descripcion"]), cantidad = Dec(l["cantidad"]) }),
             user_id = LngN(e["user_id"]), creada_en = Ahora(), historial = Array.Empty<object>(),
         });
-        Documentos(MEntregas)[uuid] = DocMueb(d, entrega);
+        Documentos(MEntregas)[uuid] = Nuevo(d, entrega);
         return entrega;
     }
 
@@ -388,10 +388,10 @@ public sealed partial class ServidorKErp
         }
         if (Txt(c["chofer"]) is { } chofer) e["chofer"] = chofer;
         e["estado"] = estado;
-        ((JsonArray)e["historial"]!).Add(NodoMueb(new { estado, motivo = Txt(c["motivo"]), user_id = LngN(c["user_id"]), en = Ahora() }));
+        ((JsonArray)e["historial"]!).Add(Nodo(new { estado, motivo = Txt(c["motivo"]), user_id = LngN(c["user_id"]), en = Ahora() }));
         if (estado == "ENTREGADA" && e["separado"] is JsonObject sep)
         {
-            foreach (var l in LineasMueb(e))
+            foreach (var l in Lineas(e))
                 if (LngN(l["producto_id"]) is { } id) MoverExistencia(Lng(e["almacen_id"]), id, -Dec(l["cantidad"]));
             SeparadoMueb(Txt(sep["uuid"])!)["estado"] = "ENTREGADO";
         }
@@ -403,7 +403,7 @@ public sealed partial class ServidorKErp
     {
         var v = e.DeepClone().AsObject();
         var cliente = Registro("clientes", Lng(e["cliente_id"]));
-        v["cliente"] = NodoMueb(new { id = Lng(e["cliente_id"]), nombre = Txt(cliente?["nombre"]), telefono = Txt(cliente?["telefono"]), direccion = Txt(cliente?["direccion"]) });
+        v["cliente"] = Nodo(new { id = Lng(e["cliente_id"]), nombre = Txt(cliente?["nombre"]), telefono = Txt(cliente?["telefono"]), direccion = Txt(cliente?["direccion"]) });
         v["sale_de"] = AlmacenMueb(Lng(e["almacen_id"]));
         v["vendio"] = Txt(TiendaMueb(Lng(e["vendido_en"]))?["nombre"]) ?? Txt(AlmacenMueb(Lng(e["vendido_en"]))["nombre"]);
         return v;
@@ -443,13 +443,13 @@ public sealed partial class ServidorKErp
                 throw new ErrorKErp(422, "SIN_EXISTENCIA", $"No hay {cantidad.ToString("0.##", CultureInfo.InvariantCulture)} de {Txt(prod["descripcion"])} en {Txt(AlmacenMueb(origen)["nombre"])} (hay {ExistenciaMueb(origen, id).ToString("0.##", CultureInfo.InvariantCulture)}).");
         }
         foreach (var (id, cantidad) in lineas) MoverExistencia(origen, id, -cantidad);
-        var t = NodoMueb(new
+        var t = Nodo(new
         {
-            uuid, numero = NumeroMueb(MTraslados, "TR"), estado = "EN_TRANSITO", origen_id = origen, destino_id = destino, enviado_en = Ahora(),
+            uuid, numero = Numero(MTraslados, "TR"), estado = "EN_TRANSITO", origen_id = origen, destino_id = destino, enviado_en = Ahora(),
             nota = Txt(c["nota"]), user_id = LngN(c["user_id"]), autorizado_por = LngN(c["autorizado_por"]),
             lineas = lineas.Select(l => new { producto_id = l.Id, descripcion = Txt(Registro("productos", l.Id)!["descripcion"]), cantidad = l.Cantidad }),
         });
-        Documentos(MTraslados)[uuid] = DocMueb(p.Dispositivo, t);
+        Documentos(MTraslados)[uuid] = Nuevo(p.Dispositivo, t);
         return VistaTraslado(t);
     }
 
@@ -466,7 +466,7 @@ public sealed partial class ServidorKErp
             throw new ErrorKErp(409, "TRASLADO_DE_OTRA_TIENDA", $"El traslado {Txt(t["numero"])} va para {Txt(AlmacenMueb(destino)["nombre"])}.");
         AutorizadoMueb(c["autorizado_por"], "inv_entrada");
         var llegadas = (c["lineas"] as JsonArray ?? []).OfType<JsonObject>().ToList();
-        var lineas = LineasMueb(t).ToList();
+        var lineas = Lineas(t).ToList();
         if (llegadas.FirstOrDefault(l => !lineas.Any(x => Lng(x["producto_id"]) == Lng(l["prod"]))) is { } ajena)
             throw new ErrorKErp(422, "DATOS_INVALIDOS", $"El producto {Lng(ajena["prod"])} no viene en este traslado.");
         foreach (var l in lineas)
@@ -499,7 +499,7 @@ public sealed partial class ServidorKErp
             {
                 var t = x.DeepClone().AsObject();
                 t["estado"] = "EN_TRANSITO";
-                foreach (var l in LineasMueb(t)) l["descripcion"] ??= Txt(Registro("productos", Lng(l["producto_id"]))?["descripcion"]);
+                foreach (var l in Lineas(t)) l["descripcion"] ??= Txt(Registro("productos", Lng(l["producto_id"]))?["descripcion"]);
                 Documentos(MTraslados)[Txt(x["uuid"])!] = new Documento { Recibido = Ahora(), Datos = t, Resultado = new JsonObject() };
             }
         return Documentos(MTraslados).Values.Select(x => x.Datos).ToList();
@@ -529,7 +529,7 @@ public sealed partial class ServidorKErp
     long AlmacenDe(Dispositivo d) => Lng(Caja(d.CajaId)["almacen"]?["id"]);
 
     decimal ExistenciaMueb(long almacen, long producto) => almacen == AlmacenCatalogo
-        ? Dec(Registro("stock", producto)?["cantidad"])
+        ? InvExistencia(producto)
         : Dec(ExistenciasDe(almacen)[producto.ToString(CultureInfo.InvariantCulture)]);
 
     void MoverExistencia(long almacen, long producto, decimal cantidad)
@@ -558,7 +558,7 @@ public sealed partial class ServidorKErp
     {
         var a = Lista("almacenes").FirstOrDefault(x => Lng(x["id"]) == id);
         var t = TiendaMueb(id);
-        return NodoMueb(new { id, nombre = Txt(a?["nombre"]) ?? Txt(t?["nombre"]), direccion = Txt(t?["direccion"]), telefono = Txt(t?["telefono"]) });
+        return Nodo(new { id, nombre = Txt(a?["nombre"]) ?? Txt(t?["nombre"]), direccion = Txt(t?["direccion"]), telefono = Txt(t?["telefono"]) });
     }
 
     JsonObject? TiendaMueb(long id) => (_datos["muebleria"]?["tiendas"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(x => Lng(x["id"]) == id);
@@ -580,8 +580,6 @@ public sealed partial class ServidorKErp
 
     static JsonObject CuerpoMueb(Peticion p) => p.Cuerpo as JsonObject ?? throw new ErrorKErp(400, "DATOS_INVALIDOS", "Faltan los datos.");
 
-    static IEnumerable<JsonObject> LineasMueb(JsonObject doc) => (doc["lineas"] as JsonArray ?? []).OfType<JsonObject>();
-
     /// <summary>Una forma de pago activa con la que se puede abonar (no crédito, nota de crédito ni bono).</summary>
     JsonObject FormaMueb(JsonNode? id)
     {
@@ -595,23 +593,12 @@ public sealed partial class ServidorKErp
     JsonObject? EfectivoMueb(Peticion p, JsonObject forma, string? turno, string? uuid, string tipo, decimal monto, string descripcion, long? usuario)
     {
         if (Txt(forma["codigo"]) != "01" || uuid is null) return null;
-        Documentos("movimientos")[uuid] = DocMueb(p.Dispositivo, NodoMueb(new
+        Documentos("movimientos")[uuid] = Nuevo(p.Dispositivo, Nodo(new
         {
             uuid, turno_uuid = turno, tipo, monto, descripcion, user_id = usuario, fecha = Ahora(),
         }), new JsonObject { ["ok"] = true, ["reintentar"] = false });
         return new JsonObject { ["uuid"] = uuid, ["monto"] = monto };
     }
 
-    string NumeroMueb(string tipo, string prefijo) => prefijo + "-" + (Documentos(tipo).Count + 1).ToString("D6", CultureInfo.InvariantCulture);
-
-    static Documento DocMueb(Dispositivo d, JsonObject datos, JsonObject? resultado = null) => new()
-    {
-        Dispositivo = d.Uuid, CajaId = d.CajaId, Recibido = Ahora(), Datos = datos, Resultado = resultado ?? new JsonObject(),
-    };
-
-    static JsonObject NodoMueb(object o) => JsonSerializer.SerializeToNode(o, Salida)!.AsObject();
-
     static decimal R2Mueb(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
-
-    static string MontoMueb(decimal v) => v.ToString("N2", CultureInfo.InvariantCulture);
 }

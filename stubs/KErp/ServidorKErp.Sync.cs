@@ -73,13 +73,9 @@ public sealed partial class ServidorKErp
     /// <summary>Mueve la existencia de los productos que la controlan, en unidades base (cantidad × factor).</summary>
     void MoverStock(JsonObject doc, int signo)
     {
-        foreach (var l in (doc["lineas"] as JsonArray ?? []).OfType<JsonObject>())
-            if (LngN(l["producto_id"]) is { } id && Registro("productos", id) is { } prod && Bool(prod["controla_stock"]))
-            {
-                var factor = l["factor"] is { } f && Dec(f) > 0 ? Dec(f) : 1m;
-                var cantidad = Dec(Registro("stock", id)?["cantidad"]) + signo * Dec(l["cantidad"]) * factor;
-                Publicar("stock", id, new JsonObject { ["producto_id"] = id, ["cantidad"] = cantidad });
-            }
+        foreach (var l in Lineas(doc))
+            if (LngN(l["producto_id"]) is { } id)
+                MoverExistencia(AlmacenCatalogo, id, signo * Dec(l["cantidad"]) * (l["factor"] is { } f && Dec(f) > 0 ? Dec(f) : 1m));
     }
 
     /// <summary>

@@ -257,6 +257,22 @@ public sealed partial class ServidorKErp : IDisposable
     static long Lng(JsonNode? n) => (long)Dec(n);
     static long? LngN(JsonNode? n) => n is null ? null : Lng(n);
     static bool Bool(JsonNode? n) => n?.ToJsonString() is "true" or "1" or "\"true\"" or "\"1\"";
+
+    // ---- Documentos y respuestas.
+
+    static Documento Nuevo(Dispositivo d, JsonObject datos, JsonObject? resultado = null) => new()
+    {
+        Dispositivo = d.Uuid, CajaId = d.CajaId, Recibido = Ahora(), Datos = datos, Resultado = resultado ?? new JsonObject(),
+    };
+
+    static IEnumerable<JsonObject> Lineas(JsonObject doc) => (doc["lineas"] as JsonArray ?? []).OfType<JsonObject>();
+
+    /// <summary>El número siguiente de un tipo de documento: prefijo-000001.</summary>
+    string Numero(string tipo, string prefijo) => prefijo + "-" + (Documentos(tipo).Count + 1).ToString("D6", CultureInfo.InvariantCulture);
+
+    static JsonObject Nodo(object o) => JsonSerializer.SerializeToNode(o, Salida)!.AsObject();
+
+    static string Monto(decimal v) => v.ToString("N2", CultureInfo.InvariantCulture);
 }
 
 // ---- Estado (un POCO para poder guardarlo como JSON tal cual).
