@@ -128,6 +128,10 @@ sealed class CajaDePrueba : IDisposable
         return await OkAsync("login", new { usuarioId, pin = pin ?? (usuarioId switch { 1 => "1234", 2 => "1111", _ => "2222" }) });
     }
 
+    /// <summary>La autorización de la supervisora (Ana, PIN 1234) para una acción.</summary>
+    public async Task<string> SupervisoraAsync(string accion) =>
+        (await OkAsync("autorizar", new { accion, pin = "1234" })).GetProperty("token").GetString()!;
+
     /// <summary>El error de una respuesta rechazada.</summary>
     public async Task<JsonElement> ErrorAsync(string accion, object? datos = null)
     {

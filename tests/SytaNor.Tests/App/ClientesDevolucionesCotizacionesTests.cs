@@ -60,7 +60,7 @@ public class ClientesDevolucionesCotizacionesTests
         };
 
         Assert.Equal("REQUIERE_SUPERVISOR", S(await caja.ErrorAsync("entrarPantalla", new { pantalla = "devolucion" }), "codigo"));
-        var token = S(await caja.OkAsync("autorizar", new { accion = "PANTALLA", pin = "1234" }), "token");
+        var token = await caja.SupervisoraAsync("PANTALLA");
         await caja.OkAsync("entrarPantalla", new { pantalla = "devolucion", autorizacion = token });
 
         var local = await caja.OkAsync("buscarFacturaDevolucion", new { texto = S(e32, "encf") });

@@ -48,7 +48,7 @@ public class EquipoTests
         Assert.Equal(new byte[] { 0x1B, 0x70, 0, 25, 250 }, await Salio("POS80", () => caja.OkAsync("probarGaveta", new { pin = "0" })));
         var error = await caja.ErrorAsync("abrirGaveta");
         Assert.Equal(("REQUIERE_SUPERVISOR", "GAVETA"), (error.GetProperty("codigo").GetString(), error.GetProperty("accion").GetString()));
-        var token = (await caja.OkAsync("autorizar", new { accion = "GAVETA", pin = "1234" })).GetProperty("token").GetString();
+        var token = await caja.SupervisoraAsync("GAVETA");
         Assert.Equal(new byte[] { 0x1B, 0x70, 1, 25, 250 },
             await Salio("POS80", () => caja.OkAsync("abrirGaveta", new { autorizacion = token, motivo = "Cambio" })));
     }

@@ -44,7 +44,7 @@ public class InventarioTests
         var error = await caja.ErrorAsync("invAjustar", new { ajuste = entrada });
         Assert.Equal(("REQUIERE_SUPERVISOR", "INVENTARIO"), (error.GetProperty("codigo").GetString(), error.GetProperty("accion").GetString()));
 
-        var token = (await caja.OkAsync("autorizar", new { accion = "INVENTARIO", pin = "1234" })).GetProperty("token").GetString();
+        var token = await caja.SupervisoraAsync("INVENTARIO");
         var r = await ImprimeAsync(caja, "POS80", "invAjustar", new { ajuste = entrada, autorizacion = token, imprimir = true },
             "ENTRADA DE INVENTARIO", "EI-000001", "Queda: 30");
         var linea = r.GetProperty("r").GetProperty("movimientos")[0].GetProperty("lineas")[0];
@@ -64,7 +64,7 @@ public class InventarioTests
         using var caja = await EntrarAsync(2);
         var error = await caja.ErrorAsync("invCatalogos");
         Assert.Equal("OPERACION_INVALIDA", error.GetProperty("codigo").GetString());
-        var token = (await caja.OkAsync("autorizar", new { accion = "PANTALLA", pin = "1234" })).GetProperty("token").GetString();
+        var token = await caja.SupervisoraAsync("PANTALLA");
         await caja.OkAsync("entrarPantalla", new { pantalla = "inventario", autorizacion = token });
         Assert.Equal("Ana Supervisora", (await caja.OkAsync("invEntrarParte", new { permiso = "inv_productos" })).GetProperty("supervisor").GetString());
 

@@ -123,7 +123,7 @@ public class MuebleriaTests
         });
         var cancelar = new { uuid = otro, devolver = 600, motivo = "Se mudó" };
         Assert.Equal("REQUIERE_SUPERVISOR", S(await caja.ErrorAsync("mCancelarSeparado", cancelar), "codigo"));
-        var token = S(await caja.OkAsync("autorizar", new { accion = "DEVOLUCION", pin = "1234" }), "token");
+        var token = await caja.SupervisoraAsync("DEVOLUCION");
         var cancelado = await ImprimeAsync(caja, "POS80", "mCancelarSeparado",
             new { cancelar.uuid, cancelar.devolver, cancelar.motivo, autorizacion = token }, "CANCELACION DE SEPARADO");
         Assert.Equal(200m, D(cancelado.GetProperty("r").GetProperty("separado"), "abonado"));

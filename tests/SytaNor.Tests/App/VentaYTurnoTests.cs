@@ -21,10 +21,6 @@ public class VentaYTurnoTests
         return await caja.OkAsync("abrirTurno", new { fondo = 1000 });
     }
 
-    /// <summary>La autorización de la supervisora (Ana, PIN 1234) para una acción.</summary>
-    static async Task<string> SupervisoraAsync(CajaDePrueba caja, string accion) =>
-        (await caja.OkAsync("autorizar", new { accion, pin = "1234" })).GetProperty("token").GetString()!;
-
     static object Linea(long productoId, decimal cantidad, decimal precio, decimal descuentoPct = 0) =>
         new { productoId, cantidad, descuentoPct, precio };
 
@@ -41,7 +37,7 @@ public class VentaYTurnoTests
 
         // Movimientos y corte son pantallas del cuadre: el cajero entra detrás de la supervisora.
         Assert.Equal("OPERACION_INVALIDA", (await caja.ErrorAsync("movimiento", new { tipo = "INGRESO", monto = 500, descripcion = "Cambio" })).GetProperty("codigo").GetString());
-        await caja.OkAsync("entrarPantalla", new { pantalla = "movimiento", autorizacion = await SupervisoraAsync(caja, "PANTALLA") });
+        await caja.OkAsync("entrarPantalla", new { pantalla = "movimiento", autorizacion = await caja.SupervisoraAsync("PANTALLA") });
         await caja.OkAsync("movimiento", new { tipo = "INGRESO", monto = 500, descripcion = "Cambio" });
         await caja.OkAsync("movimiento", new { tipo = "EGRESO", monto = 200, descripcion = "Hielo" });
         var venta = await caja.OkAsync("vender", new { uuid = Guid.NewGuid().ToString(), tipo = "B02", lineas = new[] { Linea(1, 1, 450) }, pagos = new Dictionary<string, decimal> { ["1"] = 600 } });
@@ -50,7 +46,7 @@ public class VentaYTurnoTests
         var resumen = await caja.OkAsync("resumen");
         Assert.Equal(1, resumen.GetProperty("ventas").GetInt32());
         Assert.Equal(1000m + 531m + 500m - 200m, resumen.GetProperty("esperado").GetDecimal());
-        await caja.OkAsync("entrarPantalla", new { pantalla = "cortex", autorizacion = await SupervisoraAsync(caja, "PANTALLA") });
+        await caja.OkAsync("entrarPantalla", new { pantalla = "cortex", autorizacion = await caja.SupervisoraAsync("PANTALLA") });
         var colmado = await caja.OkAsync("resumenColmado");
         Assert.Equal(1L, colmado.GetProperty("masVendidos")[0].GetProperty("productoId").GetInt64());
         var corte = await Salio("POS80", () => caja.OkAsync("corteX"), EsPostScript);
@@ -137,9 +133,9 @@ public class VentaYTurnoTests
         var pide = await caja.ErrorAsync("autorizarDescuento", new { uuid, lineas });
         Assert.Equal(("REQUIERE_SUPERVISOR", "DESCUENTO"), (pide.GetProperty("codigo").GetString(), pide.GetProperty("accion").GetString()));
         Assert.False((await caja.OkAsync("autorizarDescuento", new { uuid, lineas = new[] { Linea(1, 1, 450, 10) } })).TryGetProperty("supervisor", out _));
-        Assert.Equal("Ana Supervisora", (await caja.OkAsync("autorizarDescuento", new { uuid, lineas, autorizacion = await SupervisoraAsync(caja, "DESCUENTO") })).GetProperty("supervisor").GetString());
+        Assert.Equal("Ana Supervisora", (await caja.OkAsync("autorizarDescuento", new { uuid, lineas, autorizacion = await caja.SupervisoraAsync("DESCUENTO") })).GetProperty("supervisor").GetString());
         Assert.Equal("PRECIO", (await caja.ErrorAsync("cambiarPrecio", new { productoId = 2, precio = 100 })).GetProperty("accion").GetString());
-        Assert.Equal("Ana Supervisora", (await caja.OkAsync("cambiarPrecio", new { productoId = 2, precio = 100, autorizacion = await SupervisoraAsync(caja, "PRECIO") })).GetProperty("supervisor").GetString());
+        Assert.Equal("Ana Supervisora", (await caja.OkAsync("cambiarPrecio", new { productoId = 2, precio = 100, autorizacion = await caja.SupervisoraAsync("PRECIO") })).GetProperty("supervisor").GetString());
 
         JsonElement ecf = default;
         var pulso = await Salio("POS80", async () => ecf = await caja.OkAsync("vender", new
