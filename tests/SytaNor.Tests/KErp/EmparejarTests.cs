@@ -1,14 +1,8 @@
 using System.Net.Http;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
 using SytaNor.Core.Api;
 using SytaNor.Core.Seguridad;
 using SytaNor.KErp;
+using SytaNor.Windows;
 
 namespace SytaNor.Tests.KErp;
 
@@ -46,19 +40,10 @@ public class EmparejarTests
         var prestamos = await api.PrestamosAsync(["31", "B01"]);
         Assert.Equal(["E31", "B01"], prestamos.Prestamos.Select(p => p.Serie + p.Tipo));
 
-        // Llave de la caja: RSA con OAEP-SHA256 por BouncyCastle (Mono no lo trae).
-        var gen = new RsaKeyPairGenerator();
-        gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        var llaves = gen.GenerateKeyPair();
-        var pem = new StringWriter();
-        new PemWriter(pem).WriteObject(llaves.Public);
-        var cert = await api.CertificadoAsync(pem.ToString());
-        using var abierto = PaqueteCertificado.Abrir(cert.Sellado, cert.Aad, envuelto =>
-        {
-            var oaep = new OaepEncoding(new RsaEngine(), new Sha256Digest());
-            oaep.Init(false, llaves.Private);
-            return oaep.ProcessBlock(envuelto, 0, envuelto.Length);
-        });
+        // La llave de la caja como la guarda fuera de Windows.
+        var llave = new LlaveCajaArchivo(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kpos-llave-" + Guid.NewGuid().ToString("N"))).FullName);
+        var cert = await api.CertificadoAsync(llave.PemPublica());
+        using var abierto = PaqueteCertificado.Abrir(cert.Sellado, cert.Aad, llave.Descifrar);
         Assert.Equal(boot.Empresa.Rnc, abierto.Rnc);
     }
 }
