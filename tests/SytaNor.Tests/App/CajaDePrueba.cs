@@ -143,8 +143,13 @@ sealed class CajaDePrueba : IDisposable
     public void Dispose()
     {
         Console.SetOut(_consola);
+        // Sin servidor, la sincronización en segundo plano (la de tras vincular o la de un ajuste de
+        // inventario) termina enseguida; se la espera para que no escriba en la base de la caja siguiente.
+        Erp?.Dispose();
+        var ciclo = (SemaphoreSlim)typeof(SytaNor.Core.Servicios.ServicioCaja)
+            .GetField("_ciclo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(App.Caja)!;
+        if (ciclo.Wait(TimeSpan.FromSeconds(30))) ciclo.Release();
         App.Dispose();
         EnUi(_web.Dispose);
-        Erp?.Dispose();
     }
 }
