@@ -26,17 +26,27 @@ sealed class CajaDePrueba : IDisposable
     static readonly Lazy<Control> Ui = new(() =>
     {
         Control? c = null;
+        Exception? error = null;
         using var listo = new ManualResetEventSlim();
         var hilo = new Thread(() =>
         {
-            c = new Control();
-            c.CreateControl();
-            listo.Set();
+            try
+            {
+                c = new Control();
+                c.CreateControl();
+            }
+            catch (Exception e)
+            {
+                error = e;
+                return;
+            }
+            finally { listo.Set(); }
             System.Windows.Forms.Application.Run();
         }) { IsBackground = true };
         hilo.SetApartmentState(ApartmentState.STA);
         hilo.Start();
         listo.Wait();
+        if (error is not null) throw new InvalidOperationException("No se pudo abrir la ventana de las pruebas: " + error.GetBaseException().Message, error);
         return c!;
     });
 

@@ -21,7 +21,7 @@ public class EquipoTests
     {
         using var caja = new CajaDePrueba();
         var imp = await caja.OkAsync("impresoras");
-        Assert.Subset(new HashSet<string> { "POS80", "MATRICIAL" },
+        Assert.Superset(new HashSet<string> { "POS80", "MATRICIAL" },
             imp.GetProperty("disponibles").EnumerateArray().Select(p => p.GetString()!).ToHashSet());
         Assert.False(imp.TryGetProperty("ticket", out _));
 
