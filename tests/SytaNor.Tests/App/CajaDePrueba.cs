@@ -64,7 +64,10 @@ sealed class CajaDePrueba : IDisposable
     public CajaDePrueba()
     {
         SqliteConnection.ClearAllPools();
-        if (Directory.Exists(Composicion.Carpeta)) Directory.Delete(Composicion.Carpeta, true);
+        // El logo o el registro de la caja anterior pueden llegar tarde, mientras se borra.
+        for (int i = 0; Directory.Exists(Composicion.Carpeta); i++)
+            try { Directory.Delete(Composicion.Carpeta, true); }
+            catch (IOException) when (i < 50) { Thread.Sleep(100); }
         Console.SetOut(_publicado = TextWriter.Synchronized(_salida));
         App = Composicion.Crear();
         EnUi(() =>
