@@ -56,7 +56,7 @@ sealed class CajaDePrueba : IDisposable
     WebView2 _web = null!;
     int _id;
 
-    public Composicion App { get; }
+    public Composicion App { get; private set; }
     public PuenteWeb Puente { get; private set; } = null!;
     /// <summary>El sustituto de K-ERP de esta caja, alojado en el proceso (null hasta vincular).</summary>
     public ServidorKErp? Erp { get; private set; }
@@ -77,6 +77,15 @@ sealed class CajaDePrueba : IDisposable
             _web.EnsureCoreWebView2Async().Wait();
             Puente = new PuenteWeb(_web.CoreWebView2, App, _web);
         });
+    }
+
+    /// <summary>Como VentanaPrincipal.CambiarDeCaja: una composición nueva y su puente en la misma vista.</summary>
+    public void CambiarDeCaja()
+    {
+        var anterior = App;
+        App = Composicion.Crear();
+        anterior.Dispose();
+        EnUi(() => Puente = new PuenteWeb(_web.CoreWebView2, App, _web));
     }
 
     static void EnUi(Action a) => Ui.Value.Invoke(a);

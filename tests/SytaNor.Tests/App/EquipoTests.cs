@@ -1,8 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 using SytaNor.App;
 using SytaNor.KErp;
@@ -129,25 +126,11 @@ public class EquipoTests
         var cambio = await caja.OkAsync("cambiarCaja", new { perfil = 2 });
         Assert.Equal((2, true), (cambio.GetProperty("activa").GetInt32(), cambio.GetProperty("reiniciar").GetBoolean()));
 
-        // Como VentanaPrincipal.CambiarDeCaja: una composición nueva y su puente.
-        using var app = Composicion.Crear();
-        using var web = new WebView2();
-        await web.EnsureCoreWebView2Async();
-        var puente = new PuenteWeb(web.CoreWebView2, app, new Control());
-        int id = 100;
-        async Task<JsonElement> Ok(string accion, object? datos = null)
-        {
-            var n = (++id).ToString();
-            await puente.RecibirAsync(new CoreWebView2WebMessageReceivedEventArgs("https://sytanor.app/index.html",
-                JsonSerializer.Serialize(new { id = n, accion, datos })));
-            var r = caja.Publicado().Last(m => m.TryGetProperty("id", out var i) && i.GetString() == n);
-            Assert.True(r.GetProperty("ok").GetBoolean(), accion + ": " + r);
-            return r.GetProperty("datos");
-        }
-        Assert.Equal(2, app.Perfil);
-        Assert.False((await Ok("estado")).GetProperty("caja").GetProperty("vinculada").GetBoolean());
+        caja.CambiarDeCaja();
+        Assert.Equal(2, caja.App.Perfil);
+        Assert.False((await caja.OkAsync("estado")).GetProperty("caja").GetProperty("vinculada").GetBoolean());
         int eventos = caja.Publicado().Count(m => m.TryGetProperty("evento", out var e) && e.GetString() == "estado");
-        await Ok("vincular", new { servidor = caja.Erp!.Direccion, codigo = caja.Erp.Codigos[2] });
+        await caja.OkAsync("vincular", new { servidor = caja.Erp!.Direccion, codigo = caja.Erp.Codigos[2] });
         for (int i = 0; i < 600 && caja.Publicado().Count(m => m.TryGetProperty("evento", out var e) && e.GetString() == "estado") == eventos; i++)
             await Task.Delay(100);
 
@@ -155,7 +138,7 @@ public class EquipoTests
         Assert.Equal([1L, 2L], equipos.Select(d => d.CajaId));
         Assert.NotEqual(equipos[0].Hardware, equipos[1].Hardware);
         Assert.NotEqual(equipos[0].LlaveHuella, equipos[1].LlaveHuella);
-        var sesion = await Ok("sesion");
+        var sesion = await caja.OkAsync("sesion");
         Assert.Equal(("Carlos Cajero", "Caja 2"), (sesion.GetProperty("cajero").GetProperty("nombre").GetString(), sesion.GetProperty("caja").GetString()));
         var cajas = sesion.GetProperty("cajas");
         Assert.Equal(2, cajas.GetProperty("activa").GetInt32());
