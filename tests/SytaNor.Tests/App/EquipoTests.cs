@@ -10,7 +10,6 @@ namespace SytaNor.Tests.App;
 /// <summary>El equipo de la caja: impresoras, gaveta, balanza, actualizaciones y varias cajas en un PC.</summary>
 public class EquipoTests
 {
-
     static JsonElement Json(object o) => JsonSerializer.SerializeToElement(o, new JsonSerializerOptions(JsonSerializerDefaults.Web));
 
     [Fact]
