@@ -94,10 +94,11 @@ public sealed class FirmadorProceso : IFirmador, IDisposable
         try
         {
             // One writer at a time keeps concurrent requests from interleaving on stdin. Replies
-            // may come back in any order and are matched by id.
+            // may come back in any order and are matched by id. A process that another request's
+            // timeout stopped meanwhile counts as closed.
             lock (_pendientes)
             {
-                _proc!.StandardInput.WriteLine(req.ToJsonString());
+                (_proc ?? throw new IOException("firmador detenido")).StandardInput.WriteLine(req.ToJsonString());
                 _proc.StandardInput.Flush();
             }
             // No reply within _espera ends in TimeoutException. Cancellation through ct is not
@@ -141,6 +142,8 @@ public sealed class FirmadorProceso : IFirmador, IDisposable
             // esperábamos el candado.
             if (_proc is { HasExited: false })
                 return;
+            // A process that exited by itself is released before a new one starts.
+            Detener();
             if (!File.Exists(_ejecutable))
                 throw new FirmadorException("SIN_FIRMADOR", $"No se encontró el firmador ({_ejecutable}).");
             var psi = new ProcessStartInfo(_ejecutable)
@@ -187,8 +190,21 @@ public sealed class FirmadorProceso : IFirmador, IDisposable
                     }.ToJsonString());
                     proc.StandardInput.Flush();
                 }
-                var res = await tcs.Task.WaitAsync(_espera, ct);
-                _pendientes.TryRemove(id, out _);
+                JsonObject res;
+                try
+                {
+                    res = await tcs.Task.WaitAsync(_espera, ct);
+                }
+                catch (TimeoutException)
+                {
+                    // As with a request, the stuck process is killed.
+                    Detener();
+                    throw new FirmadorException("TIEMPO_AGOTADO", "El firmador no respondió.");
+                }
+                finally
+                {
+                    _pendientes.TryRemove(id, out _);
+                }
                 if (res["ok"]?.GetValue<bool>() != true)
                     _cert = null;
             }
@@ -219,14 +235,18 @@ public sealed class FirmadorProceso : IFirmador, IDisposable
 
     private void Detener()
     {
-        try
+        // Under the writers' lock, so no request is writing to the process being released.
+        lock (_pendientes)
         {
-            if (_proc is { HasExited: false })
-                _proc.Kill(entireProcessTree: true);
+            try
+            {
+                if (_proc is { HasExited: false })
+                    _proc.Kill(entireProcessTree: true);
+            }
+            catch { /* ya cerrado */ }
+            _proc?.Dispose();
+            _proc = null;
         }
-        catch { /* ya cerrado */ }
-        _proc?.Dispose();
-        _proc = null;
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ public static class Comprobantes
 
     /// <summary>
     /// Fallback order: a B/F code the customer registered, then its normalized electronic type,
-    /// then 31 or 32 by taxpayer flag.
+    /// then 31 or 32 by whether the customer has a valid RNC.
     /// </summary>
     static string PorDefectoBase(ClienteLocal? c, IReadOnlyDictionary<string, long>? restantes)
     {
@@ -114,8 +114,8 @@ public static class Comprobantes
         var tipo = Normalizar(pedido);
         // A type that needs an RNC is dropped when the customer has no valid RNC or cédula.
         if (tipo is not null && (!RequiereRnc(tipo) || TieneRnc(c))) return tipo;
-        // A null customer or a non-taxpayer gets 32.
-        return c?.EsContribuyente == true ? "31" : "32";
+        // Only a customer with a valid RNC or cédula gets 31; anyone else, 32.
+        return TieneRnc(c) ? "31" : "32";
     }
 
     /// <summary>Serie F con secuencia (F02 primero; no F04 interno): el destino del pre-ticket.</summary>

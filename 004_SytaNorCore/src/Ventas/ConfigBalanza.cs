@@ -51,9 +51,9 @@ public sealed record ConfigBalanza(
         {
             // Rango "20-29": todos los prefijos entre los dos, con su ancho.
             var limites = parte.Split('-');
-            // Both ends must be the same length. A range that fails this, or the size check below,
-            // still has a '-' and so is dropped by the single-prefix check.
-            if (limites.Length == 2 && limites[0].Length == limites[1].Length
+            // Both ends must be non-empty and the same length. A range that fails this, or the size
+            // check below, still has a '-' and so is dropped by the single-prefix check.
+            if (limites.Length == 2 && limites[0].Length > 0 && limites[0].Length == limites[1].Length
                 && limites[0].All(char.IsDigit) && limites[1].All(char.IsDigit))
             {
                 var desde = int.Parse(limites[0], CultureInfo.InvariantCulture);

@@ -12,6 +12,7 @@ public class ComprobantesTests
     [InlineData("131000002", "E31", "", "31")]           // prefijo de caja vieja
     [InlineData("131000002", "01", "", "31")]
     [InlineData("999999999", "31", "", "32")]            // comodín: no tiene RNC
+    [InlineData("131-00000-2", "", "", "32")]            // RNC con guiones: no es válido
     [InlineData("131000002", "B01", "B01", "B01")]       // serie B con números
     [InlineData("131000002", "B01", "", "31")]           // B sin números: su gemelo electrónico
     [InlineData("00113918205", "b14", "B14", "B14")]

@@ -51,6 +51,7 @@ public class EtiquetaBalanzaTests
     [InlineData("00-02", "00,01,02")]
     [InlineData("29-20", "")]           // rango invertido
     [InlineData("2-29", "")]            // anchos distintos
+    [InlineData("20 - 29", "20,29")]    // el guion suelto no es rango
     [InlineData("12345;x 99", "99")]    // más de 4 dígitos o no numérico
     public void ListaPrefijos(string prefijos, string esperado) =>
         Assert.Equal(esperado, string.Join(",", new ConfigBalanza(prefijos).ListaPrefijos()));
