@@ -1045,8 +1045,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             long pid = l.ProductoId!.Value;
             // Returned stock is added in base units. Two boxes with factor 12 add 24. A factor of
             // zero or less counts as 1. A product with no stock row starts from 0.
-            var actual = Dec(Cmd(c, "SELECT cantidad FROM stock WHERE producto_id = $p", tx, ("$p", pid))
-                .ExecuteScalar() as string ?? "0");
+            decimal actual;
+            using (var leer = Cmd(c, "SELECT cantidad FROM stock WHERE producto_id = $p", tx, ("$p", pid)))
+                actual = Dec(leer.ExecuteScalar() as string ?? "0");
             Ejecutar(c, tx, """
                 INSERT INTO stock(producto_id, cantidad) VALUES($p, $c)
                 ON CONFLICT(producto_id) DO UPDATE SET cantidad = excluded.cantidad
@@ -1389,8 +1390,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             // The sale subtracts in base units: 3 units of factor 6 remove 18. With no stock row,
             // the count starts at 0, so a first sale of 2 leaves -2. The read and the write are in
             // the immediate transaction, so no other till interleaves.
-            var actual = Cmd(c, "SELECT cantidad FROM stock WHERE producto_id = $p", tx, ("$p", pid))
-                .ExecuteScalar() is string s ? Dec(s) : 0m;
+            decimal actual;
+            using (var leer = Cmd(c, "SELECT cantidad FROM stock WHERE producto_id = $p", tx, ("$p", pid)))
+                actual = leer.ExecuteScalar() is string s ? Dec(s) : 0m;
             Ejecutar(c, tx, """
                 INSERT INTO stock(producto_id, cantidad) VALUES($p, $c)
                 ON CONFLICT(producto_id) DO UPDATE SET cantidad = excluded.cantidad
