@@ -30,7 +30,7 @@ public static class MotorEscPos
         ['©'] = 0xB8, ['Ê'] = 0xD2, ['Ë'] = 0xD3, ['È'] = 0xD4,
         ['Í'] = 0xD6, ['Î'] = 0xD7, ['Ï'] = 0xD8, ['Ó'] = 0xE0,
         ['Ô'] = 0xE2, ['Ò'] = 0xE3, ['Ú'] = 0xE9, ['Û'] = 0xEA,
-        ['Ù'] = 0xEB, ['°'] = 0xF8, ['·'] = 0xFA, ['€'] = 0xD5,
+        ['Ù'] = 0xEB, ['°'] = 0xF8, ['·'] = 0xFA,
     };
 
     /// <summary>Factura (con o sin layout).</summary>

@@ -120,7 +120,8 @@ public sealed class ServicioImpresion : IDisposable
                 doc.PrintController = new StandardPrintController();
                 doc.PrintPage += (_, e) =>
                 {
-                    dibujar(e.Graphics!);
+                    // Under the logo cache's lock, which releases a replaced logo only between pages.
+                    lock (_logos) dibujar(e.Graphics!);
                     // Every job is exactly one page.
                     e.HasMorePages = false;
                 };
@@ -174,9 +175,10 @@ internal sealed class CacheLogos : IDisposable
             using var img = Image.FromStream(new MemoryStream(bytes)); // valida que sea imagen
             Directory.CreateDirectory(_carpeta);
             await File.WriteAllBytesAsync(Archivo(url), bytes);
-            // The stale in-memory copy is dropped so the next Obtener reloads the new file.
+            // The stale in-memory copy is dropped so the next Obtener reloads the new file. A page
+            // being drawn may still use it, so it is released under the print thread's lock.
             _memoria.TryRemove(url, out var viejo);
-            viejo?.Dispose();
+            lock (this) viejo?.Dispose();
         }
         catch { /* tolerable */ }
     }
