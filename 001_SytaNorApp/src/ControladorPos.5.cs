@@ -835,8 +835,8 @@ internal sealed partial class ControladorPos
                 Requerir();
                 var productoId = Entero("productoId") ?? throw new ArgumentException("Falta el producto.");
                 // The price is rounded to 2 decimals away from zero, so 99.995 becomes 100.00. A
-                // missing price becomes -1 and is rejected. 0 is allowed.
-                var precio = d.TryGetProperty("precio", out var valor) && valor.TryGetDecimal(out var pedido)
+                // missing or non-numeric price becomes -1 and is rejected. 0 is allowed.
+                var precio = d.TryGetProperty("precio", out var valor) && valor.ValueKind == JsonValueKind.Number && valor.TryGetDecimal(out var pedido)
                     ? Math.Round(pedido, 2, MidpointRounding.AwayFromZero)
                     : -1m;
                 if (precio < 0)

@@ -315,7 +315,7 @@ internal sealed partial class ControladorPos
                         .Select(l => new
                         {
                             prod = l.TryGetProperty("producto_id", out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt64() : 0L,
-                            cant = l.TryGetProperty("cantidad", out var c) && c.TryGetDecimal(out var cc) ? cc : 0m,
+                            cant = l.TryGetProperty("cantidad", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetDecimal(out var cc) ? cc : 0m,
                         })
                         .Where(x => x.prod > 0 && x.cant > 0).ToList()
                     : [];
@@ -358,7 +358,7 @@ internal sealed partial class ControladorPos
                         .Select(l => new
                         {
                             prod = l.TryGetProperty("producto_id", out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt64() : 0L,
-                            cant = l.TryGetProperty("cantidad", out var c) && c.TryGetDecimal(out var cc) ? cc : 0m,
+                            cant = l.TryGetProperty("cantidad", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetDecimal(out var cc) ? cc : 0m,
                             num = l.TryGetProperty("num_serie", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null,
                         })
                         .ToList()

@@ -534,10 +534,13 @@ sealed partial class ControladorPos(Composicion app)
             // A result with no movements returns null and prints nothing.
             if (datos?.Movimientos is not { Count: > 0 })
                 return null;
-            // Every movement is printed. Only the last movement's result is returned.
+            // Every movement is printed. The first failed print is returned, else the last result.
             object? error = null;
             foreach (var movimiento in datos.Movimientos)
-                error = await ImprimirReporteAsync(Tickets.AjusteInventario(movimiento, App.Ventas.Config(), cajero, copia));
+            {
+                var impreso = await ImprimirReporteAsync(Tickets.AjusteInventario(movimiento, App.Ventas.Config(), cajero, copia));
+                if (error is null || error.Equals(new { ok = true })) error = impreso;
+            }
             return error;
         }
         catch (Exception ex)

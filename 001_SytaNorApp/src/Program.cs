@@ -362,10 +362,19 @@ sealed class PuenteWeb
                 // arrives later as an "estado" event.
                 _ = Task.Run(async () =>
                 {
-                    var est = await app.Caja.SincronizarAsync(
-                        new Progress<string>(p => Emitir("progreso", p)));
-                    app.TrasSincronizar(est);
-                    EmitirEstado(est);
+                    try
+                    {
+                        var est = await app.Caja.SincronizarAsync(
+                            new Progress<string>(p => Emitir("progreso", p)));
+                        app.TrasSincronizar(est);
+                        EmitirEstado(est);
+                    }
+                    // A failure is logged and the page still gets the final state.
+                    catch (Exception e)
+                    {
+                        Registro.Error("Sincronización", e);
+                        EmitirEstado(app.Caja.Estado());
+                    }
                 });
                 return Estado();
             case "sincronizar":

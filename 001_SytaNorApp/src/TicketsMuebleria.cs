@@ -193,8 +193,8 @@ internal static class TicketsMuebleria
         b.Add(Linea());
         b.Add(Texto(Fila("Total del separado", M(N(s, "total")), ancho)));
         b.Add(Texto(Fila("Devuelto en efectivo", M(devuelto), ancho), true));
-        // Prints abonado from the layaway data, independent of the cash amount returned.
-        b.Add(Texto(Fila("Queda a favor / retenido", M(N(s, "abonado")), ancho)));
+        // What was paid in, less the cash returned.
+        b.Add(Texto(Fila("Queda a favor / retenido", M(N(s, "abonado") - devuelto), ancho)));
         b.Add(Campo("Motivo", motivo!));
         b.Add(Campo("Autorizó", supervisor!));
         b.Add(Campo("Cajero", cajero));

@@ -319,7 +319,7 @@ public sealed partial class ServidorKErp
         var activo = Txt(s["estado"]) == "ACTIVO";
         var falta = activo ? Math.Max(0, Dec(s["total"]) - abonado) : 0m;
         v["cliente"] = Txt(Registro("clientes", Lng(s["cliente_id"]))?["nombre"]);
-        v["abonado"] = abonado - Dec(s["devuelto"]);
+        v["abonado"] = abonado;
         v["falta"] = falta;
         v["vencido"] = activo && falta > 0 && string.CompareOrdinal(Txt(s["vence"]), Hoy()) < 0;
         if (activo && falta == 0) v["estado"] = "COMPLETO";

@@ -124,9 +124,8 @@ public class MuebleriaTests
         var cancelar = new { uuid = otro, devolver = 600, motivo = "Se mudó" };
         Assert.Equal("REQUIERE_SUPERVISOR", S(await caja.ErrorAsync("mCancelarSeparado", cancelar), "codigo"));
         var token = await caja.SupervisoraAsync("DEVOLUCION");
-        var cancelado = await ImprimeAsync(caja, "POS80", "mCancelarSeparado",
-            new { cancelar.uuid, cancelar.devolver, cancelar.motivo, autorizacion = token }, "CANCELACION DE SEPARADO");
-        Assert.Equal(200m, D(cancelado.GetProperty("r").GetProperty("separado"), "abonado"));
+        await ImprimeAsync(caja, "POS80", "mCancelarSeparado",
+            new { cancelar.uuid, cancelar.devolver, cancelar.motivo, autorizacion = token }, "CANCELACION DE SEPARADO", "retenido  200.00");
         Assert.Equal(1000m + 500m + 1211m + 800m - 600m, D(await caja.OkAsync("resumen"), "esperado"));
     }
 
