@@ -14,4 +14,4 @@ KERP=$!
 trap 'kill $KERP 2>/dev/null' EXIT
 sleep 2
 echo "Para vincular: {\"id\":\"1\",\"accion\":\"vincular\",\"datos\":{\"servidor\":\"http://127.0.0.1:$PUERTO\",\"codigo\":\"<código de arriba>\"}}" >&2
-xvfb-run -a mono 001_SytaNorApp/bin/Debug/net48/K-POS.exe
+xvfb-run -a mono SytaNor.App/bin/Debug/net48/K-POS.exe

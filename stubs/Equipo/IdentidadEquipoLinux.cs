@@ -1,4 +1,4 @@
-// Stand-in for IdentidadEquipoWindows (003_SytaNorWindows) on machines without the Windows registry
+// Stand-in for IdentidadEquipoWindows (SytaNor.Windows) on machines without the Windows registry
 // and WMI: the identity comes from /etc/machine-id and the host name.
 using System.Security.Cryptography;
 using System.Text;

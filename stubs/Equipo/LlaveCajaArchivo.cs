@@ -1,4 +1,4 @@
-// Stand-in for LlaveCajaCng (003_SytaNorWindows) on machines without the CNG key store: the caja's
+// Stand-in for LlaveCajaCng (SytaNor.Windows) on machines without the CNG key store: the caja's
 // RSA-3072 key lives in a file in the folder it is given (the profile folder), and OAEP-SHA256
 // decryption goes through BouncyCastle (Mono's RSA lacks that padding).
 using System.Security.Cryptography;
