@@ -40,7 +40,7 @@ internal sealed partial class ControladorPos
         if (_formatoForzado == null && Texto("formato") is "ticket" or "matricial")
             return await ConFormato(Texto("formato"), () => EjecutarAsync(accion, d));
 
-        var vs = tz.Ventas;
+        var vs = App.Ventas;
         switch (accion)
         {
             case "sesion":
@@ -78,13 +78,13 @@ internal sealed partial class ControladorPos
                     cajas = InfoCajas(),
                     impresoras = new
                     {
-                        ticket = !string.IsNullOrWhiteSpace(tz.Base.LeerConfig("impresora_ticket")),
-                        matricial = !string.IsNullOrWhiteSpace(tz.Base.LeerConfig("impresora_matricial")),
+                        ticket = !string.IsNullOrWhiteSpace(App.Base.LeerConfig("impresora_ticket")),
+                        matricial = !string.IsNullOrWhiteSpace(App.Base.LeerConfig("impresora_matricial")),
                     },
                     formatoImpresion = Matricial() ? "matricial" : "ticket",
                     empresa = boot?.Empresa?.NombreComercial ?? boot?.Empresa?.RazonSocial,
                     caja = boot?.Caja.Nombre,
-                    pendientesFirma = tz.Base.PendientesDeFirma().Select(Resumen),
+                    pendientesFirma = App.Base.PendientesDeFirma().Select(Resumen),
                 };
             }
             case "login":
@@ -296,7 +296,7 @@ internal sealed partial class ControladorPos
                 var clienteId = Entero("clienteId") ?? throw new ArgumentException("Seleccione un cliente.");
                 // A client created offline has no ERP id until it is synced, and debts can only be
                 // looked up by ERP id.
-                var erpId = tz.Base.IdEnErp(clienteId)
+                var erpId = App.Base.IdEnErp(clienteId)
                     ?? throw new InvalidOperationException("Ese cliente se creó sin conexión y todavía no ha subido a K-ERP. Sincronice e intente de nuevo.");
                 // Pending local records are sent first, so the query runs after them.
                 await SubirPendientesAsync(api);
@@ -339,7 +339,7 @@ internal sealed partial class ControladorPos
                 {
                     var movimiento = new MovimientoCaja(cobro.Movimiento?.Uuid ?? s.MovimientoUuid, turno.Uuid, "INGRESO", cobro.Total,
                         "Cobro CxC " + cobro.Recibo + (cobro.Cliente == null ? "" : " · " + cobro.Cliente.Nombre), cajero.Id, DateTimeOffset.Now);
-                    tz.Base.RegistrarMovimientoYaSubido(movimiento);
+                    App.Base.RegistrarMovimientoYaSubido(movimiento);
                 }
                 var impresion = await ImprimirReporteAsync(Tickets.Recibo(cobro, vs.Config(), cajero.Nombre, forma.Descripcion, false));
                 // The receipt prints first. The drawer opening is started without being awaited,
@@ -369,12 +369,12 @@ internal sealed partial class ControladorPos
                 // Validity defaults to 15 days and is clamped to 1..365, so 0 becomes 1 and 400
                 // becomes 365.
                 var dias = (int)Math.Clamp(Entero("validoDias") ?? 15L, 1L, 365L);
-                var cliente = s.ClienteId is { } clienteId ? tz.Base.Cliente(clienteId) : null;
+                var cliente = s.ClienteId is { } clienteId ? App.Base.Cliente(clienteId) : null;
                 var nota = Texto("nota").Trim();
                 var uuid = Texto("uuid");
                 // The expiry is midnight at the start of the day that many days after today. An
                 // empty uuid is sent as null, which creates a new quote instead of updating one.
-                var cotizacion = tz.Base.GuardarCotizacion(
+                var cotizacion = App.Base.GuardarCotizacion(
                     uuid == "" ? null : uuid,
                     s.ClienteId,
                     cliente?.Nombre ?? "CONSUMIDOR FINAL",
@@ -391,33 +391,33 @@ internal sealed partial class ControladorPos
             }
             case "cotizaciones":
                 Requerir();
-                return tz.Base.Cotizaciones(Texto("texto"), Texto("estado"), 100).Select(ResumenCot);
+                return App.Base.Cotizaciones(Texto("texto"), Texto("estado"), 100).Select(ResumenCot);
             case "aprobarCotizacion":
             {
                 Requerir();
-                var cotizacion = tz.Base.AprobarCotizacion(Texto("uuid"));
+                var cotizacion = App.Base.AprobarCotizacion(Texto("uuid"));
                 SubirEnSilencioAsync();
                 return ResumenCot(cotizacion);
             }
             case "rechazarCotizacion":
                 Requerir();
-                return tz.Base.RechazarCotizacion(Texto("uuid"));
+                return App.Base.RechazarCotizacion(Texto("uuid"));
             case "eliminarCotizacion":
                 Requerir();
-                return tz.Base.EliminarCotizacion(Texto("uuid"));
+                return App.Base.EliminarCotizacion(Texto("uuid"));
             case "imprimirCotizacion":
             {
                 Requerir();
-                var cotizacion = tz.Base.Cotizacion(Texto("uuid")) ?? throw new ArgumentException("La cotización no existe.");
-                var rnc = cotizacion.ClienteId is { } clienteId ? tz.Base.Cliente(clienteId)?.RncCedula : null;
+                var cotizacion = App.Base.Cotizacion(Texto("uuid")) ?? throw new ArgumentException("La cotización no existe.");
+                var rnc = cotizacion.ClienteId is { } clienteId ? App.Base.Cliente(clienteId)?.RncCedula : null;
                 return await ConFormato(Texto("formato"), () => ImprimirReporteAsync(Tickets.Cotizacion(cotizacion,
-                    tz.Base.LineasCotizacion(cotizacion.Uuid),
+                    App.Base.LineasCotizacion(cotizacion.Uuid),
                     vs.Config(), rnc)));
             }
             case "cargarCotizacion":
             {
                 Requerir();
-                var cotizacion = tz.Base.Cotizacion(Texto("uuid")) ?? throw new ArgumentException("La cotización no existe.");
+                var cotizacion = App.Base.Cotizacion(Texto("uuid")) ?? throw new ArgumentException("La cotización no existe.");
                 // Only drafts and approved quotes can be loaded. The message names the state in
                 // lower case, for example "La cotización está facturada."
                 if (cotizacion.Estado is not ("BORRADOR" or "APROBADA"))
@@ -487,7 +487,7 @@ internal sealed partial class ControladorPos
                 var lista = await ApiRequerida().CotizacionesAprobadasAsync(Texto("texto"));
                 // ERP quotes already invoiced at this register are hidden. They are found among up
                 // to 500 local quotes marked FACTURADA that carry an ERP id.
-                var facturadasAqui = tz.Base.Cotizaciones(null, "FACTURADA", 500)
+                var facturadasAqui = App.Base.Cotizaciones(null, "FACTURADA", 500)
                     .Where(q => q.ErpId.HasValue)
                     .Select(q => q.ErpId!.Value)
                     .ToHashSet();
@@ -556,7 +556,7 @@ internal sealed partial class ControladorPos
                 // The local client record is preferred. Otherwise a minimal client is built from
                 // the ERP reference.
                 var cliente = cotizacion.Cliente is { } referencia
-                    ? tz.Base.Cliente(referencia.Id) ?? new ClienteLocal(referencia.Id, referencia.Nombre, referencia.RncCedula, null, null, null)
+                    ? App.Base.Cliente(referencia.Id) ?? new ClienteLocal(referencia.Id, referencia.Nombre, referencia.RncCedula, null, null, null)
                     : null;
                 return new
                 {
@@ -631,12 +631,12 @@ internal sealed partial class ControladorPos
                 return new { token, supervisor = supervisor.Name };
             }
             case "alertas":
-                return tz.Caja.Alertas();
+                return App.Caja.Alertas();
             case "abrirGaveta":
             {
                 var cajero = Requerir();
                 var (supId, supNombre) = Autorizacion(AccionGaveta, d, "Abrir la gaveta sin venta requiere un supervisor.");
-                await Gaveta.AbrirAsync(tz.Base.LeerConfig("impresora_ticket") ?? "", PinGaveta());
+                await Gaveta.AbrirAsync(App.Base.LeerConfig("impresora_ticket") ?? "", PinGaveta());
                 RegistrarAutorizacion(AccionGaveta, cajero, supId, supNombre, null,
                     string.IsNullOrWhiteSpace(Texto("motivo")) ? "Sin venta" : Texto("motivo").Trim());
                 return true;
@@ -648,7 +648,7 @@ internal sealed partial class ControladorPos
             }
             case "buscarProductos":
                 Requerir();
-                return tz.Base.BuscarProductos(Texto("texto"), 40, vs.Tasas());
+                return App.Base.BuscarProductos(Texto("texto"), 40, vs.Tasas());
             case "productoPorCodigo":
             {
                 Requerir();
@@ -656,14 +656,14 @@ internal sealed partial class ControladorPos
                 // An exact product code wins. Otherwise the code is read as a scale label. A code
                 // that is not a label returns null, while a label whose product code matches
                 // nothing is an error.
-                var producto = tz.Base.ProductoPorCodigo(codigo, vs.Tasas());
+                var producto = App.Base.ProductoPorCodigo(codigo, vs.Tasas());
                 if (producto != null)
                     return producto;
                 var formato = FormatoBalanza();
                 var lectura = EtiquetaBalanza.Leer(codigo, formato);
                 if (lectura == null)
                     return null;
-                var pesado = tz.Base.ProductoPorCodigoBalanza(lectura.CodigoProducto, vs.Tasas())
+                var pesado = App.Base.ProductoPorCodigoBalanza(lectura.CodigoProducto, vs.Tasas())
                     ?? throw new ArgumentException("Etiqueta de balanza: no hay producto con el código de balanza " + lectura.CodigoProducto + ".");
                 var linea = EtiquetaBalanza.Calcular(pesado.Precio, pesado.ImpuestoPct, lectura, formato);
                 return new
@@ -699,24 +699,24 @@ internal sealed partial class ControladorPos
                 if (d.TryGetProperty("elegirPrecio", out var elegir))
                 {
                     var si = elegir.ValueKind == JsonValueKind.True;
-                    tz.Base.GuardarConfig("elegir_precio_linea", si ? "1" : null);
+                    App.Base.GuardarConfig("elegir_precio_linea", si ? "1" : null);
                     Registro.Info("Configuración", "Elegir el precio en cada línea: " + (si ? "sí" : "no"));
                 }
                 if (d.TryGetProperty("bloquearSinExistencia", out var bloquear))
                 {
                     var si = bloquear.ValueKind == JsonValueKind.True;
-                    tz.Base.GuardarConfig("bloquear_sin_existencia", si ? "1" : null);
+                    App.Base.GuardarConfig("bloquear_sin_existencia", si ? "1" : null);
                     Registro.Info("Configuración", "No vender sin existencia: " + (si ? "sí" : "no"));
                 }
                 if (d.TryGetProperty("modoColmado", out var colmado))
                 {
                     var si = colmado.ValueKind == JsonValueKind.True;
-                    tz.Base.GuardarConfig("modo_colmado", si ? "1" : null);
+                    App.Base.GuardarConfig("modo_colmado", si ? "1" : null);
                     Registro.Info("Configuración", "Modo colmado: " + (si ? "sí" : "no"));
                     // Colmado and mueblería modes exclude each other. If both arrive as true,
                     // mueblería is processed last and stays on.
                     if (si)
-                        tz.Base.GuardarConfig(ClaveModoMuebleria, null);
+                        App.Base.GuardarConfig(ClaveModoMuebleria, null);
                 }
                 if (d.TryGetProperty("modoMuebleria", out var muebleria))
                 {
@@ -725,15 +725,15 @@ internal sealed partial class ControladorPos
                     // the ERP.
                     if (si && ConfigMuebleria() == null)
                         throw new InvalidOperationException("Active primero la función Mueblería en K-ERP (Funciones opcionales) y sincronice la caja.");
-                    tz.Base.GuardarConfig(ClaveModoMuebleria, si ? "1" : null);
+                    App.Base.GuardarConfig(ClaveModoMuebleria, si ? "1" : null);
                     if (si)
-                        tz.Base.GuardarConfig("modo_colmado", null);
+                        App.Base.GuardarConfig("modo_colmado", null);
                     Registro.Info("Configuración", "Modo mueblería: " + (si ? "sí" : "no"));
                 }
                 if (d.TryGetProperty("impresoMuebleria", out var impreso) && impreso.ValueKind == JsonValueKind.String)
                 {
                     var matricial = impreso.GetString() == "matricial";
-                    tz.Base.GuardarConfig(ClaveImpresoMuebleria, matricial ? "matricial" : null);
+                    App.Base.GuardarConfig(ClaveImpresoMuebleria, matricial ? "matricial" : null);
                     Registro.Info("Configuración", "Impresos de mueblería: " + (matricial ? "matricial media carta" : "térmica"));
                 }
                 if (d.TryGetProperty("itbisVarias", out var itbis) && itbis.ValueKind == JsonValueKind.Number)
@@ -743,7 +743,7 @@ internal sealed partial class ControladorPos
                     // is ignored.
                     if (pct != 0 && pct != 16 && pct != 18)
                         throw new ArgumentException("El ITBIS de las ventas varias debe ser 0, 16 o 18.");
-                    tz.Base.GuardarConfig("itbis_ventas_varias", pct == 0 ? null : pct.ToString("0"));
+                    App.Base.GuardarConfig("itbis_ventas_varias", pct == 0 ? null : pct.ToString("0"));
                     Registro.Info("Configuración", $"ITBIS de las ventas varias: {pct:0}%");
                 }
                 return ConfigVenta(vs);
@@ -765,7 +765,7 @@ internal sealed partial class ControladorPos
                 var error = config.Error();
                 if (error != null)
                     throw new ArgumentException(error);
-                tz.Base.GuardarConfig("etiqueta_balanza", config.Activa ? config.Guardar() : null);
+                App.Base.GuardarConfig("etiqueta_balanza", config.Activa ? config.Guardar() : null);
                 return true;
             }
             case "probarEtiquetaBalanza":
@@ -781,7 +781,7 @@ internal sealed partial class ControladorPos
                 var lectura = EtiquetaBalanza.Leer(Texto("codigo"), config);
                 if (lectura == null)
                     return new { ok = false, mensaje = "No es una etiqueta con ese formato, o el dígito verificador no cuadra." };
-                var producto = tz.Base.ProductoPorCodigoBalanza(lectura.CodigoProducto, vs.Tasas());
+                var producto = App.Base.ProductoPorCodigoBalanza(lectura.CodigoProducto, vs.Tasas());
                 return new
                 {
                     ok = true,
@@ -793,7 +793,7 @@ internal sealed partial class ControladorPos
             }
             case "buscarClientes":
                 Requerir();
-                return tz.Base.BuscarClientes(Texto("texto"), 30);
+                return App.Base.BuscarClientes(Texto("texto"), 30);
             case "cotizar":
             {
                 Requerir();
@@ -916,7 +916,7 @@ internal sealed partial class ControladorPos
             case "reimprimir":
             {
                 var cajero = Requerir();
-                var venta = tz.Base.Venta(Texto("uuid")) ?? throw new ArgumentException("Venta no encontrada.");
+                var venta = App.Base.Venta(Texto("uuid")) ?? throw new ArgumentException("Venta no encontrada.");
                 // Only signed sales can be reprinted. Devolutions follow the same rule.
                 if (venta.Estado != "FIRMADA")
                     throw new InvalidOperationException("La venta no está firmada todavía.");
@@ -941,13 +941,13 @@ internal sealed partial class ControladorPos
                 var turno = resumen.Turno.Uuid;
                 // Credit sales with a client are counted once per client, from up to 100,000 sales
                 // of the shift.
-                var fiadas = tz.Base.VentasDelTurno(turno, 100000).Where(v => v.ClienteId.HasValue && v.EsCredito).ToList();
+                var fiadas = App.Base.VentasDelTurno(turno, 100000).Where(v => v.ClienteId.HasValue && v.EsCredito).ToList();
                 return new
                 {
                     resumen = ResumenDeTurno(resumen),
-                    porHora = tz.Base.VentasPorHora(turno),
-                    masVendidos = tz.Base.MasVendidosDelTurno(turno, 8),
-                    porAcabarse = tz.Base.PorAcabarse(turno, 10m, 8),
+                    porHora = App.Base.VentasPorHora(turno),
+                    masVendidos = App.Base.MasVendidosDelTurno(turno, 8),
+                    porAcabarse = App.Base.PorAcabarse(turno, 10m, 8),
                     fiadoClientes = fiadas.Select(v => v.ClienteId!.Value).Distinct().Count(),
                 };
             }
@@ -967,8 +967,8 @@ internal sealed partial class ControladorPos
                 // The theme is saved for the signed-in cashier and also as the last one used,
                 // which needs no session.
                 if (_cajero is { } cajero)
-                    tz.Base.GuardarConfig($"tema_u_{cajero.Id}", tema);
-                tz.Base.GuardarConfig("tema_ultimo", tema);
+                    App.Base.GuardarConfig($"tema_u_{cajero.Id}", tema);
+                App.Base.GuardarConfig("tema_ultimo", tema);
                 return new { tema };
             }
             case "estadoTurno":
@@ -1029,12 +1029,12 @@ internal sealed partial class ControladorPos
             {
                 Requerir();
                 EnPantalla("devolucion");
-                var factura = await tz.Devoluciones.BuscarFacturaAsync(Texto("texto"));
+                var factura = await App.Devoluciones.BuscarFacturaAsync(Texto("texto"));
                 // The invoice is cached by e-NCF so devolver can use it. The remaining credit-note
                 // sequences are added for the screen.
                 _facturasDevolucion[factura.Encf] = factura;
                 var nodo = JsonSerializer.SerializeToNode(factura, Json)!.AsObject();
-                nodo["notas"] = JsonSerializer.SerializeToNode(Comprobantes.NotasPara(factura.Encf, tz.Base.ComprobantesRestantes()), Json);
+                nodo["notas"] = JsonSerializer.SerializeToNode(Comprobantes.NotasPara(factura.Encf, App.Base.ComprobantesRestantes()), Json);
                 return nodo;
             }
             case "devolver":
@@ -1046,7 +1046,7 @@ internal sealed partial class ControladorPos
                 // token is required.
                 var (supId, supNombre) = SupervisorDePantalla("devolucion")
                     ?? Autorizacion(AccionDevolucion, d, "Las devoluciones requieren la autorización de un supervisor.");
-                var devolucion = await tz.Devoluciones.DevolverAsync(new SolicitudDevolucion(
+                var devolucion = await App.Devoluciones.DevolverAsync(new SolicitudDevolucion(
                     factura,
                     s.Lineas.Select(l => new LineaADevolver(l.Linea, l.Cantidad)).ToList(),
                     s.Motivo ?? "",
@@ -1067,14 +1067,14 @@ internal sealed partial class ControladorPos
             case "reintentarFirmaDevolucion":
             {
                 var cajero = Requerir();
-                var devolucion = await tz.Devoluciones.ReintentarFirmaAsync(Texto("uuid"));
+                var devolucion = await App.Devoluciones.ReintentarFirmaAsync(Texto("uuid"));
                 var resumen = ResumenDev(devolucion);
                 return new { devolucion = resumen, impresion = await ImprimirNotaAsync(devolucion, cajero.Nombre, false) };
             }
             case "reimprimirDevolucion":
             {
                 var cajero = Requerir();
-                var devolucion = tz.Base.Devolucion(Texto("uuid")) ?? throw new ArgumentException("Devolución no encontrada.");
+                var devolucion = App.Base.Devolucion(Texto("uuid")) ?? throw new ArgumentException("Devolución no encontrada.");
                 if (devolucion.Estado != "FIRMADA")
                     throw new InvalidOperationException("La devolución no está firmada todavía.");
                 return await ConFormato(Texto("formato"), () => ImprimirNotaAsync(devolucion, cajero.Nombre, true));
@@ -1083,7 +1083,7 @@ internal sealed partial class ControladorPos
             {
                 Requerir();
                 var turno = vs.TurnoAbierto() ?? throw new InvalidOperationException("No hay turno abierto.");
-                return tz.Base.DevolucionesDelTurno(turno.Uuid, 100).Select(ResumenDev);
+                return App.Base.DevolucionesDelTurno(turno.Uuid, 100).Select(ResumenDev);
             }
             case "consultarNotaCredito":
                 Requerir();
@@ -1109,36 +1109,36 @@ internal sealed partial class ControladorPos
                     etiqueta = etiqueta.Substring(0, 60);
                 return new
                 {
-                    id = tz.Base.GuardarEnEspera(etiqueta, cajero.Id, cajero.Nombre, totales.Total, s.Lineas.Count, pantalla.GetRawText()),
+                    id = App.Base.GuardarEnEspera(etiqueta, cajero.Id, cajero.Nombre, totales.Total, s.Lineas.Count, pantalla.GetRawText()),
                     total = totales.Total,
-                    cantidad = tz.Base.VentasEnEspera().Count,
+                    cantidad = App.Base.VentasEnEspera().Count,
                 };
             }
             case "ventasEnEspera":
                 Requerir();
-                return tz.Base.VentasEnEspera();
+                return App.Base.VentasEnEspera();
             case "recuperarEspera":
             {
                 Requerir();
-                var guardada = tz.Base.TomarDeEspera(Entero("id") ?? 0) ?? throw new ArgumentException("Esa venta ya no está en espera.");
+                var guardada = App.Base.TomarDeEspera(Entero("id") ?? 0) ?? throw new ArgumentException("Esa venta ya no está en espera.");
                 return JsonDocument.Parse(guardada).RootElement.Clone();
             }
             case "eliminarEspera":
                 Requerir();
-                return tz.Base.EliminarDeEspera(Entero("id") ?? 0);
+                return App.Base.EliminarDeEspera(Entero("id") ?? 0);
             case "categorias":
             {
                 Requerir();
-                var conProductos = tz.Base.CategoriasConProductos();
+                var conProductos = App.Base.CategoriasConProductos();
                 // Only categories that have products are offered.
                 return (vs.Config().Categorias ?? new List<CategoriaDto>()).Where(c => conProductos.Contains(c.Id));
             }
             case "productosMasVendidos":
                 Requerir();
-                return tz.Base.ProductosMasVendidos(vs.Config().MasVendidos, 60, vs.Tasas());
+                return App.Base.ProductosMasVendidos(vs.Config().MasVendidos, 60, vs.Tasas());
             case "productosPorCategoria":
                 Requerir();
-                return tz.Base.ProductosPorCategoria(Entero("categoriaId") ?? 0, 300, vs.Tasas());
+                return App.Base.ProductosPorCategoria(Entero("categoriaId") ?? 0, 300, vs.Tasas());
             case "tiposComprobante":
             {
                 Requerir();
@@ -1148,18 +1148,18 @@ internal sealed partial class ControladorPos
             case "crearCliente":
             {
                 var cajero = Requerir();
-                var creado = await tz.Clientes.CrearAsync(new SolicitudCliente(Texto("nombre"), Texto("rncCedula"), Texto("telefono"),
+                var creado = await App.Clientes.CrearAsync(new SolicitudCliente(Texto("nombre"), Texto("rncCedula"), Texto("telefono"),
                     Texto("email"), Texto("direccion"), Texto("tipoComprobante"), Texto("razonSocial")), cajero.Id);
                 return new { cliente = creado.Cliente, creado.EnLinea, creado.Existente, creado.Aviso };
             }
             case "padronDgii":
                 Requerir();
-                return await tz.Clientes.PadronAsync(Texto("rncCedula"));
+                return await App.Clientes.PadronAsync(Texto("rncCedula"));
             case "ventasTurno":
             {
                 Requerir();
                 var turno = vs.TurnoAbierto() ?? throw new InvalidOperationException("No hay turno abierto.");
-                return tz.Base.VentasDelTurno(turno.Uuid, 100).Select(Resumen);
+                return App.Base.VentasDelTurno(turno.Uuid, 100).Select(Resumen);
             }
             default:
                 // Any action not handled above must be a mueblería action, run under the requested

@@ -18,7 +18,7 @@ internal sealed partial class ControladorPos
         List<(ProductoLocal Producto, decimal Precio, long? PresentacionId)> nuevos = [];
         foreach (LineaPantalla l in s.Lineas.Where(l => l.ProductoId.HasValue))
         {
-            ProductoLocal p = tz.Ventas.Producto(l.ProductoId!.Value)
+            ProductoLocal p = App.Ventas.Producto(l.ProductoId!.Value)
                 ?? throw new ArgumentException($"Producto {l.ProductoId} no existe en esta caja.");
             // Venta por dinero (balanza): el $ manda y el precio cambia su cantidad
             // a cada rato (carne, pollo…); no es un "cambio de precio" que pida PIN.
@@ -27,7 +27,7 @@ internal sealed partial class ControladorPos
             // before the equality checks below.
             decimal pedido = Math.Round(l.Precio!.Value, 2, MidpointRounding.AwayFromZero);
             // Precio de la lista: no pide PIN.
-            decimal esperado = CalculoVenta.R2(tz.Ventas.PrecioPara(p, s.ClienteId, l.PresentacionId));
+            decimal esperado = CalculoVenta.R2(App.Ventas.PrecioPara(p, s.ClienteId, l.PresentacionId));
             // Without a presentation, the catalogue base price passes even when the client's list
             // would give a different price.
             if (l.PresentacionId is null && pedido == p.Precio) continue;
@@ -51,7 +51,7 @@ internal sealed partial class ControladorPos
                 $"Precio cambiado sin autorización ({lista}). Requiere un supervisor.");
             cambios.AddRange(nuevos.Select(n => new PrecioCambiado(n.Producto, n.Precio,
                 n.PresentacionId is null ? n.Producto.Precio
-                    : CalculoVenta.R2(tz.Ventas.PrecioPara(n.Producto, s.ClienteId, n.PresentacionId)),
+                    : CalculoVenta.R2(App.Ventas.PrecioPara(n.Producto, s.ClienteId, n.PresentacionId)),
                 id, nombre)));
         }
         return cambios;
@@ -61,10 +61,10 @@ internal sealed partial class ControladorPos
         string supervisor, string referencia, string detalle)
     {
         // The shift uuid is null when no shift is open.
-        tz.Base.RegistrarAutorizacion(new AutorizacionSubida(
+        App.Base.RegistrarAutorizacion(new AutorizacionSubida(
             Guid.NewGuid().ToString(), accion,
             c.Id, supervisorId, referencia, detalle,
-            tz.Ventas.TurnoAbierto()?.Uuid, DateTimeOffset.Now), supervisor);
+            App.Ventas.TurnoAbierto()?.Uuid, DateTimeOffset.Now), supervisor);
         Registro.Info("Supervisor", $"{accion} autorizado por {supervisor} (cajero {c.Nombre}) {referencia} {detalle}");
     }
 
@@ -88,18 +88,18 @@ internal sealed partial class ControladorPos
     /// <summary>
     /// Any value other than "0", including a missing key, leaves the drawer enabled.
     /// </summary>
-    private bool GavetaActiva() => tz.Base.LeerConfig("gaveta_activa") != "0";
+    private bool GavetaActiva() => App.Base.LeerConfig("gaveta_activa") != "0";
     /// <summary>
     /// The drawer uses pin 1 only when the setting is exactly "1"; otherwise pin 0.
     /// </summary>
-    private int PinGaveta() => tz.Base.LeerConfig("gaveta_pin") == "1" ? 1 : 0;
+    private int PinGaveta() => App.Base.LeerConfig("gaveta_pin") == "1" ? 1 : 0;
 
     private async Task AbrirGavetaEnSilencioAsync()
     {
         // Drawer failures are logged and never reach the sale.
         try
         {
-            string? imp = tz.Base.LeerConfig("impresora_ticket");
+            string? imp = App.Base.LeerConfig("impresora_ticket");
             // With no ticket printer configured, the drawer is not opened.
             if (!string.IsNullOrWhiteSpace(imp))
                 await SytaNor.Impresion.Gaveta.AbrirAsync(imp, PinGaveta());
@@ -132,14 +132,14 @@ internal sealed partial class ControladorPos
         // A null or non-positive amount, or a line without a product, means the line is not sold
         // by amount.
         if (l.Monto is not > 0 || l.ProductoId is not { } id) return null;
-        ProductoLocal p = tz.Ventas.Producto(id) ?? throw new ArgumentException($"Producto {id} no existe en esta caja.");
+        ProductoLocal p = App.Ventas.Producto(id) ?? throw new ArgumentException($"Producto {id} no existe en esta caja.");
         Core.Ventas.LineaBalanza calc = VentaPorDinero.Calcular(p, l.Monto.Value, "lb");
         return (calc, VentaPorDinero.Detalle(calc, l.Monto.Value, "lb"));
     }
 
     /// <summary>Formato del ticket de balanza (etiqueta_balanza).</summary>
     private ConfigBalanza FormatoBalanza() =>
-        ConfigBalanza.Leer(tz.Base.LeerConfig("etiqueta_balanza"));
+        ConfigBalanza.Leer(App.Base.LeerConfig("etiqueta_balanza"));
 
     /// <summary>Línea pesada en balanza: se recalcula con el formato de etiqueta y
     /// vale solo si la cantidad y el precio cuadran con los de la pantalla.
@@ -147,7 +147,7 @@ internal sealed partial class ControladorPos
     private LineaBalanza? LineaBalanzaValida(LineaPantalla l)
     {
         if (l.Peso is not > 0 || l.ProductoId is not { } id || l.Precio is not { } precio) return null;
-        ProductoLocal? p = tz.Ventas.Producto(id);
+        ProductoLocal? p = App.Ventas.Producto(id);
         if (p is null) return null;
         ConfigBalanza cfg = FormatoBalanza();
         // When the label value is a price, the scale total is read, and a missing total becomes 0

@@ -17,24 +17,24 @@ internal sealed partial class ControladorPos
 {
     private sealed partial record PrecioCambiado
     {
-        private ProductoLocal yc;
-        private decimal yd, ye;
-        private long yf;
-        private string yg;
+        private ProductoLocal _producto;
+        private decimal _precio, _original;
+        private long _supervisorId;
+        private string _nombre;
 
         /// <summary>
         /// Properties are init-only, so a recorded price change cannot be altered after it is
         /// created.
         /// </summary>
-        public ProductoLocal Producto { get => yc; init => yc = value; }
+        public ProductoLocal Producto { get => _producto; init => _producto = value; }
 
-        public decimal Precio { get => yd; init => yd = value; }
+        public decimal Precio { get => _precio; init => _precio = value; }
 
-        public decimal Original { get => ye; init => ye = value; }
+        public decimal Original { get => _original; init => _original = value; }
 
-        public long SupervisorId { get => yf; init => yf = value; }
+        public long SupervisorId { get => _supervisorId; init => _supervisorId = value; }
 
-        public string Nombre { get => yg; init => yg = value; }
+        public string Nombre { get => _nombre; init => _nombre = value; }
 
         /// <summary>
         /// The out parameters follow the order Producto, Precio, Original, SupervisorId, Nombre.

@@ -17,7 +17,6 @@ namespace SytaNor.App;
 sealed partial class ControladorPos(Composicion app)
 {
     private Composicion App => app;
-    private Composicion tz => app;
     static readonly HashSet<string> PermisosInventario = ["inventario", "inv_entrada", "inv_salida", "inv_conteo", "inv_productos"];
     Cajero? _cajero;
     /// <summary>
