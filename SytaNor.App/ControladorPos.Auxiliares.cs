@@ -200,11 +200,11 @@ internal sealed partial class ControladorPos
 
     // ===== Lectura de campos ======================================================
 
-    private static string Tx(JsonElement d, string n) =>
+    private static string CampoTexto(JsonElement d, string n) =>
         d.ValueKind == JsonValueKind.Object && d.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()!.Trim() : "";
 
-    private static decimal Dx(JsonElement d, string n) =>
+    private static decimal CampoDecimal(JsonElement d, string n) =>
         d.ValueKind == JsonValueKind.Object && d.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number
             ? v.GetDecimal() : 0m;
 
@@ -212,39 +212,39 @@ internal sealed partial class ControladorPos
     /// A number that does not fit an Int64, such as one with a fraction, throws instead of
     /// returning null.
     /// </summary>
-    private static long? Lx(JsonElement d, string n) =>
+    private static long? CampoEntero(JsonElement d, string n) =>
         d.ValueKind == JsonValueKind.Object && d.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number
             ? v.GetInt64() : null;
 
-    private static bool Bx(JsonElement d, string n) =>
+    private static bool CampoBool(JsonElement d, string n) =>
         d.ValueKind == JsonValueKind.Object && d.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
 
     /// <summary>
-    /// A missing property returns default (Undefined), so chained Sx and Nx calls yield null and 0.
+    /// A missing property returns default (Undefined), so chained CampoTextoONulo and CampoNumero calls yield null and 0.
     /// </summary>
-    private static JsonElement Ox(JsonElement d, string n) =>
+    private static JsonElement CampoObjeto(JsonElement d, string n) =>
         d.ValueKind == JsonValueKind.Object && d.TryGetProperty(n, out var v) ? v : default;
 
     /// <summary>uuid del dispositivo, generado por la caja: identifica el registro
     /// para que reintentar no lo duplique ni reuse números.</summary>
     private static string Uuid(JsonElement d, string n)
     {
-        if (!Guid.TryParse(Tx(d, n), out var g))
+        if (!Guid.TryParse(CampoTexto(d, n), out var g))
             throw new ArgumentException("Datos inválidos (falta el identificador).");
         // The uuid is returned in the standard lowercase hyphenated form, whatever form it arrived
         // in.
         return g.ToString();
     }
 
-    private static string? Sx(JsonElement e, string n) =>
+    private static string? CampoTextoONulo(JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() : null;
 
-    private static decimal Nx(JsonElement e, string n) =>
+    private static decimal CampoNumero(JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number
             ? v.GetDecimal() : 0m;
 
-    private async Task<JsonElement> MApi(HttpMethod metodo, string ruta, object? cuerpo = null) =>
+    private async Task<JsonElement> ApiMuebleriaAsync(HttpMethod metodo, string ruta, object? cuerpo = null) =>
         await ApiRequerida().MuebleriaAsync(metodo, ruta, cuerpo);
 
     /// <summary>Forma de pago para un abono: debe ser de la caja y no una
@@ -320,7 +320,7 @@ internal sealed partial class ControladorPos
         if (r.TryGetProperty("separados", out var sep) && sep.ValueKind == JsonValueKind.Array)
             foreach (JsonElement e in sep.EnumerateArray())
             {
-                string? u = Sx(e, "uuid");
+                string? u = CampoTextoONulo(e, "uuid");
                 // Entries are keyed by uuid, so a later load replaces an earlier one; Clone lets
                 // the element outlive its JsonDocument.
                 if (u is not null) _separadosCargados[u] = e.Clone();
@@ -328,7 +328,7 @@ internal sealed partial class ControladorPos
         if (r.TryGetProperty("planes", out var pl) && pl.ValueKind == JsonValueKind.Array)
             foreach (JsonElement e in pl.EnumerateArray())
             {
-                string? u = Sx(e, "uuid");
+                string? u = CampoTextoONulo(e, "uuid");
                 if (u is not null) _planesCargados[u] = e.Clone();
             }
     }
@@ -347,29 +347,29 @@ internal sealed partial class ControladorPos
     private JsonObject EntregaValida(JsonElement e)
     {
         if (e.ValueKind != JsonValueKind.Object) throw new ArgumentException("Faltan los datos de la entrega.");
-        string direccion = Tx(e, "direccion");
+        string direccion = CampoTexto(e, "direccion");
         // The address is already trimmed, and anything shorter than 5 characters is rejected.
         if (direccion.Length < 5) throw new ArgumentException("Escriba la dirección de la entrega.");
-        if (!DateOnly.TryParseExact(Tx(e, "fecha"), "yyyy-MM-dd", out DateOnly dia))
+        if (!DateOnly.TryParseExact(CampoTexto(e, "fecha"), "yyyy-MM-dd", out DateOnly dia))
             throw new ArgumentException("Indique el día de la entrega.");
         // Today is accepted; only earlier days are rejected, judged by the local clock.
         if (dia < DateOnly.FromDateTime(DateTime.Today))
             throw new ArgumentException("El día de la entrega ya pasó.");
-        string tanda = Tx(e, "tanda");
+        string tanda = CampoTexto(e, "tanda");
         var entrega = new JsonObject
         {
-            ["uuid"] = Guid.TryParse(Tx(e, "uuid"), out var u) ? u.ToString() : Guid.NewGuid().ToString(),
+            ["uuid"] = Guid.TryParse(CampoTexto(e, "uuid"), out var u) ? u.ToString() : Guid.NewGuid().ToString(),
             ["direccion"] = direccion,
             ["fecha"] = dia.ToString("yyyy-MM-dd"),
             ["tanda"] = Tandas.Contains(tanda) ? tanda : "CUALQUIERA",
-            ["armado"] = Bx(e, "armado"),
+            ["armado"] = CampoBool(e, "armado"),
         };
         // Blank optional fields are left out of the object instead of being sent empty.
         foreach (string n in new[] { "sector", "referencia", "recibe", "telefono", "nota" })
-            if (NullSiVacio(Tx(e, n)) is { } valor)
+            if (NullSiVacio(CampoTexto(e, n)) is { } valor)
                 entrega[n] = valor;
         // The warehouse is sent only when it is positive.
-        if (Lx(e, "almacenId") is long a && a > 0)
+        if (CampoEntero(e, "almacenId") is long a && a > 0)
             entrega["almacen_id"] = a;
         return entrega;
     }
@@ -380,17 +380,17 @@ internal sealed partial class ControladorPos
     /// en el turno e imprime el recibo.</summary>
     private async Task<object> TrasAbonoAsync(JsonElement r, FormaPagoCaja forma, Cajero c, ConfigMueb cfg)
     {
-        JsonElement sep = Ox(r, "separado");
-        JsonElement ab = Ox(r, "abono");
-        string? uuid = Sx(sep, "uuid");
+        JsonElement sep = CampoObjeto(r, "separado");
+        JsonElement ab = CampoObjeto(r, "abono");
+        string? uuid = CampoTextoONulo(sep, "uuid");
         if (uuid is not null) _separadosCargados[uuid] = sep.Clone();
         object? im = null;
         if (ab.ValueKind == JsonValueKind.Object)
         {
             // Only payment code "01" books the amount into the shift and opens the drawer.
             if (forma?.Codigo == "01")
-                EfectivoYaSubido(Sx(Ox(ab, "movimiento"), "uuid"), "INGRESO", Nx(ab, "monto"),
-                    "Abono separado " + Sx(sep, "numero") + " · " + Sx(sep, "cliente"), c.Id);
+                EfectivoYaSubido(CampoTextoONulo(CampoObjeto(ab, "movimiento"), "uuid"), "INGRESO", CampoNumero(ab, "monto"),
+                    "Abono separado " + CampoTextoONulo(sep, "numero") + " · " + CampoTextoONulo(sep, "cliente"), c.Id);
             im = await ImprimirMuebleriaAsync(TicketsMuebleria.ReciboAbono(sep, ab, forma?.Descripcion ?? "", this.App.Ventas.Config(), cfg.Tienda(cfg.AlmacenId), c.Nombre, AnchoMuebleria()));
             // The drawer is opened without awaiting, after printing; its failures are only logged.
             if (forma?.Codigo == "01" && GavetaActiva()) _ = AbrirGavetaEnSilencioAsync();

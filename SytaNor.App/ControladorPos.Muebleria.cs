@@ -24,7 +24,7 @@ internal sealed partial class ControladorPos
                 Requerir();
                 Mueb();
                 var apiErp = ApiRequerida();
-                var cid0 = ClienteErp(Lx(d, "clienteId") ?? throw new ArgumentException("Elija el cliente."));
+                var cid0 = ClienteErp(CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente."));
                 // Pending uploads go out on the same API client before the account is read. A
                 // failure there stops the lookup.
                 await SubirPendientesAsync(apiErp);
@@ -38,32 +38,32 @@ internal sealed partial class ControladorPos
                 Mueb();
                 // Only numeric entries are kept, with duplicates removed, up to 200 ids. A
                 // non-array payload counts as empty.
-                var ids = (Ox(d, "productos").ValueKind == JsonValueKind.Array)
-                    ? Ox(d, "productos").EnumerateArray()
+                var ids = (CampoObjeto(d, "productos").ValueKind == JsonValueKind.Array)
+                    ? CampoObjeto(d, "productos").EnumerateArray()
                         .Where(x => x.ValueKind == JsonValueKind.Number).Select(x => x.GetInt64())
                         .Distinct().Take(200).ToList()
                     : [];
                 // With no ids, an empty productos object is returned without calling the server.
                 if (ids.Count == 0) return new { productos = new { } };
-                return await MApi(HttpMethod.Get, "existencias?productos=" + string.Join(',', ids));
+                return await ApiMuebleriaAsync(HttpMethod.Get, "existencias?productos=" + string.Join(',', ids));
 
             case "mGuardarCredito":
             {
                 Requerir();
                 Mueb();
-                var cid = Lx(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
+                var cid = CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
                 var cid0 = ClienteErp(cid);
                 var credito = Objeto(d, "credito");
-                return await MApi(HttpMethod.Put, "clientes/" + cid0 + "/credito", credito);
+                return await ApiMuebleriaAsync(HttpMethod.Put, "clientes/" + cid0 + "/credito", credito);
             }
 
             case "mImprimirEstado":
             {
                 var cajero = Requerir();
                 var mue = Mueb();
-                var cid = Lx(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
+                var cid = CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
                 var cid0 = ClienteErp(cid);
-                var cuenta = await MApi(HttpMethod.Get, "clientes/" + cid0 + "/cuenta");
+                var cuenta = await ApiMuebleriaAsync(HttpMethod.Get, "clientes/" + cid0 + "/cuenta");
                 GuardarCuenta(cuenta);
                 return await ImprimirMuebleriaAsync(TicketsMuebleria.EstadoCuenta(
                     cuenta, ventas.Config(), mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, AnchoMuebleria()));
@@ -75,9 +75,9 @@ internal sealed partial class ControladorPos
                 var mue = Mueb();
                 // Plans come from the cache filled by an earlier account lookup. A missing or
                 // unknown planUuid asks the cashier to search the account again.
-                var plan = _planesCargados.GetValueOrDefault(Tx(d, "planUuid") ?? "");
+                var plan = _planesCargados.GetValueOrDefault(CampoTexto(d, "planUuid") ?? "");
                 if (plan.ValueKind != JsonValueKind.Object) throw new ArgumentException("Busque la cuenta del cliente de nuevo.");
-                var impreso = TicketsMuebleria.PlanDeErp(plan, Tx(d, "cliente"), mue);
+                var impreso = TicketsMuebleria.PlanDeErp(plan, CampoTexto(d, "cliente"), mue);
                 var cfg = ventas.Config();
                 var ancho = AnchoMuebleria();
                 // The same plan prints twice, as a customer copy and a store copy.
@@ -107,21 +107,21 @@ internal sealed partial class ControladorPos
                 // The quote passes 0 as the global discount, which matches the rejection of
                 // discounts above.
                 var (totalesSep, _) = ventas.Cotizar([.. Lineas(pD)], 0, cidSep, (string?)pD.Tipo);
-                var abono = CalculoVenta.R2(Dx(d, "abono"));
+                var abono = CalculoVenta.R2(CampoDecimal(d, "abono"));
                 // A deposit of zero or less means no deposit. formaAbono stays null, no payment
                 // method is required, and the body sends abono as null.
                 FormaPagoCaja? formaAbono = null;
                 if (abono > 0)
                 {
-                    formaAbono = FormaAbono(Lx(d, "formaPagoId"));
+                    formaAbono = FormaAbono(CampoEntero(d, "formaPagoId"));
                     // A deposit equal to the total is allowed. Only a larger one is rejected.
                     if (abono > totalesSep.Total) throw new ArgumentException("El abono no puede pasar del total.");
                 }
-                var vendedorSep = Vendedor(Lx(d, "vendedorId"));
+                var vendedorSep = Vendedor(CampoEntero(d, "vendedorId"));
                 // The movement id is generated fresh on every call. The deposit's own id comes
                 // from the payload as abonoUuid.
                 var uuidAbonoSep = Guid.NewGuid().ToString();
-                var venceSep = Tx(d, "vence");
+                var venceSep = CampoTexto(d, "vence");
                 await SubirPendientesAsync(apiSep);
                 var creadoSep = await apiSep.MuebleriaAsync(HttpMethod.Post, "separados", new
                 {
@@ -131,7 +131,7 @@ internal sealed partial class ControladorPos
                     user_id = (long)cajero.Id,
                     vendedor_id = vendedorSep,
                     vence = venceSep.Length == 10 ? venceSep : (string?)null,
-                    nota = NullSiVacio(Tx(d, "nota")),
+                    nota = NullSiVacio(CampoTexto(d, "nota")),
                     lineas = totalesSep.Lineas.Select(l => new
                     {
                         producto_id = l.Origen.ProductoId, nombre = l.Origen.Descripcion,
@@ -140,11 +140,11 @@ internal sealed partial class ControladorPos
                     abono = abono > 0 ? new
                     {
                         uuid = Uuid(d, "abonoUuid"), monto = abono,
-                        forma_pago_id = formaAbono!.Id, referencia = NullSiVacio(Tx(d, "referencia")),
+                        forma_pago_id = formaAbono!.Id, referencia = NullSiVacio(CampoTexto(d, "referencia")),
                         turno_uuid = turno!.Uuid, movimiento_uuid = uuidAbonoSep,
                     } : null,
                 });
-                var nSep = Sx(Ox(creadoSep, "separado"), "numero");
+                var nSep = CampoTextoONulo(CampoObjeto(creadoSep, "separado"), "numero");
                 Registro.Info("Mueblería", $"Separado {nSep} RD$ {totalesSep.Total:N2}, abono {abono:N2} por {cajero.Nombre}");
                 return await TrasAbonoAsync(creadoSep, formaAbono, cajero, mue);
             }
@@ -157,18 +157,18 @@ internal sealed partial class ControladorPos
                     ?? throw new InvalidOperationException("Abra un turno para cobrar.");
                 var apiAb = ApiRequerida();
                 var aId = Uuid(d, "uuid");
-                var monto = CalculoVenta.R2(Dx(d, "monto"));
+                var monto = CalculoVenta.R2(CampoDecimal(d, "monto"));
                 // The amount is checked after rounding, so it must still be positive once rounded.
                 if (monto <= 0) throw new ArgumentException("Indique cuánto abona.");
-                var forma = FormaAbono(Lx(d, "formaPagoId"));
+                var forma = FormaAbono(CampoEntero(d, "formaPagoId"));
                 await SubirPendientesAsync(apiAb);
                 var cobrado = await apiAb.MuebleriaAsync(HttpMethod.Post, $"separados/{aId}/abonos", new
                 {
                     uuid = Uuid(d, "abonoUuid"), monto, forma_pago_id = forma.Id,
-                    referencia = NullSiVacio(Tx(d, "referencia")), turno_uuid = turno!.Uuid,
+                    referencia = NullSiVacio(CampoTexto(d, "referencia")), turno_uuid = turno!.Uuid,
                     movimiento_uuid = Guid.NewGuid().ToString(), user_id = (long)cajero.Id,
                 });
-                Registro.Info("Mueblería", $"Abono {monto:N2} al separado {Sx(Ox(cobrado, "separado"), "numero")} por {cajero.Nombre}");
+                Registro.Info("Mueblería", $"Abono {monto:N2} al separado {CampoTextoONulo(CampoObjeto(cobrado, "separado"), "numero")} por {cajero.Nombre}");
                 return await TrasAbonoAsync(cobrado, forma, cajero, mue);
             }
 
@@ -178,8 +178,8 @@ internal sealed partial class ControladorPos
                 var mue = Mueb();
                 var apiCan = ApiRequerida();
                 var idSep = Uuid(d, "uuid");
-                var devolver = CalculoVenta.R2(Dx(d, "devolver"));
-                var motivo = Tx(d, "motivo") ?? "";
+                var devolver = CalculoVenta.R2(CampoDecimal(d, "devolver"));
+                var motivo = CampoTexto(d, "motivo") ?? "";
                 // The reason must be at least 3 characters long.
                 if (motivo.Length < 3) throw new ArgumentException("Escriba el motivo de la cancelación.");
                 // An open shift is required only when cash is returned. With devolver at zero or
@@ -189,7 +189,7 @@ internal sealed partial class ControladorPos
                         ?? throw new InvalidOperationException("Abra un turno para devolver efectivo.")
                     : null;
                 // The cached layaway is only a fallback for the ticket number when the server's
-                // reply has none. A missing entry leaves it as default, so Sx gives null and the
+                // reply has none. A missing entry leaves it as default, so CampoTextoONulo gives null and the
                 // number falls back to an empty string.
                 if (!_separadosCargados.TryGetValue(idSep, out var sepActual)) sepActual = default;
                 // Supervisor authorization is taken before anything is sent. If it throws, nothing
@@ -206,11 +206,11 @@ internal sealed partial class ControladorPos
                     devolver, motivo, turno_uuid = turnoDevolucion?.Uuid,
                     movimiento_uuid = devolver > 0 ? evento : null, user_id = (long)cajero.Id,
                 });
-                var sep0 = Ox(cancelado, "separado");
-                var numSep = Sx(sep0, "numero") ?? Sx(sepActual, "numero") ?? "";
+                var sep0 = CampoObjeto(cancelado, "separado");
+                var numSep = CampoTextoONulo(sep0, "numero") ?? CampoTextoONulo(sepActual, "numero") ?? "";
                 if (devolver > 0)
                     EfectivoYaSubido(evento, "EGRESO", devolver,
-                        $"Devolución separado {numSep} · {Sx(sep0, "cliente")}", (long)cajero.Id);
+                        $"Devolución separado {numSep} · {CampoTextoONulo(sep0, "cliente")}", (long)cajero.Id);
                 RegistrarAutorizacion(AccionDevolucion, cajero, idSupervisor, claveSupervisor, numSep,
                     $"Separado cancelado · devuelto RD$ {devolver:N2} · {motivo}");
                 // The layaway is dropped from the cache only after the server cancel and the local
@@ -230,11 +230,11 @@ internal sealed partial class ControladorPos
                 var cajero = Requerir();
                 Mueb();
                 var idSep = Uuid(d, "uuid");
-                var solicitud = EntregaValida(Ox(d, "entrega"));
+                var solicitud = EntregaValida(CampoObjeto(d, "entrega"));
                 // user_id is set after validation and overwrites any user_id in the delivery
                 // payload.
                 solicitud["user_id"] = (long)cajero.Id;
-                return await MApi(HttpMethod.Post, $"separados/{idSep}/entrega", solicitud);
+                return await ApiMuebleriaAsync(HttpMethod.Post, $"separados/{idSep}/entrega", solicitud);
             }
 
             case "mCobrarCuota":
@@ -247,8 +247,8 @@ internal sealed partial class ControladorPos
                 var partes = new List<string>();
                 // Deliveries are filtered to this store unless "todas" is set or the store has no
                 // AlmacenId.
-                if (!Bx(d, "todas") && mue.AlmacenId is { } alm) partes.Add("almacen_id=" + alm);
-                var estado = Tx(d, "estado");
+                if (!CampoBool(d, "todas") && mue.AlmacenId is { } alm) partes.Add("almacen_id=" + alm);
+                var estado = CampoTexto(d, "estado");
                 // Unknown states are silently left out of the query rather than rejected. ACTIVAS
                 // is accepted here for listing but not as a new state in mEstadoEntrega.
                 if (estado is "ACTIVAS" or "PENDIENTE" or "EN_CAMINO" or "ENTREGADA" or "NO_ENTREGADA")
@@ -256,9 +256,9 @@ internal sealed partial class ControladorPos
                 // Each date bound is added only if it parses exactly as yyyy-MM-dd. Otherwise that
                 // bound is omitted.
                 foreach (var k in new[] { "desde", "hasta" })
-                    if (DateOnly.TryParseExact(Tx(d, k), "yyyy-MM-dd", out _))
-                        partes.Add(k + "=" + Tx(d, k));
-                return await MApi(HttpMethod.Get, "entregas" + (partes.Count > 0 ? "?" + string.Join('&', partes) : ""));
+                    if (DateOnly.TryParseExact(CampoTexto(d, k), "yyyy-MM-dd", out _))
+                        partes.Add(k + "=" + CampoTexto(d, k));
+                return await ApiMuebleriaAsync(HttpMethod.Get, "entregas" + (partes.Count > 0 ? "?" + string.Join('&', partes) : ""));
             }
 
             case "mEstadoEntrega":
@@ -266,19 +266,19 @@ internal sealed partial class ControladorPos
                 var cajero = Requerir();
                 Mueb();
                 var idEnt = Uuid(d, "uuid");
-                var estado = Tx(d, "estado") ?? "";
+                var estado = CampoTexto(d, "estado") ?? "";
                 if (estado is not ("PENDIENTE" or "EN_CAMINO" or "ENTREGADA" or "NO_ENTREGADA"))
                     throw new ArgumentException("Estado inválido.");
-                var fecha = Tx(d, "fecha");
-                var ent = await MApi(HttpMethod.Post, $"entregas/{idEnt}/estado", new
+                var fecha = CampoTexto(d, "fecha");
+                var ent = await ApiMuebleriaAsync(HttpMethod.Post, $"entregas/{idEnt}/estado", new
                 {
                     estado,
-                    chofer = NullSiVacio(Tx(d, "chofer")),
-                    motivo = NullSiVacio(Tx(d, "motivo")),
+                    chofer = NullSiVacio(CampoTexto(d, "chofer")),
+                    motivo = NullSiVacio(CampoTexto(d, "motivo")),
                     fecha = fecha?.Length == 10 ? fecha : null,
                     user_id = (long)cajero.Id,
                 });
-                Registro.Info("Mueblería", $"Entrega {Sx(ent, "numero")} → {estado} ({cajero.Nombre})");
+                Registro.Info("Mueblería", $"Entrega {CampoTextoONulo(ent, "numero")} → {estado} ({cajero.Nombre})");
                 return ent;
             }
 
@@ -286,7 +286,7 @@ internal sealed partial class ControladorPos
             {
                 var cajero = Requerir();
                 Mueb();
-                var ent = Ox(d, "entrega");
+                var ent = CampoObjeto(d, "entrega");
                 if (ent.ValueKind != JsonValueKind.Object) throw new ArgumentException("No hay entrega que imprimir.");
                 var cfg = ventas.Config();
                 var ancho = AnchoMuebleria();
@@ -297,7 +297,7 @@ internal sealed partial class ControladorPos
             case "mTraslados":
                 Requerir();
                 Mueb();
-                return await MApi(HttpMethod.Get, "traslados");
+                return await ApiMuebleriaAsync(HttpMethod.Get, "traslados");
 
             case "mEnviarTraslado":
             {
@@ -310,8 +310,8 @@ internal sealed partial class ControladorPos
                     "Enviar mercancía a otra tienda requiere un supervisor.");
                 // Lines without a numeric producto_id above 0 or a quantity above 0 are dropped.
                 // If nothing remains, the send is rejected.
-                var lineas = (Ox(d, "lineas").ValueKind == JsonValueKind.Array)
-                    ? Ox(d, "lineas").EnumerateArray()
+                var lineas = (CampoObjeto(d, "lineas").ValueKind == JsonValueKind.Array)
+                    ? CampoObjeto(d, "lineas").EnumerateArray()
                         .Select(l => new
                         {
                             prod = l.TryGetProperty("producto_id", out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt64() : 0L,
@@ -324,13 +324,13 @@ internal sealed partial class ControladorPos
                 var envio = await apiEnvio.MuebleriaAsync(HttpMethod.Post, "traslados", new
                 {
                     uuid = Uuid(d, "uuid"),
-                    almacen_destino_id = Lx(d, "destinoId") ?? 0,
+                    almacen_destino_id = CampoEntero(d, "destinoId") ?? 0,
                     lineas,
-                    nota = NullSiVacio(Tx(d, "nota")),
+                    nota = NullSiVacio(CampoTexto(d, "nota")),
                     user_id = (long)cajero.Id,
                     autorizado_por = idSalida,
                 });
-                Registro.Info("Mueblería", $"Traslado {Sx(envio, "numero")} enviado por {cajero.Nombre}");
+                Registro.Info("Mueblería", $"Traslado {CampoTextoONulo(envio, "numero")} enviado por {cajero.Nombre}");
                 // The catalog is refreshed after a transfer because stock levels have changed.
                 ActualizarCatalogoEnSilencio();
                 var cfgE = ventas.Config();
@@ -353,8 +353,8 @@ internal sealed partial class ControladorPos
                 var idTras = Uuid(d, "uuid");
                 // Receive lines are forwarded unfiltered, so zero quantities and product ids are
                 // passed as read. num_serie is null when it is absent or not a string.
-                var lineas = (Ox(d, "lineas").ValueKind == JsonValueKind.Array)
-                    ? Ox(d, "lineas").EnumerateArray()
+                var lineas = (CampoObjeto(d, "lineas").ValueKind == JsonValueKind.Array)
+                    ? CampoObjeto(d, "lineas").EnumerateArray()
                         .Select(l => new
                         {
                             prod = l.TryGetProperty("producto_id", out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt64() : 0L,
@@ -363,14 +363,14 @@ internal sealed partial class ControladorPos
                         })
                         .ToList()
                     : [];
-                var recibido = await MApi(HttpMethod.Post, $"traslados/{idTras}/recibir", new
+                var recibido = await ApiMuebleriaAsync(HttpMethod.Post, $"traslados/{idTras}/recibir", new
                 {
                     lineas,
-                    nota = NullSiVacio(Tx(d, "nota")),
+                    nota = NullSiVacio(CampoTexto(d, "nota")),
                     user_id = (long)cajero.Id,
                     autorizado_por = idEntrada,
                 });
-                Registro.Info("Mueblería", $"Traslado {Sx(recibido, "numero")} recibido por {cajero.Nombre}");
+                Registro.Info("Mueblería", $"Traslado {CampoTextoONulo(recibido, "numero")} recibido por {cajero.Nombre}");
                 ActualizarCatalogoEnSilencio();
                 var cfgR = ventas.Config();
                 var anchoR = AnchoMuebleria();
@@ -383,11 +383,11 @@ internal sealed partial class ControladorPos
             {
                 var cajero = Requerir();
                 Mueb();
-                var tras = Ox(d, "traslado");
+                var tras = CampoObjeto(d, "traslado");
                 if (tras.ValueKind != JsonValueKind.Object) throw new ArgumentException("No hay traslado que imprimir.");
                 // Reprints show the received layout only when the transfer's estado is "RECIBIDO".
                 return await ImprimirMuebleriaAsync(TicketsMuebleria.Traslado(tras, ventas.Config(), (string)cajero.Nombre,
-                    Sx(tras, "estado") == "RECIBIDO", "COPIA", AnchoMuebleria()));
+                    CampoTextoONulo(tras, "estado") == "RECIBIDO", "COPIA", AnchoMuebleria()));
             }
 
             case "cajas": return InfoCajas();

@@ -21,17 +21,17 @@ internal sealed partial class ControladorPos
         if (s.ClienteId is not { } cid) throw new ArgumentException("Una venta a plazos necesita el cliente.");
         if (s.Lineas is not { Count: > 0 }) throw new ArgumentException("El carrito está vacío.");
         var erpId = ClienteErp(cid);
-        var plan = Ox(d, "plan");
+        var plan = CampoObjeto(d, "plan");
         // La pantalla dice weekly/biweekly/monthly; el plan y sus boletas, SEMANAL/QUINCENAL/MENSUAL.
-        var i = Array.IndexOf(Frecuencias, Tx(plan, "frecuencia"));
+        var i = Array.IndexOf(Frecuencias, CampoTexto(plan, "frecuencia"));
         if (i < 0) throw new ArgumentException("Elija cada cuánto paga el cliente.");
         var frecuencia = new[] { "SEMANAL", "QUINCENAL", "MENSUAL" }[i];
-        var cuotas = (int)(Lx(plan, "cuotas") ?? 0);
+        var cuotas = (int)(CampoEntero(plan, "cuotas") ?? 0);
         if (cuotas < 1) throw new ArgumentException("Indique en cuántas cuotas paga.");
-        if (!DateOnly.TryParseExact(Tx(plan, "primera"), "yyyy-MM-dd", out var primera) || primera < DateOnly.FromDateTime(DateTime.Today))
+        if (!DateOnly.TryParseExact(CampoTexto(plan, "primera"), "yyyy-MM-dd", out var primera) || primera < DateOnly.FromDateTime(DateTime.Today))
             throw new ArgumentException("Indique el día de la primera cuota.");
-        var entrega = Ox(d, "entrega").ValueKind == JsonValueKind.Object ? EntregaValida(Ox(d, "entrega")) : null;
-        var vendedor = Vendedor(Lx(d, "vendedorId"));
+        var entrega = CampoObjeto(d, "entrega").ValueKind == JsonValueKind.Object ? EntregaValida(CampoObjeto(d, "entrega")) : null;
+        var vendedor = Vendedor(CampoEntero(d, "vendedorId"));
 
         // A plazos se vende con la lista de la mueblería: ese precio no es un cambio que pida PIN.
         foreach (var l in s.Lineas.Where(l => l.ProductoId.HasValue))
@@ -60,7 +60,7 @@ internal sealed partial class ControladorPos
             },
             ["entrega"] = entrega,
         }.ToJsonString());
-        _existenciaDeOtraTienda = Bx(d, "deOtraTienda");
+        _existenciaDeOtraTienda = CampoBool(d, "deOtraTienda");
         object? vendida;
         try { vendida = await EjecutarAsync("vender", d); }
         catch
@@ -95,23 +95,23 @@ internal sealed partial class ControladorPos
         var turno = App.Ventas.TurnoAbierto() ?? throw new InvalidOperationException("Abra un turno para cobrar.");
         var api = ApiRequerida();
         var planUuid = Uuid(d, "planUuid");
-        var monto = CalculoVenta.R2(Dx(d, "monto"));
+        var monto = CalculoVenta.R2(CampoDecimal(d, "monto"));
         if (monto <= 0) throw new ArgumentException("Indique cuánto paga.");
-        var forma = FormaAbono(Lx(d, "formaPagoId"));
+        var forma = FormaAbono(CampoEntero(d, "formaPagoId"));
         await SubirPendientesAsync(api);
         var r = await api.MuebleriaAsync(HttpMethod.Post, $"planes/{planUuid}/pagos", new
         {
             uuid = Uuid(d, "pagoUuid"), monto, forma_pago_id = forma.Id,
-            referencia = NullSiVacio(Tx(d, "referencia")), turno_uuid = turno.Uuid,
+            referencia = NullSiVacio(CampoTexto(d, "referencia")), turno_uuid = turno.Uuid,
             movimiento_uuid = Guid.NewGuid().ToString(), user_id = cajero.Id,
         });
-        var plan = Ox(r, "plan");
-        var pago = Ox(r, "pago");
+        var plan = CampoObjeto(r, "plan");
+        var pago = CampoObjeto(r, "pago");
         _planesCargados[planUuid] = plan.Clone();
-        var cliente = Sx(plan, "cliente") ?? Tx(d, "cliente");
+        var cliente = CampoTextoONulo(plan, "cliente") ?? CampoTexto(d, "cliente");
         if (forma.Codigo == "01")
-            EfectivoYaSubido(Sx(Ox(pago, "movimiento"), "uuid"), "INGRESO", Nx(pago, "monto"),
-                "Cuota factura " + Sx(Ox(plan, "factura"), "numero") + " · " + cliente, cajero.Id);
+            EfectivoYaSubido(CampoTextoONulo(CampoObjeto(pago, "movimiento"), "uuid"), "INGRESO", CampoNumero(pago, "monto"),
+                "Cuota factura " + CampoTextoONulo(CampoObjeto(plan, "factura"), "numero") + " · " + cliente, cajero.Id);
         Registro.Info("Mueblería", $"Cuota {monto:N2} del plan {planUuid} por {cajero.Nombre}");
         var impresion = await ImprimirMuebleriaAsync(TicketsMuebleria.Plan(TicketsMuebleria.PlanDeErp(plan, cliente, mue),
             App.Ventas.Config(), mue.Tienda(mue.AlmacenId), cajero.Nombre, "RECIBO DE PAGO", AnchoMuebleria()));

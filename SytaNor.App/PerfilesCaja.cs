@@ -63,7 +63,7 @@ internal sealed partial class ControladorPos
     /// <summary>Pasa a otra caja del equipo; el cajero que está dentro sigue dentro en la otra.</summary>
     object CambiarCaja(JsonElement d)
     {
-        var perfil = (int)(Lx(d, "perfil") ?? 0);
+        var perfil = (int)(CampoEntero(d, "perfil") ?? 0);
         if (!PerfilesCaja.Todos.Contains(perfil)) throw new ArgumentException("Esa caja no existe en este equipo.");
         if (perfil == App.Perfil) return InfoCajas();
         _cajeroDeOtraCaja = _cajero;
