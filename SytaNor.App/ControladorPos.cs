@@ -81,7 +81,7 @@ sealed partial class ControladorPos(Composicion app)
     Cajero Requerir() => _cajero ?? throw new InvalidOperationException("Ingrese con su PIN.");
 
     public const string AccionDevolucion = "DEVOLUCION", AccionDescuento = "DESCUENTO", AccionGaveta = "GAVETA", AccionPrecio = "PRECIO", AccionInventario = "INVENTARIO", AccionPantalla = "PANTALLA";
-    readonly Dictionary<string, (string Accion, long CajeroId, string Nombre, DateTimeOffset Desde)> _autorizaciones = [];
+    readonly Dictionary<string, (string Accion, long CajeroId, string Nombre, DateTimeOffset Hasta)> _autorizaciones = [];
     /// <summary>Cada pantalla supervisada, quién autorizó y hasta cuándo.</summary>
     readonly Dictionary<string, (long CajeroId, string Nombre, DateTimeOffset Hasta)> _pantallas = [];
     static readonly TimeSpan DuracionPantalla = TimeSpan.FromMinutes(5);
@@ -111,7 +111,7 @@ sealed partial class ControladorPos(Composicion app)
     /// <summary>
     /// Permiso de inventario vigente por operación y cajero.
     /// </summary>
-    readonly Dictionary<string, (long SupervisorId, string Nombre, long CajeroId, DateTimeOffset Desde)> _permisosInventario = [];
+    readonly Dictionary<string, (long SupervisorId, string Nombre, long CajeroId, DateTimeOffset Hasta)> _permisosInventario = [];
     /// <summary>
     /// This key stands for an approval covering every inventory operation.
     /// </summary>
@@ -361,13 +361,13 @@ sealed partial class ControladorPos(Composicion app)
         foreach (var codigo in candidatos)
         {
             // An authorization code is removed as soon as it matches the action, even when it has
-            // already expired, so each code works at most once. Desde is used as a deadline here:
+            // already expired, so each code works at most once. Hasta is the deadline:
             // the code counts only while it is at or after now. Codes issued for a different
             // action stay in place for their own action.
             if (_autorizaciones.TryGetValue(codigo, out var autorizado) && autorizado.Accion == accion)
             {
                 _autorizaciones.Remove(codigo);
-                if (autorizado.Desde >= DateTimeOffset.Now)
+                if (autorizado.Hasta >= DateTimeOffset.Now)
                     return (autorizado.CajeroId, autorizado.Nombre);
             }
         }
@@ -417,11 +417,11 @@ sealed partial class ControladorPos(Composicion app)
         {
             if (_permisosInventario.TryGetValue(operacion, out var vigente)
                 && vigente.CajeroId == actual.Id
-                && vigente.Desde > DateTimeOffset.Now)
+                && vigente.Hasta > DateTimeOffset.Now)
             {
                 _permisosInventario[operacion] = vigente with
                 {
-                    Desde = DateTimeOffset.Now + DuracionPermisoInventario
+                    Hasta = DateTimeOffset.Now + DuracionPermisoInventario
                 };
                 return (vigente.SupervisorId, vigente.Nombre);
             }
