@@ -123,7 +123,7 @@ sealed partial class ControladorPos(Composicion app)
     /// supervisor que lo aprobó y el precio original.
     /// </summary>
     readonly Dictionary<(long ProductoId, decimal Precio), (long SupervisorId, string Nombre, decimal PrecioOriginal)> _precios = [];
-    readonly Dictionary<string, (decimal Maximo, long CajeroId, string Nombre, long SupervisorId)> _descuentos = [];
+    readonly Dictionary<string, (decimal Maximo, long SupervisorId, string Nombre, long CajeroId)> _descuentos = [];
     readonly HashSet<(long ProductoId, decimal Precio)> _preciosCotizacion = [];
     readonly Dictionary<long, SytaNor.Core.Api.CotizacionErp> _cotizacionesErp = [];
     /// <summary>Facturas encontradas para devolver.</summary>
