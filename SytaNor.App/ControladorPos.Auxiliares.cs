@@ -37,7 +37,7 @@ internal sealed partial class ControladorPos
             // A price authorized earlier in this session reuses the stored values from that
             // authorization, so the supervisor is not asked again.
             if (_precios.TryGetValue((p.Id, pedido), out var prev))
-                cambios.Add(new PrecioCambiado(p, pedido, prev.Item3, prev.Item1, prev.Item2));
+                cambios.Add(new PrecioCambiado(p, pedido, prev.PrecioOriginal, prev.SupervisorId, prev.Nombre));
             else
                 nuevos.Add((p, pedido, l.PresentacionId));
         }
