@@ -159,7 +159,7 @@ sealed class Composicion : IDisposable
     // autofirmados: solo para ellos se acepta un certificado no válido.
     private static HttpClient CrearHttp()
     {
-        var h = new HttpClient(new HttpClientHandler
+        return new HttpClient(new HttpClientHandler
         {
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             ServerCertificateCustomValidationCallback = (req, _, _, errores) =>
@@ -167,7 +167,6 @@ sealed class Composicion : IDisposable
                 EsDominioDesarrollo(req.RequestUri?.Host ?? "")
         })
         { Timeout = TimeSpan.FromSeconds(60) };
-        return h;
     }
 
     /// <summary>
