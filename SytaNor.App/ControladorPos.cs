@@ -459,7 +459,7 @@ sealed partial class ControladorPos(Composicion app)
     };
 
     static decimal? NumeroNodo(JsonObject o, string k)
-        => o[k] is JsonValue v ? (v.TryGetValue<decimal>(out var d) ? (decimal?)d : v.TryGetValue<double>(out var x) ? (decimal)x : null) : null;
+        => o[k] is JsonValue v ? (v.TryGetValue<decimal>(out var d) ? d : v.TryGetValue<double>(out var x) ? (decimal)x : null) : null;
 
     /// <summary>
     /// Mete el producto que el ERP acaba de responder en el catálogo de la caja, para que se pueda vender ahí mismo. Si falla, lo trae la próxima sincronización: no revienta un ajuste ya confirmado por eso.
