@@ -61,14 +61,14 @@ public sealed class ServicioImpresion : IDisposable
             bool oscuro = Config().Intensidad != Intensidad.Normal;
             if (oscuro)
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
-            using var fallo = new Font("Courier New", 10, FontStyle.Bold);
-            using var mitad = new Font("Courier New", 9, oscuro ? FontStyle.Bold : FontStyle.Regular);
-            g.DrawString(titulo, fallo, Brushes.Black, 5, 10);
-            g.DrawString("K-POS " + typeof(ServicioImpresion).Assembly.GetName().Version, mitad, Brushes.Black, 5, 35);
-            g.DrawString(detalle, mitad, Brushes.Black, 5, 55);
-            g.DrawString("Fecha: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), mitad, Brushes.Black, 5, 75);
-            g.DrawString(new string('-', 32), mitad, Brushes.Black, 5, 95);
-            g.DrawString("IMPRESION CORRECTA", fallo, Brushes.Black, 5, 115);
+            using var fuenteTitulo = new Font("Courier New", 10, FontStyle.Bold);
+            using var fuenteTexto = new Font("Courier New", 9, oscuro ? FontStyle.Bold : FontStyle.Regular);
+            g.DrawString(titulo, fuenteTitulo, Brushes.Black, 5, 10);
+            g.DrawString("K-POS " + typeof(ServicioImpresion).Assembly.GetName().Version, fuenteTexto, Brushes.Black, 5, 35);
+            g.DrawString(detalle, fuenteTexto, Brushes.Black, 5, 55);
+            g.DrawString("Fecha: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), fuenteTexto, Brushes.Black, 5, 75);
+            g.DrawString(new string('-', 32), fuenteTexto, Brushes.Black, 5, 95);
+            g.DrawString("IMPRESION CORRECTA", fuenteTitulo, Brushes.Black, 5, 115);
         }, impresora);
     }
 
