@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace SytaNor.Impresion;
 
 /// <summary>
-/// Cola única de impresión del sistema (spec/41). Un solo hilo STA imprime de forma
+/// Cola única de impresión del sistema. Un solo hilo STA imprime de forma
 /// secuencial: nunca dos trabajos se mezclan en el cabezal de la misma impresora.
 /// Cualquier componente del host encola y nunca imprime en paralelo.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed class ServicioImpresion : IDisposable
     private readonly Thread _hilo;
     private readonly CacheLogos _logos;
 
-    /// <summary>La configuración se lee en el momento de imprimir (spec/70 §2.2).</summary>
+    /// <summary>La configuración se lee en el momento de imprimir.</summary>
     public Func<ConfigImpresoras> Config { get; set; } = () => new ConfigImpresoras(null, null, Intensidad.Normal);
 
     public ServicioImpresion(string carpetaLogos, HttpClient http)
@@ -73,7 +73,7 @@ public sealed class ServicioImpresion : IDisposable
     }
 
     /// <summary>
-    /// Obtención previa asíncrona del logo (spec/70 §2.3): el trabajo que lo use no espera la
+    /// Obtención previa asíncrona del logo: el trabajo que lo use no espera la
     /// red ni la decodificación. Si el logo no carga, la impresión sale sin él.
     /// </summary>
     public Task PrecargarLogoAsync(string url)
@@ -98,7 +98,7 @@ public sealed class ServicioImpresion : IDisposable
         // next job.
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _cola.Add((dibujar, impresora, tcs));
-        return tcs.Task; // la impresión se ejecuta fuera del hilo llamador (flujo 16)
+        return tcs.Task; // la impresión se ejecuta fuera del hilo llamador
     }
 
     [SupportedOSPlatform("windows")]
@@ -125,7 +125,7 @@ public sealed class ServicioImpresion : IDisposable
                     // Every job is exactly one page.
                     e.HasMorePages = false;
                 };
-                doc.Print(); // lanza si el controlador lo rechaza: papel, puerto, etc. (flujo 16 paso 8)
+                doc.Print(); // lanza si el controlador lo rechaza: papel, puerto, etc.
                 tcs.SetResult();
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ public sealed class ServicioImpresion : IDisposable
     }
 }
 
-/// <summary>Caché de logos de la empresa: disco + memoria (spec/70 §2.3).</summary>
+/// <summary>Caché de logos de la empresa: disco + memoria.</summary>
 internal sealed class CacheLogos : IDisposable
 {
     private readonly string _carpeta;
