@@ -11,7 +11,7 @@ public static class MotorEscPos
     /// <summary>
     /// This is the invariant culture, so "N2" formats 1234.5 as "1,234.50".
     /// </summary>
-    private static readonly CultureInfo Es = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariante = CultureInfo.InvariantCulture;
 
     /// <summary>
     /// Tabla cp850 para los caracteres fuera de ASCII.
@@ -70,7 +70,7 @@ public static class MotorEscPos
         e.Centrado(titulo, negrita: true, doble: true);
         e.Linea("K-POS");
         e.Linea(detalle);
-        e.Linea("Fecha: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", Es));
+        e.Linea("Fecha: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", Invariante));
         e.Linea(new string('-', o.Columnas));
         e.Linea("Acentos: áéíóú ÁÉÍÓÚ ñ Ñ ü ¿? ¡!");
         e.Centrado("IMPRESION CORRECTA", negrita: true, doble: false);
@@ -169,9 +169,9 @@ public static class MotorEscPos
                     {
                         var lineas = Escritor.Partir(it.desc ?? "", descrW).ToList();
                         if (lineas.Count == 0) lineas.Add("");
-                        e.Linea(it.cant.ToString("0.##", Es).PadRight(4) + " " +
+                        e.Linea(it.cant.ToString("0.##", Invariante).PadRight(4) + " " +
                                 lineas[0].PadRight(descrW) + " " +
-                                (it.valor ?? it.cant * it.precio).ToString("N2", Es).PadLeft(precioW));
+                                (it.valor ?? it.cant * it.precio).ToString("N2", Invariante).PadLeft(precioW));
                         // Continuation lines are indented 5 spaces, the quantity column plus its
                         // space, so they line up under the description.
                         foreach (var r in lineas.Skip(1)) e.Linea(new string(' ', 5) + r);
@@ -187,7 +187,7 @@ public static class MotorEscPos
                         // Labels are cut or padded to ancho - fpW so the amount stays
                         // right-aligned.
                         e.Linea((etiq.Length > maxE ? etiq[..maxE] : etiq.PadRight(maxE)) +
-                                fp.total.ToString("N2", Es).PadLeft(fpW));
+                                fp.total.ToString("N2", Invariante).PadLeft(fpW));
                     }
                     break;
                 case "total":
@@ -198,7 +198,7 @@ public static class MotorEscPos
                     {
                         // Without a label the key is upper-cased, so "itbis" prints as "ITBIS".
                         var etq = string.IsNullOrWhiteSpace(b.label) ? clave.ToUpperInvariant() : b.label!;
-                        e.Derecha(etq + ": " + v.ToString("N2", Es), b.bold);
+                        e.Derecha(etq + ": " + v.ToString("N2", Invariante), b.bold);
                     }
                     break;
                 }
