@@ -27,9 +27,9 @@ public static class MotorTicket
         {
             Titulo = new Font("Courier New", esMatricial ? 12 : 10, FontStyle.Bold);
 
-            // Only the enum value 0 gets regular Lucida Console; every other intensity gets bold
+            // Only Normal gets regular Lucida Console; every other intensity gets bold
             // Courier New for body text.
-            Normal  = (int)intensidad == 0
+            Normal  = intensidad == Intensidad.Normal
                 ? new Font("Lucida Console", esMatricial ? 10 : 9, FontStyle.Regular)
                 : new Font("Courier New",    esMatricial ? 10 : 9, FontStyle.Bold);
 
@@ -368,8 +368,8 @@ public static class MotorTicket
         }
 
         // Térmica: preparar el logo a la resolución real del dispositivo.
-        int nuevoW  = Math.Max(1, (int)Math.Round(anchoLogo * Math.Max(1.0, Math.Round((double)g.DpiX)) / 100.0));
-        int nuevoH  = Math.Max(1, (int)Math.Round(altoLogo * Math.Max(1.0, Math.Round((double)g.DpiY)) / 100.0));
+        int nuevoW  = Math.Max(1, (int)Math.Round(anchoLogo * Math.Max(1.0, Math.Round(g.DpiX)) / 100.0));
+        int nuevoH  = Math.Max(1, (int)Math.Round(altoLogo * Math.Max(1.0, Math.Round(g.DpiY)) / 100.0));
 
         using var logoIntermedio = LogoTermico(logo, nuevoW, nuevoH);
 
