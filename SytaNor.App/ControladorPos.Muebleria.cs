@@ -24,11 +24,11 @@ internal sealed partial class ControladorPos
                 Requerir();
                 Mueb();
                 var apiErp = ApiRequerida();
-                var cid0 = ClienteErp(CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente."));
+                var erpId = ClienteErp(CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente."));
                 // Pending uploads go out on the same API client before the account is read. A
                 // failure there stops the lookup.
                 await SubirPendientesAsync(apiErp);
-                var cuenta = await apiErp.MuebleriaAsync(HttpMethod.Get, "clientes/" + cid0 + "/cuenta");
+                var cuenta = await apiErp.MuebleriaAsync(HttpMethod.Get, "clientes/" + erpId + "/cuenta");
                 GuardarCuenta(cuenta);
                 return cuenta;
             }
@@ -52,9 +52,9 @@ internal sealed partial class ControladorPos
                 Requerir();
                 Mueb();
                 var cid = CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
-                var cid0 = ClienteErp(cid);
+                var erpId = ClienteErp(cid);
                 var credito = Objeto(d, "credito");
-                return await ApiMuebleriaAsync(HttpMethod.Put, "clientes/" + cid0 + "/credito", credito);
+                return await ApiMuebleriaAsync(HttpMethod.Put, "clientes/" + erpId + "/credito", credito);
             }
 
             case "mImprimirEstado":
@@ -62,8 +62,8 @@ internal sealed partial class ControladorPos
                 var cajero = Requerir();
                 var mue = Mueb();
                 var cid = CampoEntero(d, "clienteId") ?? throw new ArgumentException("Elija el cliente.");
-                var cid0 = ClienteErp(cid);
-                var cuenta = await ApiMuebleriaAsync(HttpMethod.Get, "clientes/" + cid0 + "/cuenta");
+                var erpId = ClienteErp(cid);
+                var cuenta = await ApiMuebleriaAsync(HttpMethod.Get, "clientes/" + erpId + "/cuenta");
                 GuardarCuenta(cuenta);
                 return await ImprimirMuebleriaAsync(TicketsMuebleria.EstadoCuenta(
                     cuenta, ventas.Config(), mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, AnchoMuebleria()));
@@ -94,19 +94,19 @@ internal sealed partial class ControladorPos
                 var turno = ventas.TurnoAbierto()
                     ?? throw new InvalidOperationException("Abra un turno para separar.");
                 var apiSep = ApiRequerida();
-                var pD = JsonSerializer.Deserialize<SolicitudPantalla>(d.GetRawText(), Json)!;
-                if (!Guid.TryParse(pD.Uuid, out var uuidSep)) throw new ArgumentException("Falta el identificador del separado.");
-                if (pD.ClienteId is not { } cidSep) throw new ArgumentException("Un separado necesita el cliente.");
-                if (pD.Lineas.Count == 0) throw new ArgumentException("No hay productos que separar.");
+                var s = JsonSerializer.Deserialize<SolicitudPantalla>(d.GetRawText(), Json)!;
+                if (!Guid.TryParse(s.Uuid, out var uuidSep)) throw new ArgumentException("Falta el identificador del separado.");
+                if (s.ClienteId is not { } cidSep) throw new ArgumentException("Un separado necesita el cliente.");
+                if (s.Lineas.Count == 0) throw new ArgumentException("No hay productos que separar.");
                 // Layaways use list prices only. Any line on offer, or any global or per-line
                 // discount, is rejected before quoting.
-                if (pD.Lineas.Any(l => l.EnOferta)) throw new ArgumentException("El separado se hace con los precios de lista.");
-                if (pD.DescuentoGlobalPct > 0 || pD.Lineas.Any(l => l.DescuentoPct > 0))
+                if (s.Lineas.Any(l => l.EnOferta)) throw new ArgumentException("El separado se hace con los precios de lista.");
+                if (s.DescuentoGlobalPct > 0 || s.Lineas.Any(l => l.DescuentoPct > 0))
                     throw new ArgumentException("El separado se hace sin descuentos. Quite el descuento o véndalo al contado.");
                 var erpIdSep = ClienteErp(cidSep);
                 // The quote passes 0 as the global discount, which matches the rejection of
                 // discounts above.
-                var (totalesSep, _) = ventas.Cotizar([.. Lineas(pD)], 0, cidSep, (string?)pD.Tipo);
+                var (totalesSep, _) = ventas.Cotizar([.. Lineas(s)], 0, cidSep, (string?)s.Tipo);
                 var abono = CalculoVenta.R2(CampoDecimal(d, "abono"));
                 // A deposit of zero or less means no deposit. formaAbono stays null, no payment
                 // method is required, and the body sends abono as null.
@@ -120,12 +120,12 @@ internal sealed partial class ControladorPos
                 var vendedorSep = Vendedor(CampoEntero(d, "vendedorId"));
                 // The movement id is generated fresh on every call. The deposit's own id comes
                 // from the payload as abonoUuid.
-                var uuidAbonoSep = Guid.NewGuid().ToString();
+                var uuidMovimientoSep = Guid.NewGuid().ToString();
                 var venceSep = CampoTexto(d, "vence");
                 await SubirPendientesAsync(apiSep);
                 var creadoSep = await apiSep.MuebleriaAsync(HttpMethod.Post, "separados", new
                 {
-                    uuid = pD.Uuid,
+                    uuid = s.Uuid,
                     cliente_id = erpIdSep,
                     total = totalesSep.Total,
                     user_id = (long)cajero.Id,
@@ -141,7 +141,7 @@ internal sealed partial class ControladorPos
                     {
                         uuid = Uuid(d, "abonoUuid"), monto = abono,
                         forma_pago_id = formaAbono!.Id, referencia = NullSiVacio(CampoTexto(d, "referencia")),
-                        turno_uuid = turno!.Uuid, movimiento_uuid = uuidAbonoSep,
+                        turno_uuid = turno!.Uuid, movimiento_uuid = uuidMovimientoSep,
                     } : null,
                 });
                 var nSep = CampoTextoONulo(CampoObjeto(creadoSep, "separado"), "numero");
@@ -156,13 +156,13 @@ internal sealed partial class ControladorPos
                 var turno = ventas.TurnoAbierto()
                     ?? throw new InvalidOperationException("Abra un turno para cobrar.");
                 var apiAb = ApiRequerida();
-                var aId = Uuid(d, "uuid");
+                var idSep = Uuid(d, "uuid");
                 var monto = CalculoVenta.R2(CampoDecimal(d, "monto"));
                 // The amount is checked after rounding, so it must still be positive once rounded.
                 if (monto <= 0) throw new ArgumentException("Indique cuánto abona.");
                 var forma = FormaAbono(CampoEntero(d, "formaPagoId"));
                 await SubirPendientesAsync(apiAb);
-                var cobrado = await apiAb.MuebleriaAsync(HttpMethod.Post, $"separados/{aId}/abonos", new
+                var cobrado = await apiAb.MuebleriaAsync(HttpMethod.Post, $"separados/{idSep}/abonos", new
                 {
                     uuid = Uuid(d, "abonoUuid"), monto, forma_pago_id = forma.Id,
                     referencia = NullSiVacio(CampoTexto(d, "referencia")), turno_uuid = turno!.Uuid,
@@ -194,29 +194,29 @@ internal sealed partial class ControladorPos
                 if (!_separadosCargados.TryGetValue(idSep, out var sepActual)) sepActual = default;
                 // Supervisor authorization is taken before anything is sent. If it throws, nothing
                 // is cancelled on the server.
-                var (idSupervisor, claveSupervisor) = Autorizacion(
+                var (idSupervisor, nombreSupervisor) = Autorizacion(
                     AccionDevolucion, d, "Cancelar un separado requiere la autorización de un supervisor.");
                 // One id serves as the server's movimiento_uuid and as the local cash-out record
                 // in EfectivoYaSubido, so both sides refer to the same refund. It is only sent
                 // when cash is returned.
-                var evento = Guid.NewGuid().ToString();
+                var uuidMovimiento = Guid.NewGuid().ToString();
                 await SubirPendientesAsync(apiCan);
                 var cancelado = await apiCan.MuebleriaAsync(HttpMethod.Post, $"separados/{idSep}/cancelar", new
                 {
                     devolver, motivo, turno_uuid = turnoDevolucion?.Uuid,
-                    movimiento_uuid = devolver > 0 ? evento : null, user_id = (long)cajero.Id,
+                    movimiento_uuid = devolver > 0 ? uuidMovimiento : null, user_id = (long)cajero.Id,
                 });
-                var sep0 = CampoObjeto(cancelado, "separado");
-                var numSep = CampoTextoONulo(sep0, "numero") ?? CampoTextoONulo(sepActual, "numero") ?? "";
+                var separado = CampoObjeto(cancelado, "separado");
+                var numSep = CampoTextoONulo(separado, "numero") ?? CampoTextoONulo(sepActual, "numero") ?? "";
                 if (devolver > 0)
-                    EfectivoYaSubido(evento, "EGRESO", devolver,
-                        $"Devolución separado {numSep} · {CampoTextoONulo(sep0, "cliente")}", (long)cajero.Id);
-                RegistrarAutorizacion(AccionDevolucion, cajero, idSupervisor, claveSupervisor, numSep,
+                    EfectivoYaSubido(uuidMovimiento, "EGRESO", devolver,
+                        $"Devolución separado {numSep} · {CampoTextoONulo(separado, "cliente")}", (long)cajero.Id);
+                RegistrarAutorizacion(AccionDevolucion, cajero, idSupervisor, nombreSupervisor, numSep,
                     $"Separado cancelado · devuelto RD$ {devolver:N2} · {motivo}");
                 // The layaway is dropped from the cache only after the server cancel and the local
                 // records succeed. If any of those throws, it stays cached.
                 _separadosCargados.Remove(idSep);
-                var ticketCan = TicketsMuebleria.Cancelacion(sep0, devolver, motivo, claveSupervisor,
+                var ticketCan = TicketsMuebleria.Cancelacion(separado, devolver, motivo, nombreSupervisor,
                     ventas.Config(), mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, AnchoMuebleria());
                 var impresionCan = await ImprimirMuebleriaAsync(ticketCan);
                 // The drawer opens only for a cash refund with the drawer enabled. The task is not
@@ -306,7 +306,7 @@ internal sealed partial class ControladorPos
                 var apiEnvio = ApiRequerida();
                 // The supervisor check runs before the lines are read, so an unauthorized send
                 // fails before any other validation.
-                var (idSalida, claveSalida) = PermisoInventario(d, "inv_salida",
+                var (idSalida, nombreSalida) = PermisoInventario(d, "inv_salida",
                     "Enviar mercancía a otra tienda requiere un supervisor.");
                 // Lines without a numeric producto_id above 0 or a quantity above 0 are dropped.
                 // If nothing remains, the send is rejected.
@@ -347,7 +347,7 @@ internal sealed partial class ControladorPos
             {
                 var cajero = Requerir();
                 Mueb();
-                // Only the supervisor id is kept. The key returned with it is not used here.
+                // Only the supervisor id is kept. The name returned with it is not used here.
                 var idEntrada = PermisoInventario(d, "inv_entrada",
                     "Recibir mercancía de otra tienda requiere un supervisor.").Item1;
                 var idTras = Uuid(d, "uuid");
