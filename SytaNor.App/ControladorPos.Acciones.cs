@@ -235,7 +235,7 @@ internal sealed partial class ControladorPos
                 // object, and only when imprimir is literally true.
                 if (id == null && r.TryGetProperty("ajuste", out var ajuste) && ajuste.ValueKind == JsonValueKind.Object
                     && d.TryGetProperty("imprimir", out var imprimir) && imprimir.ValueKind == JsonValueKind.True)
-                    return new { r, impresion = (object?)await ImprimirAjusteAsync(ajuste, cajero.Nombre, false) };
+                    return new { r, impresion = await ImprimirAjusteAsync(ajuste, cajero.Nombre, false) };
                 return new { r, impresion = (object?)null };
             }
             case "invCrearUnidad":
@@ -824,11 +824,11 @@ internal sealed partial class ControladorPos
                 // the same cashier. For example, 20% approved and then 15% reuses it, while 25%
                 // asks again.
                 if (_descuentos.TryGetValue(s.Uuid, out var previo) && previo.Item4 == cajero.Id && pct <= previo.Item1)
-                    return new { pct, supervisor = (string?)previo.Item3 };
+                    return new { pct, supervisor = previo.Item3 };
                 var (supId, supNombre) = Autorizacion(AccionDescuento, d,
                     $"Un descuento de {pct:0.##}% supera el máximo del cajero ({tope:0.##}%). Requiere un supervisor.");
                 _descuentos[s.Uuid] = (pct, supId, supNombre, cajero.Id);
-                return new { pct, supervisor = (string?)supNombre };
+                return new { pct, supervisor = supNombre };
             }
             case "cambiarPrecio":
             {
@@ -853,7 +853,7 @@ internal sealed partial class ControladorPos
                 // The approval is keyed by product and price, so the sale can match a line at
                 // exactly this price. The original price is kept for the log.
                 _precios[(productoId, precio)] = (supId, supNombre, original);
-                return new { precio, original, supervisor = (string?)supNombre };
+                return new { precio, original, supervisor = supNombre };
             }
             case "vender":
             {

@@ -66,7 +66,7 @@ internal sealed partial class ControladorPos
                 var cuenta = await ApiMuebleriaAsync(HttpMethod.Get, "clientes/" + erpId + "/cuenta");
                 GuardarCuenta(cuenta);
                 return await ImprimirMuebleriaAsync(TicketsMuebleria.EstadoCuenta(
-                    cuenta, ventas.Config(), mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, AnchoMuebleria()));
+                    cuenta, ventas.Config(), mue.Tienda(mue.AlmacenId), cajero.Nombre, AnchoMuebleria()));
             }
 
             case "mImprimirPlan":
@@ -81,8 +81,8 @@ internal sealed partial class ControladorPos
                 var cfg = ventas.Config();
                 var ancho = AnchoMuebleria();
                 // The same plan prints twice, as a customer copy and a store copy.
-                return await ImprimirMuebleriaAsync(TicketsMuebleria.Plan(impreso, cfg, mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, "COPIA DEL CLIENTE", ancho),
-                    TicketsMuebleria.Plan(impreso, cfg, mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, "COPIA DE LA TIENDA", ancho));
+                return await ImprimirMuebleriaAsync(TicketsMuebleria.Plan(impreso, cfg, mue.Tienda(mue.AlmacenId), cajero.Nombre, "COPIA DEL CLIENTE", ancho),
+                    TicketsMuebleria.Plan(impreso, cfg, mue.Tienda(mue.AlmacenId), cajero.Nombre, "COPIA DE LA TIENDA", ancho));
             }
 
             case "mVender": return await VenderMuebleriaAsync(d);
@@ -106,7 +106,7 @@ internal sealed partial class ControladorPos
                 var erpIdSep = ClienteErp(cidSep);
                 // The quote passes 0 as the global discount, which matches the rejection of
                 // discounts above.
-                var (totalesSep, _) = ventas.Cotizar([.. Lineas(s)], 0, cidSep, (string?)s.Tipo);
+                var (totalesSep, _) = ventas.Cotizar(Lineas(s), 0, cidSep, s.Tipo);
                 var abono = CalculoVenta.R2(CampoDecimal(d, "abono"));
                 // A deposit of zero or less means no deposit. formaAbono stays null, no payment
                 // method is required, and the body sends abono as null.
@@ -128,9 +128,9 @@ internal sealed partial class ControladorPos
                     uuid = s.Uuid,
                     cliente_id = erpIdSep,
                     total = totalesSep.Total,
-                    user_id = (long)cajero.Id,
+                    user_id = cajero.Id,
                     vendedor_id = vendedorSep,
-                    vence = venceSep.Length == 10 ? venceSep : (string?)null,
+                    vence = venceSep.Length == 10 ? venceSep : null,
                     nota = NullSiVacio(CampoTexto(d, "nota")),
                     lineas = totalesSep.Lineas.Select(l => new
                     {
@@ -166,7 +166,7 @@ internal sealed partial class ControladorPos
                 {
                     uuid = Uuid(d, "abonoUuid"), monto, forma_pago_id = forma.Id,
                     referencia = NullSiVacio(CampoTexto(d, "referencia")), turno_uuid = turno!.Uuid,
-                    movimiento_uuid = Guid.NewGuid().ToString(), user_id = (long)cajero.Id,
+                    movimiento_uuid = Guid.NewGuid().ToString(), user_id = cajero.Id,
                 });
                 Registro.Info("Mueblería", $"Abono {monto:N2} al separado {CampoTextoONulo(CampoObjeto(cobrado, "separado"), "numero")} por {cajero.Nombre}");
                 return await TrasAbonoAsync(cobrado, forma, cajero, mue);
@@ -204,20 +204,20 @@ internal sealed partial class ControladorPos
                 var cancelado = await apiCan.MuebleriaAsync(HttpMethod.Post, $"separados/{idSep}/cancelar", new
                 {
                     devolver, motivo, turno_uuid = turnoDevolucion?.Uuid,
-                    movimiento_uuid = devolver > 0 ? uuidMovimiento : null, user_id = (long)cajero.Id,
+                    movimiento_uuid = devolver > 0 ? uuidMovimiento : null, user_id = cajero.Id,
                 });
                 var separado = CampoObjeto(cancelado, "separado");
                 var numSep = CampoTextoONulo(separado, "numero") ?? CampoTextoONulo(sepActual, "numero") ?? "";
                 if (devolver > 0)
                     EfectivoYaSubido(uuidMovimiento, "EGRESO", devolver,
-                        $"Devolución separado {numSep} · {CampoTextoONulo(separado, "cliente")}", (long)cajero.Id);
+                        $"Devolución separado {numSep} · {CampoTextoONulo(separado, "cliente")}", cajero.Id);
                 RegistrarAutorizacion(AccionDevolucion, cajero, idSupervisor, nombreSupervisor, numSep,
                     $"Separado cancelado · devuelto RD$ {devolver:N2} · {motivo}");
                 // The layaway is dropped from the cache only after the server cancel and the local
                 // records succeed. If any of those throws, it stays cached.
                 _separadosCargados.Remove(idSep);
                 var ticketCan = TicketsMuebleria.Cancelacion(separado, devolver, motivo, nombreSupervisor,
-                    ventas.Config(), mue.Tienda(mue.AlmacenId), (string)cajero.Nombre, AnchoMuebleria());
+                    ventas.Config(), mue.Tienda(mue.AlmacenId), cajero.Nombre, AnchoMuebleria());
                 var impresionCan = await ImprimirMuebleriaAsync(ticketCan);
                 // The drawer opens only for a cash refund with the drawer enabled. The task is not
                 // awaited, so the print result is returned without waiting for the drawer.
@@ -233,7 +233,7 @@ internal sealed partial class ControladorPos
                 var solicitud = EntregaValida(CampoObjeto(d, "entrega"));
                 // user_id is set after validation and overwrites any user_id in the delivery
                 // payload.
-                solicitud["user_id"] = (long)cajero.Id;
+                solicitud["user_id"] = cajero.Id;
                 return await ApiMuebleriaAsync(HttpMethod.Post, $"separados/{idSep}/entrega", solicitud);
             }
 
@@ -276,7 +276,7 @@ internal sealed partial class ControladorPos
                     chofer = NullSiVacio(CampoTexto(d, "chofer")),
                     motivo = NullSiVacio(CampoTexto(d, "motivo")),
                     fecha = fecha?.Length == 10 ? fecha : null,
-                    user_id = (long)cajero.Id,
+                    user_id = cajero.Id,
                 });
                 Registro.Info("Mueblería", $"Entrega {CampoTextoONulo(ent, "numero")} → {estado} ({cajero.Nombre})");
                 return ent;
@@ -290,8 +290,8 @@ internal sealed partial class ControladorPos
                 if (ent.ValueKind != JsonValueKind.Object) throw new ArgumentException("No hay entrega que imprimir.");
                 var cfg = ventas.Config();
                 var ancho = AnchoMuebleria();
-                return await ImprimirMuebleriaAsync(TicketsMuebleria.Conduce(ent, cfg, (string)cajero.Nombre, "COPIA DEL CLIENTE", ancho),
-                    TicketsMuebleria.Conduce(ent, cfg, (string)cajero.Nombre, "COPIA DE LA TIENDA · FIRMADA", ancho));
+                return await ImprimirMuebleriaAsync(TicketsMuebleria.Conduce(ent, cfg, cajero.Nombre, "COPIA DEL CLIENTE", ancho),
+                    TicketsMuebleria.Conduce(ent, cfg, cajero.Nombre, "COPIA DE LA TIENDA · FIRMADA", ancho));
             }
 
             case "mTraslados":
@@ -327,7 +327,7 @@ internal sealed partial class ControladorPos
                     almacen_destino_id = CampoEntero(d, "destinoId") ?? 0,
                     lineas,
                     nota = NullSiVacio(CampoTexto(d, "nota")),
-                    user_id = (long)cajero.Id,
+                    user_id = cajero.Id,
                     autorizado_por = idSalida,
                 });
                 Registro.Info("Mueblería", $"Traslado {CampoTextoONulo(envio, "numero")} enviado por {cajero.Nombre}");
@@ -337,8 +337,8 @@ internal sealed partial class ControladorPos
                 var anchoE = AnchoMuebleria();
                 // Both tickets print as not received. One travels with the goods and one stays at
                 // the store.
-                var ticketE = TicketsMuebleria.Traslado(envio, cfgE, (string)cajero.Nombre, false, "VA CON LA MERCANCIA", anchoE);
-                var copiaE = TicketsMuebleria.Traslado(envio, cfgE, (string)cajero.Nombre, false, "COPIA DE LA TIENDA", anchoE);
+                var ticketE = TicketsMuebleria.Traslado(envio, cfgE, cajero.Nombre, false, "VA CON LA MERCANCIA", anchoE);
+                var copiaE = TicketsMuebleria.Traslado(envio, cfgE, cajero.Nombre, false, "COPIA DE LA TIENDA", anchoE);
                 var impresionE = await ImprimirMuebleriaAsync(ticketE, copiaE);
                 return new { traslado = envio, impresion = impresionE };
             }
@@ -367,14 +367,14 @@ internal sealed partial class ControladorPos
                 {
                     lineas,
                     nota = NullSiVacio(CampoTexto(d, "nota")),
-                    user_id = (long)cajero.Id,
+                    user_id = cajero.Id,
                     autorizado_por = idEntrada,
                 });
                 Registro.Info("Mueblería", $"Traslado {CampoTextoONulo(recibido, "numero")} recibido por {cajero.Nombre}");
                 ActualizarCatalogoEnSilencio();
                 var cfgR = ventas.Config();
                 var anchoR = AnchoMuebleria();
-                var tickRecibido = TicketsMuebleria.Traslado(recibido, cfgR, (string)cajero.Nombre, true, null, anchoR);
+                var tickRecibido = TicketsMuebleria.Traslado(recibido, cfgR, cajero.Nombre, true, null, anchoR);
                 var impresionR = await ImprimirMuebleriaAsync(tickRecibido);
                 return new { traslado = recibido, impresion = impresionR };
             }
@@ -386,7 +386,7 @@ internal sealed partial class ControladorPos
                 var tras = CampoObjeto(d, "traslado");
                 if (tras.ValueKind != JsonValueKind.Object) throw new ArgumentException("No hay traslado que imprimir.");
                 // Reprints show the received layout only when the transfer's estado is "RECIBIDO".
-                return await ImprimirMuebleriaAsync(TicketsMuebleria.Traslado(tras, ventas.Config(), (string)cajero.Nombre,
+                return await ImprimirMuebleriaAsync(TicketsMuebleria.Traslado(tras, ventas.Config(), cajero.Nombre,
                     CampoTextoONulo(tras, "estado") == "RECIBIDO", "COPIA", AnchoMuebleria()));
             }
 
