@@ -152,7 +152,7 @@ internal sealed partial class ControladorPos
                 // that supervisor. The grant is tied to this cashier's id and has its own
                 // duration.
                 if (pantalla == "inventario")
-                    _permisosInventario["*"] = (supId, supNombre, cajero.Id, DateTimeOffset.Now + DuracionPermisoInventario);
+                    _permisosInventario[TodoElInventario] = (supId, supNombre, cajero.Id, DateTimeOffset.Now + DuracionPermisoInventario);
                 Registro.Info("Supervisor", $"{supNombre} autorizó a {cajero.Nombre}: {nombre}");
                 return new { supervisor = supNombre };
             }
@@ -318,7 +318,7 @@ internal sealed partial class ControladorPos
                     ?? throw new ArgumentException("Elija la forma de pago.");
                 // Code "04" is credit, so a debt cannot be paid with more credit. Code "01" is
                 // treated as cash, both here and in the drawer check after a sale.
-                if (forma.Codigo == "04")
+                if (forma.Codigo == DistribucionPagos.Credito)
                     throw new ArgumentException("No se puede cobrar a crédito.");
                 await SubirPendientesAsync(api);
                 var cobro = await api.CobrarAsync(new
@@ -335,7 +335,7 @@ internal sealed partial class ControladorPos
                 // Only cash collections go into the drawer. The request already carried
                 // movimiento_uuid, so the local movement is stored as already uploaded, under the
                 // uuid the server returns or the one sent.
-                if (forma.Codigo == "01" && cobro.Total > 0)
+                if (forma.Codigo == DistribucionPagos.Efectivo && cobro.Total > 0)
                 {
                     var movimiento = new MovimientoCaja(cobro.Movimiento?.Uuid ?? s.MovimientoUuid, turno.Uuid, "INGRESO", cobro.Total,
                         "Cobro CxC " + cobro.Recibo + (cobro.Cliente == null ? "" : " · " + cobro.Cliente.Nombre), cajero.Id, DateTimeOffset.Now);
@@ -344,7 +344,7 @@ internal sealed partial class ControladorPos
                 var impresion = await ImprimirReporteAsync(Tickets.Recibo(cobro, vs.Config(), cajero.Nombre, forma.Descripcion, false));
                 // The receipt prints first. The drawer opening is started without being awaited,
                 // so its outcome is not seen here.
-                if (forma.Codigo == "01" && cobro.Total > 0 && GavetaActiva())
+                if (forma.Codigo == DistribucionPagos.Efectivo && cobro.Total > 0 && GavetaActiva())
                     AbrirGavetaEnSilencioAsync();
                 return new { cobro, impresion };
             }
@@ -900,7 +900,7 @@ internal sealed partial class ControladorPos
                 var impresion = d.TryGetProperty("imprimir", out var imprimir) && imprimir.ValueKind == JsonValueKind.False
                     ? new { ok = true, omitida = true, mensaje = (string?)null }
                     : await ImprimirAsync(venta, cajero.Nombre, false);
-                var efectivo = vs.FormasPago().Where(f => f.Codigo == "01").Select(f => f.Id).ToHashSet();
+                var efectivo = vs.FormasPago().Where(f => f.Codigo == DistribucionPagos.Efectivo).Select(f => f.Id).ToHashSet();
                 // The drawer opens only when some cash payment is above zero.
                 if (GavetaActiva() && (s.Pagos ?? new Dictionary<long, decimal>()).Any(p => efectivo.Contains(p.Key) && p.Value > 0))
                     AbrirGavetaEnSilencioAsync();

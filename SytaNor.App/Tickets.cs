@@ -111,7 +111,7 @@ internal static class Tickets
         var descPorId = formas.ToDictionary(f => f.Id, f => f.Descripcion);
         // This is null when no payment method has code "01". In that case no payment row absorbs
         // the change.
-        var cuentaId = formas.FirstOrDefault(f => f.Codigo == "01")?.Id;
+        var cuentaId = formas.FirstOrDefault(f => f.Codigo == DistribucionPagos.Efectivo)?.Id;
 
         var vuelto = v.Pagos.Cambio;
         // Each stored payment normally prints as one row. When the card entries for that method
