@@ -73,25 +73,25 @@ internal static class TicketsMuebleria
     /// <summary>El plan de pagos de una factura, con la razón y la tasa de mora de la tienda.</summary>
     public static PlanImpreso PlanDeErp(JsonElement p, string cliente, ControladorPos.ConfigMueb cfg)
     {
-        var f = O(p, "factura");
+        var f = CampoObjeto(p, "factura");
         // A missing or non-array cuotas gives an empty plan. A fecha that does not parse prints
         // today's date, and missing numbers read as 0.
-        var cuotas = O(p, "cuotas").ValueKind == JsonValueKind.Array
-            ? O(p, "cuotas").EnumerateArray().Select(q => new CuotaImpresa(
-                (int)N(q, "numero"),
-                DateOnly.TryParse(S(q, "fecha"), CultureInfo.InvariantCulture, out var di) ? di : DateOnly.FromDateTime(DateTime.Today),
-                N(q, "monto"), S(q, "estado"), N(q, "pagado"))).ToList()
+        var cuotas = CampoObjeto(p, "cuotas").ValueKind == JsonValueKind.Array
+            ? CampoObjeto(p, "cuotas").EnumerateArray().Select(q => new CuotaImpresa(
+                (int)CampoNumero(q, "numero"),
+                DateOnly.TryParse(CampoTextoONulo(q, "fecha"), CultureInfo.InvariantCulture, out var di) ? di : DateOnly.FromDateTime(DateTime.Today),
+                CampoNumero(q, "monto"), CampoTextoONulo(q, "estado"), CampoNumero(q, "pagado"))).ToList()
             : new List<CuotaImpresa>();
-        var total = N(p, "total");
-        var inicial = N(p, "inicial");
+        var total = CampoNumero(p, "total");
+        var inicial = CampoNumero(p, "inicial");
         // Financiado is recomputed as total minus inicial rather than read from the data. Cedula
         // is always null from here, and an invoice date that does not parse becomes now.
         return new PlanImpreso(
-            S(f, "numero") ?? "", S(f, "encf"),
-            DateTimeOffset.TryParse(S(f, "fecha"), CultureInfo.InvariantCulture,
+            CampoTextoONulo(f, "numero") ?? "", CampoTextoONulo(f, "encf"),
+            DateTimeOffset.TryParse(CampoTextoONulo(f, "fecha"), CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeLocal, out var df) ? df : DateTimeOffset.Now, cliente, null,
             total, inicial, R2(total - inicial),
-            S(p, "frecuencia") ?? "", cfg.MoraPct, cfg.DiasGracia, cuotas, S(p, "productos"));
+            CampoTextoONulo(p, "frecuencia") ?? "", cfg.MoraPct, cfg.DiasGracia, cuotas, CampoTextoONulo(p, "productos"));
     }
 
     /// <summary>Lo que se le entrega al cliente cuando compra a plazo: qué llevó, un total y las
@@ -115,14 +115,14 @@ internal static class TicketsMuebleria
         if (!string.IsNullOrWhiteSpace(p.Cedula)) b.Add(Campo("Cédula/RNC", p.Cedula!));
         if (!string.IsNullOrWhiteSpace(p.Productos)) b.Add(Texto("Artículos: " + p.Productos!));
         b.Add(Linea());
-        b.Add(Texto(Fila("Total de la compra", M(p.Total), ancho)));
-        b.Add(Texto(Fila("Inicial pagado", M(p.Inicial), ancho)));
-        b.Add(Texto(Fila("Financiado", M(p.Financiado), ancho), true));
+        b.Add(Texto(Fila("Total de la compra", Monto(p.Total), ancho)));
+        b.Add(Texto(Fila("Inicial pagado", Monto(p.Inicial), ancho)));
+        b.Add(Texto(Fila("Financiado", Monto(p.Financiado), ancho), true));
         // Las cuotas que no están pagadas: de ellas sale lo que todavía debe.
         var debe = p.Cuotas.Where(q => q.Estado != "PAGADA").ToList();
         // Shows the first instalment's amount, though the last one can differ by the rounding
         // cents; an empty plan shows 0.
-        b.Add(Texto($"{Frecuencia(p.Frecuencia)}: {p.Cuotas.Count} cuotas de RD$ {M(p.Cuotas.FirstOrDefault()?.Monto ?? 0)}"));
+        b.Add(Texto($"{Frecuencia(p.Frecuencia)}: {p.Cuotas.Count} cuotas de RD$ {Monto(p.Cuotas.FirstOrDefault()?.Monto ?? 0)}"));
         b.Add(Linea());
         // Paper 60 characters or wider gets the state column.
         b.Add(Texto(ancho >= 60 ? Fila(" No.  Fecha          Estado", "Monto", ancho) : Fila(" No. Fecha", "Monto", ancho), true));
@@ -131,12 +131,12 @@ internal static class TicketsMuebleria
             var fila = $"{c.Numero,3}  {c.Fecha.ToString("dd/MM/yyyy", Rd)}";
             // On narrow paper the state is cut to four letters, so ATRASADA prints as ATRA.
             if (c.Estado is not null) fila += ancho >= 60 ? "     " + Estado(c.Estado) : " " + Estado(c.Estado)[..Math.Min(4, Estado(c.Estado).Length)];
-            b.Add(Texto(Fila(fila, M(c.Monto), ancho)));
+            b.Add(Texto(Fila(fila, Monto(c.Monto), ancho)));
         }
         // Los totales de lo que TODAVÍA debe: con el total del plan se lo lleva a casa y no sabe
         // cuánto falta hasta que ya va atrasado.
         if (p.Cuotas.Any(q => q.Estado is not null))
-            b.Add(Texto(Fila("Pendiente", M(debe.Sum(q => q.Monto - q.Pagado)), ancho), true));
+            b.Add(Texto(Fila("Pendiente", Monto(debe.Sum(q => q.Monto - q.Pagado)), ancho), true));
         b.Add(Linea());
         if (p.MoraPct > 0)
             b.Add(Texto($"Cada cuota atrasada más de {p.DiasGracia} día(s) lleva un cargo por mora de {p.MoraPct.ToString("0.##", Rd)}% de la cuota."));
@@ -155,31 +155,31 @@ internal static class TicketsMuebleria
     {
         var b = Encabezado(boot, tienda, "RECIBO DE ABONO · SEPARADO");
         b.Add(new LayoutBlock { type = "subheader", value = "*** NO ES FACTURA ***", bold = true });
-        // S returns null for missing or blank text; the ! only quiets the compiler, and Campo
+        // CampoTextoONulo returns null for missing or blank text; the ! only quiets the compiler, and Campo
         // prints an empty value.
-        b.Add(Campo("Recibo", S(a, "numero")!));
-        b.Add(Campo("Separado", S(s, "numero")!));
+        b.Add(Campo("Recibo", CampoTextoONulo(a, "numero")!));
+        b.Add(Campo("Separado", CampoTextoONulo(s, "numero")!));
         // This is the printing time on this machine, not the time the payment was recorded.
         b.Add(Campo("Fecha", DateTime.Now.ToString("dd/MM/yyyy HH:mm", Rd)));
-        b.Add(Campo("Cliente", S(s, "cliente")!));
+        b.Add(Campo("Cliente", CampoTextoONulo(s, "cliente")!));
         b.Add(Campo("Cajero", cajero));
         b.Add(Linea());
 
         foreach (var l in Lista(s, "lineas"))
-            b.Add(Texto(Cant(N(l, "cantidad")) + " x " + S(l, "descripcion")!));
+            b.Add(Texto(Cant(CampoNumero(l, "cantidad")) + " x " + CampoTextoONulo(l, "descripcion")!));
         b.Add(Linea());
-        b.Add(Texto(Fila("Total del separado", M(N(s, "total")), ancho)));
-        b.Add(Texto(Fila("Este abono", M(N(a, "monto")), ancho), true));
-        b.Add(Texto(Fila("Abonado hasta hoy", M(N(s, "abonado")), ancho)));
-        b.Add(Texto(Fila("FALTA", M(N(s, "falta")), ancho), true));
+        b.Add(Texto(Fila("Total del separado", Monto(CampoNumero(s, "total")), ancho)));
+        b.Add(Texto(Fila("Este abono", Monto(CampoNumero(a, "monto")), ancho), true));
+        b.Add(Texto(Fila("Abonado hasta hoy", Monto(CampoNumero(s, "abonado")), ancho)));
+        b.Add(Texto(Fila("FALTA", Monto(CampoNumero(s, "falta")), ancho), true));
         b.Add(Campo("Forma de pago", forma));
-        var vence = Fecha(S(s, "vence"));
+        var vence = Fecha(CampoTextoONulo(s, "vence"));
         if (vence is not null) b.Add(Campo("Completar antes del", vence));
         b.Add(Linea());
         b.Add(Texto("La factura se emite cuando complete el pago. La mercancía se entrega facturada."));
         Firmas(b, "Recibido por");
         // The report total is this payment, not the layaway total.
-        return Reporte("RECIBO DE ABONO", boot, cajero, N(a, "monto"), b);
+        return Reporte("RECIBO DE ABONO", boot, cajero, CampoNumero(a, "monto"), b);
     }
 
     public static ReporteGeneral Cancelacion(JsonElement s, decimal devuelto, string? motivo, string? supervisor,
@@ -187,14 +187,14 @@ internal static class TicketsMuebleria
     {
         var b = Encabezado(boot, tienda, "CANCELACION DE SEPARADO");
         b.Add(new LayoutBlock { type = "subheader", value = "*** NO ES FACTURA ***", bold = true });
-        b.Add(Campo("Separado", S(s, "numero")!));
+        b.Add(Campo("Separado", CampoTextoONulo(s, "numero")!));
         b.Add(Campo("Fecha", DateTime.Now.ToString("dd/MM/yyyy HH:mm", Rd)));
-        b.Add(Campo("Cliente", S(s, "cliente")!));
+        b.Add(Campo("Cliente", CampoTextoONulo(s, "cliente")!));
         b.Add(Linea());
-        b.Add(Texto(Fila("Total del separado", M(N(s, "total")), ancho)));
-        b.Add(Texto(Fila("Devuelto en efectivo", M(devuelto), ancho), true));
+        b.Add(Texto(Fila("Total del separado", Monto(CampoNumero(s, "total")), ancho)));
+        b.Add(Texto(Fila("Devuelto en efectivo", Monto(devuelto), ancho), true));
         // What was paid in, less the cash returned.
-        b.Add(Texto(Fila("Queda a favor / retenido", M(N(s, "abonado") - devuelto), ancho)));
+        b.Add(Texto(Fila("Queda a favor / retenido", Monto(CampoNumero(s, "abonado") - devuelto), ancho)));
         b.Add(Campo("Motivo", motivo!));
         b.Add(Campo("Autorizó", supervisor!));
         b.Add(Campo("Cajero", cajero));
@@ -210,45 +210,45 @@ internal static class TicketsMuebleria
         // El conduce se arma en la tienda donde se vende y sale de la bodega: sus líneas de
         // dirección son la bodega, así el chofer sabe de dónde carga. Si la bodega no tiene datos
         // capturados, cae a los de la empresa.
-        var sale = O(e, "sale_de");
+        var sale = CampoObjeto(e, "sale_de");
         // The warehouse is passed as a store so Encabezado prints its address and phone, each
         // falling back to the company's. A missing id reads as 0.
-        var puenteBodega = new ControladorPos.TiendaMueb((long)N(sale, "id"), S(sale, "nombre")!,
-            S(sale, "direccion"), S(sale, "telefono"));
+        var puenteBodega = new ControladorPos.TiendaMueb((long)CampoNumero(sale, "id"), CampoTextoONulo(sale, "nombre")!,
+            CampoTextoONulo(sale, "direccion"), CampoTextoONulo(sale, "telefono"));
         var b = Encabezado(boot, puenteBodega, "CONDUCE DE ENTREGA");
-        b.Add(Campo("Conduce", S(e, "numero")!));
-        var f = O(e, "factura");
+        b.Add(Campo("Conduce", CampoTextoONulo(e, "numero")!));
+        var f = CampoObjeto(e, "factura");
         if (f.ValueKind == JsonValueKind.Object)
-            b.Add(Campo("Factura", string.Join(" · ", new[] { S(f, "numero"), S(f, "encf") }.Where(x => !string.IsNullOrWhiteSpace(x)))));
-        var sep = O(e, "separado");
+            b.Add(Campo("Factura", string.Join(" · ", new[] { CampoTextoONulo(f, "numero"), CampoTextoONulo(f, "encf") }.Where(x => !string.IsNullOrWhiteSpace(x)))));
+        var sep = CampoObjeto(e, "separado");
         if (sep.ValueKind == JsonValueKind.Object)
-            b.Add(Campo("Separado", S(sep, "numero")!));
+            b.Add(Campo("Separado", CampoTextoONulo(sep, "numero")!));
         // A missing date leaves only " · " and the time slot. Any slot other than MANANA or TARDE,
         // or none, prints "a cualquier hora".
-        b.Add(Campo("Entregar el", Fecha(S(e, "fecha"), false) + " · " + Tanda(S(e, "tanda")!)));
-        var vendio = S(e, "vendio");
+        b.Add(Campo("Entregar el", Fecha(CampoTextoONulo(e, "fecha"), false) + " · " + Tanda(CampoTextoONulo(e, "tanda")!)));
+        var vendio = CampoTextoONulo(e, "vendio");
         // Shown only when the selling store's name differs from the warehouse's.
         if (vendio is not null && vendio != puenteBodega.Nombre) b.Add(Campo("Vendido en", vendio));
         b.Add(Linea());
 
-        var cliente = O(e, "cliente");
-        b.Add(Campo("Cliente", S(cliente, "nombre")!));
+        var cliente = CampoObjeto(e, "cliente");
+        b.Add(Campo("Cliente", CampoTextoONulo(cliente, "nombre")!));
         // The delivery's own phone wins over the customer's.
-        b.Add(Campo("Teléfono", S(e, "telefono") ?? S(cliente, "telefono")!));
-        b.Add(Campo("Dirección", S(e, "direccion")!));
-        var sector = S(e, "sector"); if (sector is not null) b.Add(Campo("Sector", sector));
-        var referencia = S(e, "referencia"); if (referencia is not null) b.Add(Campo("Referencia", referencia));
-        var recibe = S(e, "recibe"); if (recibe is not null) b.Add(Campo("Recibe", recibe));
+        b.Add(Campo("Teléfono", CampoTextoONulo(e, "telefono") ?? CampoTextoONulo(cliente, "telefono")!));
+        b.Add(Campo("Dirección", CampoTextoONulo(e, "direccion")!));
+        var sector = CampoTextoONulo(e, "sector"); if (sector is not null) b.Add(Campo("Sector", sector));
+        var referencia = CampoTextoONulo(e, "referencia"); if (referencia is not null) b.Add(Campo("Referencia", referencia));
+        var recibe = CampoTextoONulo(e, "recibe"); if (recibe is not null) b.Add(Campo("Recibe", recibe));
         b.Add(Linea());
 
         b.Add(Texto(Fila("Cant. Artículo", "", ancho), true));
         foreach (var l in Lista(e, "lineas"))
-            b.Add(Texto($"{Cant(N(l, "cantidad")),5} {S(l, "descripcion")}"));
+            b.Add(Texto($"{Cant(CampoNumero(l, "cantidad")),5} {CampoTextoONulo(l, "descripcion")}"));
         b.Add(Linea());
         // Only a JSON true prints this line; the string "true" or 1 does not.
-        if (O(e, "armado").ValueKind == JsonValueKind.True) b.Add(Texto("SE ARMA EN CASA DEL CLIENTE", true));
-        if (S(e, "nota") is { } nota) b.Add(Campo("Nota", nota));
-        if (S(e, "chofer") is { } chofer) b.Add(Campo("Chofer", chofer));
+        if (CampoObjeto(e, "armado").ValueKind == JsonValueKind.True) b.Add(Texto("SE ARMA EN CASA DEL CLIENTE", true));
+        if (CampoTextoONulo(e, "nota") is { } nota) b.Add(Campo("Nota", nota));
+        if (CampoTextoONulo(e, "chofer") is { } chofer) b.Add(Campo("Chofer", chofer));
         b.Add(Texto("Revise la mercancía al recibirla. Firmar es aceptar que llegó completa y en buen estado."));
         Firmas(b, "Recibido conforme (nombre y cédula)", "Entregado por");
         b.Add(Pie(copia));
@@ -264,48 +264,48 @@ internal static class TicketsMuebleria
         ControladorPos.TiendaMueb tienda, string cajero, int ancho)
     {
         var b = Encabezado(boot, tienda, "ESTADO DE CUENTA");
-        var cli = O(c, "cliente");
-        b.Add(Campo("Cliente", S(cli, "nombre")!));
-        if (S(cli, "rnc_cedula") is { } ced) b.Add(Campo("Cédula/RNC", ced));
+        var cli = CampoObjeto(c, "cliente");
+        b.Add(Campo("Cliente", CampoTextoONulo(cli, "nombre")!));
+        if (CampoTextoONulo(cli, "rnc_cedula") is { } ced) b.Add(Campo("Cédula/RNC", ced));
         b.Add(Campo("Fecha", DateTime.Now.ToString("dd/MM/yyyy HH:mm", Rd)));
         b.Add(Linea());
-        b.Add(Texto(Fila("TOTAL QUE DEBE", M(N(c, "debe")), ancho), true));
-        b.Add(Texto(Fila("Vencido", M(N(c, "vencido")), ancho)));
-        if (N(c, "mora") > 0) b.Add(Texto(Fila("Mora", M(N(c, "mora")), ancho)));
+        b.Add(Texto(Fila("TOTAL QUE DEBE", Monto(CampoNumero(c, "debe")), ancho), true));
+        b.Add(Texto(Fila("Vencido", Monto(CampoNumero(c, "vencido")), ancho)));
+        if (CampoNumero(c, "mora") > 0) b.Add(Texto(Fila("Mora", Monto(CampoNumero(c, "mora")), ancho)));
 
         foreach (var p in Lista(c, "planes"))
         {
-            var fac = O(p, "factura");
+            var fac = CampoObjeto(p, "factura");
             b.Add(new LayoutBlock { type = "divider", value = "=" });
-            b.Add(Texto("PLAN · FACTURA " + S(fac, "numero"), true));
-            if (S(p, "productos") is { Length: > 0 } art) b.Add(Texto(art));
-            b.Add(Texto(Fila("Total " + M(N(p, "total")) + " · pagado", M(N(p, "pagado")), ancho)));
-            b.Add(Texto(Fila("Debe", M(N(p, "debe")), ancho), true));
-            if (N(p, "vencido") > 0)
-                b.Add(Texto(Fila($"Vencido ({(int)N(p, "atrasadas")} cuota/s)", M(N(p, "vencido")), ancho)));
-            if (N(p, "mora") > 0) b.Add(Texto(Fila("Mora", M(N(p, "mora")), ancho)));
+            b.Add(Texto("PLAN · FACTURA " + CampoTextoONulo(fac, "numero"), true));
+            if (CampoTextoONulo(p, "productos") is { Length: > 0 } art) b.Add(Texto(art));
+            b.Add(Texto(Fila("Total " + Monto(CampoNumero(p, "total")) + " · pagado", Monto(CampoNumero(p, "pagado")), ancho)));
+            b.Add(Texto(Fila("Debe", Monto(CampoNumero(p, "debe")), ancho), true));
+            if (CampoNumero(p, "vencido") > 0)
+                b.Add(Texto(Fila($"Vencido ({(int)CampoNumero(p, "atrasadas")} cuota/s)", Monto(CampoNumero(p, "vencido")), ancho)));
+            if (CampoNumero(p, "mora") > 0) b.Add(Texto(Fila("Mora", Monto(CampoNumero(p, "mora")), ancho)));
             // Paid instalments are left out. The state is cut to 10 characters on wide paper and 4
             // on narrow, and the amount is what still falls due on each.
-            foreach (var q in Lista(p, "cuotas").Where(q => S(q, "estado") != "PAGADA"))
-                b.Add(Texto(Fila($"{(int)N(q, "numero"),3} {Fecha(S(q, "fecha"), false)} {Estado(S(q, "estado") ?? "")[..Math.Min(ancho >= 60 ? 10 : 4, Estado(S(q, "estado") ?? "").Length)]}", M(N(q, "falta")), ancho)));
+            foreach (var q in Lista(p, "cuotas").Where(q => CampoTextoONulo(q, "estado") != "PAGADA"))
+                b.Add(Texto(Fila($"{(int)CampoNumero(q, "numero"),3} {Fecha(CampoTextoONulo(q, "fecha"), false)} {Estado(CampoTextoONulo(q, "estado") ?? "")[..Math.Min(ancho >= 60 ? 10 : 4, Estado(CampoTextoONulo(q, "estado") ?? "").Length)]}", Monto(CampoNumero(q, "falta")), ancho)));
         }
 
         foreach (var s in Lista(c, "separados"))
         {
             b.Add(new LayoutBlock { type = "divider", value = "=" });
             // Marked only when vencido is JSON true.
-            b.Add(Texto("SEPARADO " + S(s, "numero") + (O(s, "vencido").ValueKind == JsonValueKind.True ? " (VENCIDO)" : ""), true));
-            b.Add(Texto(Fila("Total", M(N(s, "total")), ancho)));
-            b.Add(Texto(Fila("Abonado", M(N(s, "abonado")), ancho)));
-            b.Add(Texto(Fila("Falta", M(N(s, "falta")), ancho), true));
-            var vence = Fecha(S(s, "vence"), false);
+            b.Add(Texto("SEPARADO " + CampoTextoONulo(s, "numero") + (CampoObjeto(s, "vencido").ValueKind == JsonValueKind.True ? " (VENCIDO)" : ""), true));
+            b.Add(Texto(Fila("Total", Monto(CampoNumero(s, "total")), ancho)));
+            b.Add(Texto(Fila("Abonado", Monto(CampoNumero(s, "abonado")), ancho)));
+            b.Add(Texto(Fila("Falta", Monto(CampoNumero(s, "falta")), ancho), true));
+            var vence = Fecha(CampoTextoONulo(s, "vence"), false);
             if (vence is not null) b.Add(Campo("Vence", vence));
         }
 
         b.Add(Linea());
         b.Add(Pie("Este estado no es una factura"));
         b.Add(Pie("Impreso por " + cajero));
-        return Reporte("ESTADO DE CUENTA", boot, cajero, N(c, "debe"), b);
+        return Reporte("ESTADO DE CUENTA", boot, cajero, CampoNumero(c, "debe"), b);
     }
 
     // -------- Remisión de traslado entre tiendas --------
@@ -315,29 +315,29 @@ internal static class TicketsMuebleria
     public static ReporteGeneral Traslado(JsonElement t, Bootstrap boot, string cajero, bool recibido,
         string? copia, int ancho)
     {
-        var o = O(t, "origen");
-        var d = O(t, "destino");
+        var o = CampoObjeto(t, "origen");
+        var d = CampoObjeto(t, "destino");
         // No store is passed, so the address and phone come from the company.
         var b = Encabezado(boot, null, recibido ? "RECIBO DE TRASLADO" : "TRASLADO ENTRE TIENDAS");
-        b.Add(Campo("Traslado", S(t, "numero")!));
-        b.Add(Campo("Sale de", S(o, "nombre")!));
-        b.Add(Campo("Va para", S(d, "nombre")!));
-        if (S(d, "direccion") is { } dir) b.Add(Campo("Dirección", dir));
+        b.Add(Campo("Traslado", CampoTextoONulo(t, "numero")!));
+        b.Add(Campo("Sale de", CampoTextoONulo(o, "nombre")!));
+        b.Add(Campo("Va para", CampoTextoONulo(d, "nombre")!));
+        if (CampoTextoONulo(d, "direccion") is { } dir) b.Add(Campo("Dirección", dir));
         // Uses the received or sent timestamp with its time; when it is missing, the current time
         // prints.
         b.Add(Campo(recibido ? "Recibido" : "Enviado",
-            Fecha(S(t, recibido ? "recibido_en" : "enviado_en"), true) ?? DateTime.Now.ToString("dd/MM/yyyy HH:mm", Rd)));
+            Fecha(CampoTextoONulo(t, recibido ? "recibido_en" : "enviado_en"), true) ?? DateTime.Now.ToString("dd/MM/yyyy HH:mm", Rd)));
         b.Add(Linea());
         b.Add(Texto(recibido ? Fila("Artículo", "Env/Rec", ancho) : Fila("Artículo", "Cant.", ancho), true));
         foreach (var l in Lista(t, "lineas"))
         {
             // On receipt both quantities show as sent/received, for example 5/4.
-            var cant = recibido ? Cant(N(l, "cantidad")) + "/" + Cant(N(l, "recibida")) : Cant(N(l, "cantidad"));
-            b.Add(Texto(Fila(S(l, "descripcion") ?? "", cant, ancho)));
-            if (recibido && S(l, "nota") is { } nota) b.Add(Texto("  " + nota));
+            var cant = recibido ? Cant(CampoNumero(l, "cantidad")) + "/" + Cant(CampoNumero(l, "recibida")) : Cant(CampoNumero(l, "cantidad"));
+            b.Add(Texto(Fila(CampoTextoONulo(l, "descripcion") ?? "", cant, ancho)));
+            if (recibido && CampoTextoONulo(l, "nota") is { } nota) b.Add(Texto("  " + nota));
         }
         b.Add(Linea());
-        if (S(t, recibido ? "nota_recibo" : "nota") is { } nt) b.Add(Campo("Nota", nt));
+        if (CampoTextoONulo(t, recibido ? "nota_recibo" : "nota") is { } nt) b.Add(Campo("Nota", nt));
         Firmas(b, recibido ? "Recibido por" : "Despachado por", recibido ? "Entregado por (chofer)" : "Transporta (chofer)");
         if (copia is not null) b.Add(Pie(copia));
         b.Add(Pie("Caja: " + cajero));
@@ -400,7 +400,7 @@ internal static class TicketsMuebleria
     private static LayoutBlock Linea() => new() { type = "divider", value = "-" };
     private static LayoutBlock Pie(string valor) => new() { type = "footer", value = valor };
 
-    private static string M(decimal v) => v.ToString("N2", Rd);
+    private static string Monto(decimal v) => v.ToString("N2", Rd);
     /// <summary>
     /// Drops trailing zeros, so 2 prints as 2 and 1.50 as 1.5.
     /// </summary>
@@ -459,28 +459,28 @@ internal static class TicketsMuebleria
 
     /// <summary>
     /// Gives an Undefined element for a missing property or a non-object parent, so lookups chain
-    /// through missing parts without throwing. S, N and Lista all build on this.
+    /// through missing parts without throwing. CampoTextoONulo, CampoNumero and Lista all build on this.
     /// </summary>
-    private static JsonElement O(JsonElement e, string n) =>
+    private static JsonElement CampoObjeto(JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) ? v : default;
 
-    private static string? S(JsonElement e, string n)
+    private static string? CampoTextoONulo(JsonElement e, string n)
     {
-        var v = O(e, n);
+        var v = CampoObjeto(e, n);
         // Blank strings count as missing.
         return v.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(v.GetString()) ? v.GetString() : null;
     }
 
-    private static decimal N(JsonElement e, string n)
+    private static decimal CampoNumero(JsonElement e, string n)
     {
-        var v = O(e, n);
+        var v = CampoObjeto(e, n);
         // Anything but a JSON number, a numeric string included, reads as 0.
         return v.ValueKind == JsonValueKind.Number ? v.GetDecimal() : 0m;
     }
 
     private static IEnumerable<JsonElement> Lista(JsonElement e, string n)
     {
-        var v = O(e, n);
+        var v = CampoObjeto(e, n);
         return v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().ToList() : new List<JsonElement>();
     }
 
