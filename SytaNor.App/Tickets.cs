@@ -18,7 +18,7 @@ internal static class Tickets
     /// Formats money with two decimals in es-DO. Every amount passed to Fila goes through this, so
     /// the amount width drives the label cut.
     /// </summary>
-    private static string M(decimal v) => v.ToString("N2", Rd);
+    private static string Monto(decimal v) => v.ToString("N2", Rd);
 
     /// <summary>
     /// Builds the sale ticket from the local sale. opciones defaults to OpcionesTicket.Normal, and
@@ -102,7 +102,7 @@ internal static class Tickets
         // The discount is plain text, left-padded to 32 columns to line up with the total rows. It
         // is omitted when the discount is zero or negative.
         if (v.Totales.Descuento > 0)
-            layout.Add(new LayoutBlock { type = "text", value = $"DESCUENTO: -{M(v.Totales.Descuento)}".PadLeft(32) });
+            layout.Add(new LayoutBlock { type = "text", value = $"DESCUENTO: -{Monto(v.Totales.Descuento)}".PadLeft(32) });
         layout.Add(new LayoutBlock { type = "total", label = "ITBIS", key = "itbis" });
         layout.Add(new LayoutBlock { type = "total", label = "TOTAL", key = "total", bold = true });
         layout.Add(new LayoutBlock { type = "divider", value = " " });
@@ -111,7 +111,7 @@ internal static class Tickets
         var descPorId = formas.ToDictionary(f => f.Id, f => f.Descripcion);
         // This is null when no payment method has code "01". In that case no payment row absorbs
         // the change.
-        var cuentaId = formas.FirstOrDefault(f => f.Codigo == DistribucionPagos.Efectivo)?.Id;
+        var efectivoId = formas.FirstOrDefault(f => f.Codigo == DistribucionPagos.Efectivo)?.Id;
 
         var vuelto = v.Pagos.Cambio;
         // Each stored payment normally prints as one row. When the card entries for that method
@@ -119,10 +119,10 @@ internal static class Tickets
         // mismatch falls back to the single method row.
         foreach (var (id, monto) in v.Pagos.Pagos)
         {
-            var marcasP = v.Tarjetas?.Where(t => t.FormaPagoId == id).ToList();
-            if (marcasP != null && marcasP.Count > 0 && marcasP.Sum(t => t.Monto) == monto)
+            var tarjetas = v.Tarjetas?.Where(t => t.FormaPagoId == id).ToList();
+            if (tarjetas != null && tarjetas.Count > 0 && tarjetas.Sum(t => t.Monto) == monto)
             {
-                foreach (var t in marcasP)
+                foreach (var t in tarjetas)
                     layout.Add(new LayoutBlock { type = "text", value = Fila(t.Nombre, t.Monto) });
                 continue;
             }
@@ -130,7 +130,7 @@ internal static class Tickets
             // The change is added back onto the payment whose method has code "01", so that row
             // shows the amount tendered and the CAMBIO row below shows what was returned. Vuelto
             // is cleared right after, so at most one row absorbs it.
-            if (vuelto > 0 && id == cuentaId)
+            if (vuelto > 0 && id == efectivoId)
             {
                 m += vuelto;
                 vuelto = 0;
@@ -301,7 +301,7 @@ internal static class Tickets
     /// </summary>
     private static string Fila(string etiqueta, decimal monto)
     {
-        var m = M(monto);
+        var m = Monto(monto);
         var et = etiqueta.Length > 31 - m.Length ? etiqueta[..(31 - m.Length)] : etiqueta;
         // Math.Max keeps at least one space between the label and the amount.
         return et + new string(' ', Math.Max(1, 32 - et.Length - m.Length)) + m;
@@ -580,7 +580,7 @@ internal static class Tickets
             var unit = l.Cantidad == 0 ? 0 : CalculoVenta.R2(l.Total / l.Cantidad);
             // The quantity here is formatted in es-DO, not with the invariant format that Cantidad
             // uses.
-            layout.Add(new LayoutBlock { type = "text", value = Fila($"  {l.Cantidad.ToString("0.##", Rd)} x {M(unit)}", l.Total) });
+            layout.Add(new LayoutBlock { type = "text", value = Fila($"  {l.Cantidad.ToString("0.##", Rd)} x {Monto(unit)}", l.Total) });
         }
         layout.Add(new LayoutBlock { type = "divider", value = "-" });
         // The printed subtotal adds the discount back. For example, Subtotal 90 and Descuento 10
