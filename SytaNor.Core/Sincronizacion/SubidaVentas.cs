@@ -17,8 +17,8 @@ public sealed class SubidaVentas
         ["cliente", "turno", "movimiento", "venta", "devolucion", "cierre", "autorizacion",
             "cotizacion"];
 
-    private readonly IAlmacenSubida vy;
-    private readonly int vz;
+    private readonly IAlmacenSubida _almacen;
+    private readonly int _ventasPorLote;
 
     /// <summary>Resultado de una subida.</summary>
     /// <param name="Subidos">Cuántos quedaron listos en esta pasada.</param>
@@ -33,26 +33,26 @@ public sealed class SubidaVentas
     /// </param>
     public SubidaVentas(IAlmacenSubida almacen, int ventasPorLote = 25)
     {
-        vy = almacen;
-        vz = ventasPorLote;
+        _almacen = almacen;
+        _ventasPorLote = ventasPorLote;
     }
 
     /// <summary>Cuántos documentos locales no se han subido.</summary>
-    public int Pendientes() => vy.PendientesDeSubir();
+    public int Pendientes() => _almacen.PendientesDeSubir();
 
     /// <summary>Arma el lote de lo pendiente.</summary>
     public LoteSubida ArmarLote()
     {
-        // Only sales and returns are capped by vz. They are read once here and reused both for
-        // their lists and for the closing check.
-        IReadOnlyList<VentaLocal> ventasLocales = vy.VentasPorSubir(vz);
-        IReadOnlyList<DevolucionLocal> devolucionesLocales = vy.DevolucionesPorSubir(vz);
+        // Only sales and returns are capped by _ventasPorLote. They are read once here and reused
+        // both for their lists and for the closing check.
+        IReadOnlyList<VentaLocal> ventasLocales = _almacen.VentasPorSubir(_ventasPorLote);
+        IReadOnlyList<DevolucionLocal> devolucionesLocales = _almacen.DevolucionesPorSubir(_ventasPorLote);
         // Closings are only included when this read found no pending sales and no pending returns.
         // A closing therefore waits for the rounds that drain those first.
         return new LoteSubida(
-            vy.TurnosPorSubir()
+            _almacen.TurnosPorSubir()
                 .Select(t => new TurnoSubida(t.Uuid, t.UserId, t.AbiertoEn, t.Fondo)).ToList(),
-            vy.MovimientosPorSubir().Select(m => new MovimientoSubida(
+            _almacen.MovimientosPorSubir().Select(m => new MovimientoSubida(
                     m.Uuid, m.TurnoUuid, m.Tipo, m.Monto, m.Descripcion, m.UserId, m.Fecha))
                 .ToList(),
             ventasLocales.Select(v =>
@@ -60,18 +60,18 @@ public sealed class SubidaVentas
                 var venta = Venta(v);
                 return venta with
                 {
-                    Muebleria = vy.MuebleriaDeVenta(v.Uuid) is { } mb ? mb : venta.Muebleria,
+                    Muebleria = _almacen.MuebleriaDeVenta(v.Uuid) is { } mb ? mb : venta.Muebleria,
                 };
             }).ToList(),
             ventasLocales.Count + devolucionesLocales.Count == 0
-                ? vy.CierresPorSubir().Select(c => new CierreSubida(c.Turno.Uuid, c.CerradoEn,
+                ? _almacen.CierresPorSubir().Select(c => new CierreSubida(c.Turno.Uuid, c.CerradoEn,
                     c.Contado, c.Esperado, c.Ventas, c.Total, c.Devoluciones)).ToList()
                 : [],
             // Se usan las ya leídas, no se vuelven a leer
             devolucionesLocales.Select(Devolucion).ToList(),
-            vy.ClientesPorSubir().ToList(),
-            vy.AutorizacionesPorSubir().ToList(),
-            vy.CotizacionesPorSubir().ToList());
+            _almacen.ClientesPorSubir().ToList(),
+            _almacen.AutorizacionesPorSubir().ToList(),
+            _almacen.CotizacionesPorSubir().ToList());
     }
 
     /// <summary>
@@ -123,13 +123,11 @@ public sealed class SubidaVentas
             if (lote.Vacio) break;
             ResultadoLote r = await api.SincronizarAsync(lote, ct);
             int buenos = 0;
-            // The order here must match the index switch below (0 is clients, 7 is quotes).
-            // Reordering either one would file results under the wrong type.
-            string[] cajon = ["cliente", "turno", "movimiento", "venta", "devolucion",
-                "cierre", "autorizacion", "cotizacion"];
-            for (int i = 0; i < cajon.Length; i++)
+            // The order of TiposElemento must match the index switch below (0 is clients, 7 is
+            // quotes). Reordering either one would file results under the wrong type.
+            for (int i = 0; i < TiposElemento.Length; i++)
             {
-                string tipo = cajon[i];
+                string tipo = TiposElemento[i];
                 // Null maps for clients, returns, authorizations and quotes are treated as empty.
                 // The other four maps are used as returned.
                 ReadOnlySpan<Dictionary<string, ResultadoElemento>> resultados = i switch
@@ -152,18 +150,18 @@ public sealed class SubidaVentas
                         // in invariant form. For a quote it is id and number, so Id 12 and Numero
                         // 7 give "12|7". For anything else it is the "estado" text when Ecf is a
                         // JSON object, otherwise null.
-                        string? ecf = tipo == "cliente" ? s.Id?.ToString(CultureInfo.InvariantCulture)
+                        string? detalle = tipo == "cliente" ? s.Id?.ToString(CultureInfo.InvariantCulture)
                             : tipo == "cotizacion" ? $"{s.Id}|{s.Numero}"
                             : s.Ecf is { ValueKind: JsonValueKind.Object } e
                               && e.TryGetProperty("estado", out JsonElement est)
                                 ? est.GetString() : null;
-                        vy.MarcarSubido(tipo, uuid, ecf);
+                        _almacen.MarcarSubido(tipo, uuid, detalle);
                         subidos++;
                         buenos++;
                     }
                     else
                     {
-                        vy.ErrorDeSubida(tipo, uuid,
+                        _almacen.ErrorDeSubida(tipo, uuid,
                             $"{s.Codigo}: {s.Mensaje}");
                         // Only the last reported failure across all rounds is kept. The
                         // missing-quote errors below never set it.
@@ -179,7 +177,7 @@ public sealed class SubidaVentas
                 {
                     // A quote that was sent but is absent from the reply counts as an error, even
                     // when the reply has no quote map at all.
-                    vy.ErrorDeSubida("cotizacion", c.Uuid, "SIN_RESPUESTA: K-ERP no "
+                    _almacen.ErrorDeSubida("cotizacion", c.Uuid, "SIN_RESPUESTA: K-ERP no "
                         + "recibió la cotización (¿el ERP está actualizado?). Se reintentará.");
                     errores++;
                 }
@@ -188,6 +186,6 @@ public sealed class SubidaVentas
             if (buenos == 0) break;
         }
         // Pending is read again from the store after the last round.
-        return new Resultado(subidos, errores, vy.PendientesDeSubir(), ultimo);
+        return new Resultado(subidos, errores, _almacen.PendientesDeSubir(), ultimo);
     }
 }
