@@ -76,7 +76,7 @@ public static class AlertasCaja
             {
                 var quedan = activos.Where(b => b.Codigo == t).Sum(b => b.Restantes);
                 // El consumo se vigila siempre; los otros tipos, sólo si la caja ha recibido algún rango de ellos.
-                if (e.Bloques.Any(b => b.Codigo == t) || t == "32")
+                if (e.Bloques.Any(b => b.Codigo == t) || t == Utilidades.TiposFactura.Consumo)
                 {
                     // Zero remaining is critical. The detail depends on EnLinea because only an
                     // online caja has already asked the ERP for more.

@@ -4,5 +4,5 @@ namespace SytaNor.Core.Utilidades;
 public static class TiposFactura
 {
     /// <summary>Consumo (e-CF 32): el tipo que la caja vigila siempre y pide por rango a la tienda.</summary>
-    public const string ParaCorreo = "32";
+    public const string Consumo = "32";
 }

@@ -64,12 +64,12 @@ public interface IAlmacenVentas
 /// <summary>No quedan NCF libres del tipo apuntado.</summary>
 public sealed class SinComprobantesException(string tipo)
     : Exception($"No quedan comprobantes del tipo {tipo} en esta caja." +
-        (tipo == Utilidades.TiposFactura.ParaCorreo
+        (tipo == Utilidades.TiposFactura.Consumo
             ? " Pida un rango nuevo a la tienda."
             : ""))
 {
     /// <summary>
-    /// Kept apart from the message so callers can tell which type ran out; only the ParaCorreo type
+    /// Kept apart from the message so callers can tell which type ran out; only the Consumo type
     /// adds the hint to ask the store for a new range.
     /// </summary>
     public string Tipo { get; } = tipo;
