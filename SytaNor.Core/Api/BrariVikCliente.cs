@@ -213,11 +213,12 @@ public sealed class BrariVikCliente
             // A literal JSON null reaches RESPUESTA_VACIA. An empty body makes the parser throw
             // JsonException and ends in RESPUESTA_INVALIDA.
             return JsonSerializer.Deserialize<T>(json, BrariVikJson.Opciones)
-                ?? throw new BrariVikApiException(999, "RESPUESTA_VACIA", "El servidor respondió vacío.");
+                ?? throw new BrariVikApiException(BrariVikApiException.RespuestaIlegible, "RESPUESTA_VACIA",
+                    "El servidor respondió vacío.");
         }
         catch (JsonException e)
         {
-            throw new BrariVikApiException(999, "RESPUESTA_INVALIDA",
+            throw new BrariVikApiException(BrariVikApiException.RespuestaIlegible, "RESPUESTA_INVALIDA",
                 "Respuesta inesperada del servidor (" + e.Path + "): " + e.Message, e);
         }
     }
@@ -255,9 +256,9 @@ public sealed class BrariVikCliente
                 mensaje = string.Join(" ", errores.EnumerateObject()
                     .SelectMany(p => p.Value.EnumerateArray().Select(v => v.GetString())));
             }
-            else if (doc.RootElement.TryGetProperty("message", out var idioma) && status != 401)
+            else if (doc.RootElement.TryGetProperty("message", out var mensajeJson) && status != 401)
             {
-                mensaje = idioma.GetString() ?? mensaje;
+                mensaje = mensajeJson.GetString() ?? mensaje;
             }
         }
         catch (JsonException) { /* cuerpo no-JSON: se queda el mensaje por estado */ }
