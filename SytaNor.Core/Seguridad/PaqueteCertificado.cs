@@ -46,7 +46,7 @@ public static class PaqueteCertificado
         var claveWrap = descifrarConLlaveCaja(Convert.FromBase64String(sellado.WrappedKey));
         var cifrado   = Convert.FromBase64String(sellado.Ciphertext);
         // GCM adds no padding, so the plaintext is exactly as long as the ciphertext.
-        var clip      = new byte[cifrado.Length];
+        var claro     = new byte[cifrado.Length];
         try
         {
             // AES-256 needs exactly 32 bytes. The check sits inside try so a wrong-length key is
@@ -56,10 +56,10 @@ public static class PaqueteCertificado
             using var gcm = new AesGcm(claveWrap, 16);
             // A mismatched IV, tag or aad makes Decrypt throw, and no content is returned.
             gcm.Decrypt(Convert.FromBase64String(sellado.Iv), cifrado,
-                Convert.FromBase64String(sellado.Tag), clip,
+                Convert.FromBase64String(sellado.Tag), claro,
                 System.Text.Encoding.UTF8.GetBytes(aad));
 
-            using var doc = System.Text.Json.JsonDocument.Parse(clip);
+            using var doc = System.Text.Json.JsonDocument.Parse(claro);
             var raiz = doc.RootElement;
             // A null value throws CryptographicException; GetProperty throws on a missing field.
             // validTo is parsed with invariant culture.
@@ -81,7 +81,7 @@ public static class PaqueteCertificado
             // The key and the plaintext are wiped on every path; P12 was decoded into its own
             // array, so the wipe leaves it intact.
             CryptographicOperations.ZeroMemory(claveWrap);
-            CryptographicOperations.ZeroMemory(clip);
+            CryptographicOperations.ZeroMemory(claro);
         }
     }
 }
