@@ -278,17 +278,17 @@ public sealed class ServicioCaja
 
     private async Task AsegurarCertificadoAsync(Bootstrap boot, CancellationToken ct)
     {
-        var (sellado, aad) = (_almacen.LeerCertificado(), _llave.PemPublica());
+        var (guardado, aad) = (_almacen.LeerCertificado(), _llave.PemPublica());
         var huella = HuellaPem(aad);
         // Renews when no certificate is stored, either fingerprint differs from the current key,
         // expiry is under 30 days away (29 days left renews; no expiry never does), or the server
         // names a different environment, ignoring case.
-        var renovar = sellado is null
-            || sellado.HuellaLlave != huella
+        var renovar = guardado is null
+            || guardado.HuellaLlave != huella
             || boot.Fiscal.Certificado?.LlaveHuella is { } h && h != huella
-            || sellado.Vence is { } v && v - DateTimeOffset.Now < RenovarCertificadoAntes
+            || guardado.Vence is { } v && v - DateTimeOffset.Now < RenovarCertificadoAntes
             || boot.Fiscal.Certificado?.Ambiente is { Length: > 0 } a
-               && !string.Equals(a, sellado.Emisor.Ambiente, StringComparison.OrdinalIgnoreCase);
+               && !string.Equals(a, guardado.Emisor.Ambiente, StringComparison.OrdinalIgnoreCase);
         if (!renovar) return;
 
         var nuevo = await Api().CertificadoAsync(aad, ct);
@@ -315,9 +315,9 @@ public sealed class ServicioCaja
     /// </summary>
     public SytaNor.Core.Seguridad.ContenidoCertificado? AbrirCertificado()
     {
-        var sellado = _almacen.LeerCertificado();
-        return sellado is null ? null
-            : SytaNor.Core.Seguridad.PaqueteCertificado.Abrir(sellado.Sellado, sellado.Aad, _llave.Descifrar);
+        var guardado = _almacen.LeerCertificado();
+        return guardado is null ? null
+            : SytaNor.Core.Seguridad.PaqueteCertificado.Abrir(guardado.Sellado, guardado.Aad, _llave.Descifrar);
     }
 
     public EstadoCaja Estado()
@@ -331,9 +331,9 @@ public sealed class ServicioCaja
             catch (System.Text.Json.JsonException) {}
         }
 
-        var sellado = _almacen.LeerCertificado();
+        var guardado = _almacen.LeerCertificado();
         CertificadoResumen? resumen = null;
-        if (sellado is not null)
+        if (guardado is not null)
         {
             bool ok;
             try
@@ -341,12 +341,12 @@ public sealed class ServicioCaja
                 // The certificate is reported as not usable when it fails to open with the current
                 // key (for example after a key change) instead of throwing.
                 using var abierto = SytaNor.Core.Seguridad.PaqueteCertificado.Abrir(
-                    sellado.Sellado, sellado.Aad, _llave.Descifrar);
+                    guardado.Sellado, guardado.Aad, _llave.Descifrar);
                 ok = true;
             }
             catch { ok = false; }
-            resumen = new CertificadoResumen(sellado.Serial, sellado.Vence,
-                sellado.Emisor.Ambiente, sellado.Emisor.RazonSocial, ok);
+            resumen = new CertificadoResumen(guardado.Serial, guardado.Vence,
+                guardado.Emisor.Ambiente, guardado.Emisor.RazonSocial, ok);
         }
 
         var vinculada = EstaVinculada;
