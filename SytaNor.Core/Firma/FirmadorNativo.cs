@@ -365,11 +365,11 @@ public sealed class FirmadorNativo : IFirmador, IDisposable
             JsonValue v when v.GetValueKind() == System.Text.Json.JsonValueKind.Number => double.Parse(
                 v.ToJsonString(), CultureInfo.InvariantCulture),
             // Cualquier otro valor (true, [], {}) cuenta como ausente.
-            _ => (double?)null,
+            _ => null,
         };
         // NaN, infinities and negative values are rejected, as well as absent or non-numeric
         // values.
-        if (monto is null || double.IsNaN(monto!.Value) || double.IsInfinity(monto.Value) || monto.Value < 0)
+        if (monto is null || double.IsNaN(monto.Value) || double.IsInfinity(monto.Value) || monto.Value < 0)
             throw new FirmadorException("INVALID_DOCUMENT",
                 "ECF.Encabezado.Totales.MontoTotal es requerido y debe ser un número ≥ 0");
         return monto.Value;
