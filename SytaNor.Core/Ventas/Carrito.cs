@@ -10,8 +10,8 @@ public sealed record LineaCarrito(
     decimal ImpuestoPct,
     // UnidadMedida: 43 = unidad, 44 = peso (se vende por gramos).
     int UnidadMedida = 43,
-    // Presentación: producto matriz + presentación de venta (feature 20,
-    // ADR-0013). Con presentación (Factor), Cantidad son unidades de la
+    // Presentación: producto matriz + presentación de venta.
+    // Con presentación (Factor), Cantidad son unidades de la
     // presentación — p. ej. 3 Cajas de 12 — y el inventario descuenta
     // Cantidad*Factor bases (=36). Sin presentación: Factor=1, comportamiento
     // de siempre.

@@ -24,7 +24,7 @@ public sealed record ClienteLocal(
     public string? NombreComercial => NombreFiscal != Nombre ? Nombre : null;
 
     /// <summary>
-    /// True si fue creado en caja y todavía no se confirmó en el ERP (PR-23b).
+    /// True si fue creado en caja y todavía no se confirmó en el ERP.
     /// Los creados offline llevan un Id local negativo hasta que una venta los
     /// reconcilia; solo se crean en caja (nunca en bridge.js), por eso Id&lt;0
     /// identifica unívocamente un cliente aún provisional.

@@ -50,7 +50,7 @@ public static class OposBalanza
 
     /// <summary>
     /// Motivo legible al fallar Open o Claim: el porqué concreto en vez del
-    /// «OpenResult=-2» pelado (revisión en vivo, hallazgo 20260714b).
+    /// «OpenResult=-2» pelado.
     /// </summary>
     public static string ErrorAlAbrir(string paso, string nombre, int rc) => rc switch
     {
@@ -104,7 +104,7 @@ public static class OposBalanza
 
     /// <summary>
     /// Convierte un valor devuelto por la balanza a la unidad configurada
-    /// (kg; cualquier otra, libras), redondeado a 3 decimales (ADR-0005).
+    /// (kg; cualquier otra, libras), redondeado a 3 decimales.
     /// </summary>
     public static decimal Convertir(decimal valor, int unidadOpos, string unidad)
     {

@@ -1,7 +1,7 @@
 namespace SytaNor.Core.Ventas;
 
 /// <summary>
-/// Presentación alternativa de un producto para el caché local (Paso 6.5.3):
+/// Presentación alternativa de un producto para el caché local:
 /// caja, six-pack, pacas… Trae el factor a la unidad base del producto
 /// (se multiplica: 24 cajas × 6 = 144 unidades) y, si tiene precio propio,
 /// su precio de venta. Sin precio propio se calcula del precio de la unidad
@@ -16,8 +16,8 @@ public sealed record PresentacionLocal(
     string?  Unidad)
 {
     /// <summary>
-    /// Precio de venta de la presentación para un nivel de precio del cliente
-    /// (PERF-10): presentación sin precio propio = precio del nivel × Factor.
+    /// Precio de venta de la presentación para un nivel de precio del cliente:
+    /// presentación sin precio propio = precio del nivel × Factor.
     /// </summary>
     public decimal PrecioPara(ProductoLocal p, int nivel) =>
         Precio is > 0
@@ -25,7 +25,7 @@ public sealed record PresentacionLocal(
             : decimal.Round(p.PrecioNivel(nivel) * Factor, 4, MidpointRounding.AwayFromZero);
 
     /// <summary>
-    /// Unidad de medida para el DGII E31 (PR-33b): la <c>Unidad</c> de la
+    /// Unidad de medida para el DGII E31: la <c>Unidad</c> de la
     /// presentación si es un código numérico positivo, de lo contrario el
     /// genérico <c>43 UNIDAD</c>.
     /// </summary>

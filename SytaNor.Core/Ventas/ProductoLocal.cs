@@ -25,7 +25,7 @@ public sealed record ProductoLocal(
     IReadOnlyList<PresentacionLocal>? Presentaciones = null)
 {
     /// <summary>
-    /// Presentación con la que se vendió este ítem (Paso 6.5). null = unidad base.
+    /// Presentación con la que se vendió este ítem. null = unidad base.
     /// Se recuerda hasta el cobro para grabar la venta con su relación a la
     /// presentación, y así el envase devuelto al confirmar la salida la revierte
     /// multiplicando el factor.
