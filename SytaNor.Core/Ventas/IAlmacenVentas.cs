@@ -28,7 +28,7 @@ public interface IAlmacenVentas
     /// para mostrarlas y reimprimirlas sin mezclarlas con las ventas.</summary>
     DevolucionLocal RegistrarDevolucion(
         string prefijo, Func<NumerosAsignados, DevolucionLocal> armar,
-        string tipo = "34");
+        string tipo = Comprobantes.NotaElectronica);
     void GuardarFirmaDevolucion(string uuid, Firma.ResultadoFirma firma);
     DevolucionLocal? Devolucion(string uuid);
     IReadOnlyList<DevolucionLocal> DevolucionesPendientesDeFirma();

@@ -90,12 +90,12 @@ public sealed class ServicioDevolucion(ServicioVenta ventas, IAlmacenVentas alma
         // o la 34 electrónica, y una F solo su F04. Cualquier otra serie se devuelve con una 34.
         var serie = Comprobantes.SerieDe(s.Factura.Encf);
         // With no type chosen, an F invoice defaults to F04 and every other series to 34.
-        var tipoNota = s.TipoNota ?? (serie == "F" ? "F04" : "34");
+        var tipoNota = s.TipoNota ?? (serie == "F" ? Comprobantes.NotaInterna : Comprobantes.NotaElectronica);
         var devuelveOrden = serie switch
         {
-            "B" => tipoNota == "34" || tipoNota == "B04",
-            "F" => tipoNota == "F04",
-            _ => tipoNota == "34",
+            "B" => tipoNota == Comprobantes.NotaElectronica || tipoNota == Comprobantes.NotaTradicional,
+            "F" => tipoNota == Comprobantes.NotaInterna,
+            _ => tipoNota == Comprobantes.NotaElectronica,
         };
         if (!devuelveOrden)
             throw new VentaException($"La factura {s.Factura.Encf} no se puede devolver con una nota {Comprobantes.Etiqueta(tipoNota)}.");
