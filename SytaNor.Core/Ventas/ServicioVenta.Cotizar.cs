@@ -189,7 +189,7 @@ public sealed partial class ServicioVenta
     {
         var v = _ventas.Venta(uuid) ?? throw new VentaException("Venta no encontrada.");
         // A sale already signed is returned as it is, so repeated retries never sign it twice.
-        if (v.Estado == "FIRMADA") return v;
+        if (v.Estado == VentaLocal.Firmada) return v;
         var cert = _local.LeerCertificado()
             ?? throw new VentaException("Esta caja no tiene certificado digital.");
         return await FirmarAsync(v, cert.Emisor, ct);

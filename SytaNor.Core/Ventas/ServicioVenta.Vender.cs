@@ -69,7 +69,7 @@ public sealed partial class ServicioVenta
         var v = _ventas.RegistrarVenta(tipo, prefijo, n =>
             new VentaLocal(s.Uuid ?? Guid.NewGuid().ToString(), turno.Uuid, n.Numero, n.Encf, fecha,
                 s.UserId, cliente?.Id, cliente?.NombreFiscal, cliente?.RncCedula, tot, pagos,
-                s.DescuentoGlobalPct, electronica ? "PENDIENTE_FIRMA" : "FIRMADA",
+                s.DescuentoGlobalPct, electronica ? VentaLocal.PendienteFirma : VentaLocal.Firmada,
                 electronica
                     ? DocumentoEcf.Construir(new DatosEcf(n.Encf, DateOnly.FromDateTime(fecha.DateTime),
                         cert!.Emisor.Rnc, cert.Emisor.RazonSocial, b.Empresa?.Direccion ?? "N/D",
