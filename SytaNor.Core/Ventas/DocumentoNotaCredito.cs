@@ -89,7 +89,7 @@ public static partial class DocumentoNotaCredito
             items.Add(new JsonObject
             {
                 ["NumeroLinea"] = ++n,
-                ["IndicadorFacturacion"] = pct == 0 ? 4 : pct <= 16 ? 2 : 1,
+                ["IndicadorFacturacion"] = pct == 0 ? CalculoVenta.Exenta : pct <= 16 ? CalculoVenta.Tasa16 : CalculoVenta.Tasa18,
                 ["NombreItem"] = nombre,
                 ["IndicadorBienoServicio"] = l.ProductoId is long id && d.Servicios is not null && d.Servicios.Contains(id) ? 2 : 1,
                 ["CantidadItem"] = l.Cantidad,
