@@ -18,7 +18,7 @@ public static partial class DocumentoNotaCredito
     /// <summary>
     /// InvariantCulture keeps the dd-MM-yyyy output independent of the thread culture.
     /// </summary>
-    private static string F(DateOnly d) => d.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
+    private static string FechaDgii(DateOnly d) => d.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Porcentaje real de la línea (impuesto/base), aunque el producto diga otra cosa.</summary>
     public static int Porcentaje(LineaDevuelta l)
@@ -112,7 +112,7 @@ public static partial class DocumentoNotaCredito
                         ["RNCEmisor"] = d.RncEmisor,
                         ["RazonSocialEmisor"] = d.RazonSocialEmisor.ToUpperInvariant(),
                         ["DireccionEmisor"] = d.DireccionEmisor.ToUpperInvariant(),
-                        ["FechaEmision"] = F(d.FechaEmision),
+                        ["FechaEmision"] = FechaDgii(d.FechaEmision),
                     },
                     ["Comprador"] = comprador,
                     ["Totales"] = totales,
@@ -122,7 +122,7 @@ public static partial class DocumentoNotaCredito
                 {
                     // es el NCF del comprobante modificado — la clave por la que DGII lo descuenta de ventas
                     ["NCFModificado"] = d.EncfModificado,
-                    ["FechaNCFModificado"] = F(d.FechaModificado),
+                    ["FechaNCFModificado"] = FechaDgii(d.FechaModificado),
                     ["CodigoModificacion"] = d.Totales.Total >= d.TotalModificado ? "1" : "3",
                 },
             },
