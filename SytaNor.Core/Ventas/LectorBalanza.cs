@@ -5,7 +5,7 @@ namespace SytaNor.Core.Ventas;
 public sealed class LectorBalanza : IDisposable
 {
     private readonly IPuertoBalanza _puerto;
-    private readonly ProtocoloBalanza _p;
+    private readonly ProtocoloBalanza _protocolo;
     private readonly StringBuilder _buf = new();
     private readonly object _lock = new();
     private TaskCompletionSource<MensajeBalanza>? _esperando;
@@ -16,7 +16,7 @@ public sealed class LectorBalanza : IDisposable
     public LectorBalanza(IPuertoBalanza puerto, ProtocoloBalanza protocolo)
     {
         _puerto = puerto;
-        _p = protocolo;
+        _protocolo = protocolo;
         _puerto.Recibido += AlRecibir;
     }
 
@@ -56,7 +56,7 @@ public sealed class LectorBalanza : IDisposable
         // up incoming data or the Recibido snapshot.
         foreach (var l in lineas)
         {
-            var m = _p.Clasificar(l);
+            var m = _protocolo.Clasificar(l);
             if (m.Tipo == "escaneo" && m.Codigo is { } codigo)
                 Escaneo?.Invoke(codigo);
             else if (m.Tipo != "desconocido")
@@ -67,7 +67,7 @@ public sealed class LectorBalanza : IDisposable
     public async Task<ResultadoPeso> LeerPesoAsync(TimeSpan? tiempo = null, CancellationToken ct = default)
     {
         var limite = DateTime.UtcNow + (tiempo ?? TimeSpan.FromSeconds(4));
-        byte[]? comando = _p.Comando();
+        byte[]? comando = _protocolo.Comando();
         MensajeBalanza? ultimo = null;
 
         while (DateTime.UtcNow < limite)

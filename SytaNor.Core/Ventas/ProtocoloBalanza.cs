@@ -28,7 +28,7 @@ public sealed class ProtocoloBalanza
     /// Group 1 is an optional minus sign, digits, and at most one point or comma followed by
     /// digits.
     /// </summary>
-    private static readonly Regex Decimal_ = new(@"(-?\d+(?:[.,]\d+)?)", RegexOptions.CultureInvariant);
+    private static readonly Regex NumeroDecimal = new(@"(-?\d+(?:[.,]\d+)?)", RegexOptions.CultureInvariant);
     private readonly Regex? _patron;
 
     public ProtocoloBalanza(ConfigBalanzaCaja c)
@@ -88,7 +88,7 @@ public sealed class ProtocoloBalanza
             case "w":
             case "continuo":
                 {
-                    var m = Decimal_.Match(t);
+                    var m = NumeroDecimal.Match(t);
                     // "continuo" needs a point or comma before a line is read as a weight; "w"
                     // also accepts bare digits. A continuo line without a separator can therefore
                     // end up as escaneo below.
