@@ -13,7 +13,7 @@ public sealed record ClienteLocal(
     int?    NivelPrecio  = null)
 {
     /// <summary>Indica si el cliente tiene identificación fiscal válida (no es el genérico).</summary>
-    public bool EsContribuyente => RncCedula is { Length: >= 9 } ncf && ncf != "999999999";
+    public bool EsContribuyente => RncCedula is { Length: >= 9 } rnc && rnc != "999999999";
 
     /// <summary>Nombre para usar como receptor en el XML (prioriza razón social).</summary>
     public string NombreFiscal => string.IsNullOrWhiteSpace(RazonSocial)
