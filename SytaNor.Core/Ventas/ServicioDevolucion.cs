@@ -91,31 +91,30 @@ public sealed class ServicioDevolucion(ServicioVenta ventas, IAlmacenVentas alma
         var serie = Comprobantes.SerieDe(s.Factura.Encf);
         // With no type chosen, an F invoice defaults to F04 and every other series to 34.
         var tipoNota = s.TipoNota ?? (serie == "F" ? Comprobantes.NotaInterna : Comprobantes.NotaElectronica);
-        var devuelveOrden = serie switch
+        var notaAdmitida = serie switch
         {
             "B" => tipoNota == Comprobantes.NotaElectronica || tipoNota == Comprobantes.NotaTradicional,
             "F" => tipoNota == Comprobantes.NotaInterna,
             _ => tipoNota == Comprobantes.NotaElectronica,
         };
-        if (!devuelveOrden)
+        if (!notaAdmitida)
             throw new VentaException($"La factura {s.Factura.Encf} no se puede devolver con una nota {Comprobantes.Etiqueta(tipoNota)}.");
 
         var electronica = Comprobantes.EsElectronico(tipoNota);
         var boot = ventas.Config();
         // The certificate is only required when the note is electronic.
         var cert = electronica ? ventas.Certificado() : null; // las tradicionales no se firman
-        var local = almacen;
         var prefijo = string.IsNullOrWhiteSpace(boot.Caja.Prefijo) ? "K" : boot.Caja.Prefijo;
         var ahora = ventas.Ahora();
         // The document is built inside the callback so it carries the e-NCF assigned by the store.
-        var nc = local.RegistrarDevolucion(prefijo, n =>
+        var nc = almacen.RegistrarDevolucion(prefijo, n =>
         {
             var documento = electronica
                 ? DocumentoNotaCredito.Construir(new DatosNotaCredito(n.Encf, DateOnly.FromDateTime(ahora.DateTime),
                     cert!.Emisor.Rnc, cert.Emisor.RazonSocial, boot.Empresa?.Direccion ?? "N/D",
                     s.Factura.ClienteRnc, s.Factura.ClienteNombre, totales,
                     s.Factura.Encf, s.Factura.Fecha, s.Factura.Total,
-                    local.ProductosServicio(totales.Lineas.Select(l => l.ProductoId).OfType<long>())))
+                    almacen.ProductosServicio(totales.Lineas.Select(l => l.ProductoId).OfType<long>())))
                 : new JsonObject { ["Tradicional"] = true };
             // Electronic notes start as PENDIENTE_FIRMA until signing succeeds. Traditional notes
             // are stored as FIRMADA straight away.
