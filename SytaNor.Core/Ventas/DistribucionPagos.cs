@@ -73,11 +73,11 @@ public static class DistribucionPagos
         string estado = saldoC <= 5 ? "SALDADA" : aplicadoC > 0 ? "PARCIAL" : "PENDIENTE";
 
         return new ResultadoPagos(
-            pagos.ToDictionary(p => p.Key, p => (decimal)p.Value / 100m),
-            (decimal)recC / 100m,
-            (decimal)cambioC / 100m,
-            (decimal)creditoOriginalC / 100m,
-            (decimal)Math.Max(0, saldoC) / 100m,
+            pagos.ToDictionary(p => p.Key, p => p.Value / 100m),
+            recC / 100m,
+            cambioC / 100m,
+            creditoOriginalC / 100m,
+            Math.Max(0, saldoC) / 100m,
             estado);
     }
 }
