@@ -127,8 +127,6 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         return cmd;
     }
 
-    private static string Txt(decimal d) => d.ToString(CultureInfo.InvariantCulture);
-
     /// <summary>
     /// The round-trip "O" format keeps the offset, and Fecha reads it back unchanged.
     /// </summary>
@@ -784,8 +782,8 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
                 UPDATE cotizaciones SET cliente_id = $ci, cliente_nombre = $cn, valido_hasta = $v, nota = $n, user_id = $us, usuario = $un,
                     subtotal = $s, descuento = $d, itbis = $i, total = $t, pantalla = $p, lineas_subida = $l, actualizado_en = $a WHERE uuid = $u
                 """, ("$ci", clienteId), ("$cn", clienteNombre), ("$v", Iso(validoHasta)), ("$n", nota),
-                ("$us", userId), ("$un", usuario), ("$s", Txt(subtotal)), ("$d", Txt(descuento)), ("$i", Txt(itbis)),
-                ("$t", Txt(total)), ("$p", pantalla), ("$l", lineasJson), ("$a", Iso(ahora)), ("$u", uuid));
+                ("$us", userId), ("$un", usuario), ("$s", Dec(subtotal)), ("$d", Dec(descuento)), ("$i", Dec(itbis)),
+                ("$t", Dec(total)), ("$p", pantalla), ("$l", lineasJson), ("$a", Iso(ahora)), ("$u", uuid));
         }
         else
         {
@@ -796,7 +794,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
                 VALUES($u, $num, 'SYTANOR', $ci, $cn, $f, $v, $n, 'BORRADOR', $us, $un, $s, $d, $i, $t, $p, $l, $f)
                 """, ("$u", uuid), ("$num", NumeroCotizacion(c, tx, ahora)), ("$ci", clienteId), ("$cn", clienteNombre),
                 ("$f", Iso(ahora)), ("$v", Iso(validoHasta)), ("$n", nota), ("$us", userId), ("$un", usuario),
-                ("$s", Txt(subtotal)), ("$d", Txt(descuento)), ("$i", Txt(itbis)), ("$t", Txt(total)),
+                ("$s", Dec(subtotal)), ("$d", Dec(descuento)), ("$i", Dec(itbis)), ("$t", Dec(total)),
                 ("$p", pantalla), ("$l", lineasJson));
         }
 
@@ -923,7 +921,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
                 user_id, usuario, subtotal, descuento, itbis, total, aprobada_en, factura_uuid, actualizado_en)
             VALUES($u, $num, 'ERP', $id, $num, $ci, $cn, $a, $a, 'FACTURADA', $us, $un, '0', '0', '0', $t, $a, $f, $a)
             """, ("$u", erpUuid ?? $"erp-{erpId}"), ("$num", erpNumero), ("$id", erpId), ("$ci", clienteId),
-            ("$cn", clienteNombre), ("$a", ahora), ("$us", userId), ("$un", usuario), ("$t", Txt(total)), ("$f", facturaUuid));
+            ("$cn", clienteNombre), ("$a", ahora), ("$us", userId), ("$un", usuario), ("$t", Dec(total)), ("$f", facturaUuid));
     }
 
     /// <summary>
@@ -1033,7 +1031,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             """,
             ("$u", devolucion.Uuid), ("$t", devolucion.TurnoUuid), ("$n", devolucion.Numero),
             ("$e", devolucion.Encf), ("$b", bloque), ("$f", Iso(devolucion.Fecha)), ("$user", devolucion.UserId),
-            ("$fe", devolucion.Factura.Encf), ("$r", devolucion.Reembolso), ("$tot", Txt(devolucion.Totales.Total)),
+            ("$fe", devolucion.Factura.Encf), ("$r", devolucion.Reembolso), ("$tot", Dec(devolucion.Totales.Total)),
             ("$est", devolucion.Estado == "FIRMADA" ? "FIRMADA" : "PENDIENTE_FIRMA"),
             ("$d", JsonSerializer.Serialize(new DatosDevolucion(
                 devolucion.Factura, devolucion.Motivo, devolucion.ReembolsoReferencia, devolucion.Totales))),
@@ -1051,7 +1049,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             Ejecutar(c, tx, """
                 INSERT INTO stock(producto_id, cantidad) VALUES($p, $c)
                 ON CONFLICT(producto_id) DO UPDATE SET cantidad = excluded.cantidad
-                """, ("$p", pid), ("$c", Txt(actual + l.Cantidad * (l.Factor > 0 ? l.Factor : 1))));
+                """, ("$p", pid), ("$c", Dec(actual + l.Cantidad * (l.Factor > 0 ? l.Factor : 1))));
         }
 
         tx.Commit();
@@ -1172,7 +1170,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using var c = Abrir();
         Ejecutar(c, null,
             "INSERT INTO turnos(uuid, user_id, usuario, abierto_en, fondo, estado) VALUES($u, $user, $n, $a, $f, 'ABIERTO')",
-            ("$u", t.Uuid), ("$user", t.UserId), ("$n", t.Usuario), ("$a", Iso(t.AbiertoEn)), ("$f", Txt(t.Fondo)));
+            ("$u", t.Uuid), ("$user", t.UserId), ("$n", t.Usuario), ("$a", Iso(t.AbiertoEn)), ("$f", Dec(t.Fondo)));
     }
 
     public void CerrarTurno(string uuid, decimal? contado, decimal esperado)
@@ -1181,8 +1179,8 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         // Closing a shift that is not open throws. A null count is stored as NULL.
         if (Ejecutar(c, null, """
             UPDATE turnos SET estado = 'CERRADO', cerrado_en = $t, contado = $c, esperado = $e WHERE uuid = $u AND estado = 'ABIERTO'
-            """, ("$t", Iso(DateTimeOffset.Now)), ("$c", contado is null ? null : Txt(contado.Value)),
-            ("$e", Txt(esperado)), ("$u", uuid)) == 0)
+            """, ("$t", Iso(DateTimeOffset.Now)), ("$c", contado is null ? null : Dec(contado.Value)),
+            ("$e", Dec(esperado)), ("$u", uuid)) == 0)
             throw new InvalidOperationException("El turno no está abierto.");
     }
 
@@ -1191,7 +1189,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using var c = Abrir();
         Ejecutar(c, null,
             "INSERT INTO movimientos(uuid, turno_uuid, tipo, monto, descripcion, user_id, fecha) VALUES($u, $t, $tipo, $m, $d, $user, $f)",
-            ("$u", m.Uuid), ("$t", m.TurnoUuid), ("$tipo", m.Tipo), ("$m", Txt(m.Monto)),
+            ("$u", m.Uuid), ("$t", m.TurnoUuid), ("$tipo", m.Tipo), ("$m", Dec(m.Monto)),
             ("$d", m.Descripcion), ("$user", m.UserId), ("$f", Iso(m.Fecha)));
     }
 
@@ -1204,7 +1202,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         return Ejecutar(c, null, """
             INSERT OR IGNORE INTO movimientos(uuid, turno_uuid, tipo, monto, descripcion, user_id, fecha, sincronizado_en)
             VALUES($u, $t, $tipo, $m, $d, $user, $f, $f)
-            """, ("$u", m.Uuid), ("$t", m.TurnoUuid), ("$tipo", m.Tipo), ("$m", Txt(m.Monto)),
+            """, ("$u", m.Uuid), ("$t", m.TurnoUuid), ("$tipo", m.Tipo), ("$m", Dec(m.Monto)),
             ("$d", m.Descripcion), ("$user", m.UserId), ("$f", Iso(m.Fecha))) == 1;
     }
 
@@ -1365,7 +1363,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             VALUES($u, $t, $n, $e, $b, $f, $user, $cli, $tot, $est, $d, $doc)
             """,
             ("$u", venta.Uuid), ("$t", venta.TurnoUuid), ("$n", venta.Numero), ("$e", venta.Encf), ("$b", bloque),
-            ("$f", Iso(venta.Fecha)), ("$user", venta.UserId), ("$cli", venta.ClienteId), ("$tot", Txt(venta.Totales.Total)),
+            ("$f", Iso(venta.Fecha)), ("$user", venta.UserId), ("$cli", venta.ClienteId), ("$tot", Dec(venta.Totales.Total)),
             ("$est", venta.Estado == "FIRMADA" ? "FIRMADA" : "PENDIENTE_FIRMA"),
             ("$d", JsonSerializer.Serialize(d)),
             ("$doc", venta.Documento.ToJsonString()));
@@ -1382,9 +1380,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
                 INSERT INTO venta_lineas(venta_uuid, n, producto_id, descripcion, cantidad, precio, descuento_pct, impuesto_pct, base, descuento, impuesto, total)
                 VALUES($v, $n, $p, $d, $c, $pr, $dp, $ip, $b, $de, $i, $t)
                 """, ("$v", venta.Uuid), ("$n", ++n), ("$p", l.Origen.ProductoId), ("$d", l.Origen.Descripcion),
-                ("$c", Txt(l.Origen.Cantidad)), ("$pr", Txt(l.Origen.Precio)), ("$dp", Txt(l.Origen.DescuentoPct)),
-                ("$ip", Txt(l.Origen.ImpuestoPct)), ("$b", Txt(l.Base)), ("$de", Txt(l.DescuentoMonto)),
-                ("$i", Txt(l.Impuesto)), ("$t", Txt(l.Total)));
+                ("$c", Dec(l.Origen.Cantidad)), ("$pr", Dec(l.Origen.Precio)), ("$dp", Dec(l.Origen.DescuentoPct)),
+                ("$ip", Dec(l.Origen.ImpuestoPct)), ("$b", Dec(l.Base)), ("$de", Dec(l.DescuentoMonto)),
+                ("$i", Dec(l.Impuesto)), ("$t", Dec(l.Total)));
 
             if (l.Origen.ProductoId is not { } pid) continue;
             // The sale subtracts in base units: 3 units of factor 6 remove 18. With no stock row,
@@ -1396,7 +1394,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             Ejecutar(c, tx, """
                 INSERT INTO stock(producto_id, cantidad) VALUES($p, $c)
                 ON CONFLICT(producto_id) DO UPDATE SET cantidad = excluded.cantidad
-                """, ("$p", pid), ("$c", Txt(actual - l.Origen.Cantidad * (l.Origen.Factor > 0 ? l.Origen.Factor : 1))));
+                """, ("$p", pid), ("$c", Dec(actual - l.Origen.Cantidad * (l.Origen.Factor > 0 ? l.Origen.Factor : 1))));
         }
 
         // Each payment row carries the reference the sale had for that payment form, or NULL when
@@ -1404,7 +1402,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         foreach (var (forma, monto) in p.Pagos)
             Ejecutar(c, tx, """
                 INSERT INTO venta_pagos(venta_uuid, forma_pago_id, monto, referencia) VALUES($v, $f, $m, $r)
-                """, ("$v", venta.Uuid), ("$f", forma), ("$m", Txt(monto)),
+                """, ("$v", venta.Uuid), ("$f", forma), ("$m", Dec(monto)),
                 // La referencia de cada forma viaja con ella, para reimprimir la venta tal cual.
                 ("$r", venta.Referencias?.GetValueOrDefault(forma)));
 
@@ -1630,7 +1628,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             INSERT INTO ventas_espera(etiqueta, user_id, cajero, total, lineas, datos, creado_en)
             VALUES($e, $u, $c, $t, $l, $d, $f);
             SELECT last_insert_rowid();
-            """, null, ("$e", etiqueta), ("$u", userId), ("$c", cajero), ("$t", Txt(total)), ("$l", lineas),
+            """, null, ("$e", etiqueta), ("$u", userId), ("$c", cajero), ("$t", Dec(total)), ("$l", lineas),
             ("$d", datosJson), ("$f", Iso(DateTimeOffset.Now)));
         return Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
     }
