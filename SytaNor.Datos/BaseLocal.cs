@@ -1733,9 +1733,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         Directory.CreateDirectory(carpeta);
         // Only ASCII letters, digits and '-' survive in the file name: "cierre turno#2" becomes
         // "cierreturno2".
-        var lenguaje = new string(motivo.Where(ch => char.IsAsciiLetterOrDigit(ch) || ch == '-').ToArray());
+        var motivoLimpio = new string(motivo.Where(ch => char.IsAsciiLetterOrDigit(ch) || ch == '-').ToArray());
         var ruta = Path.Combine(carpeta,
-            $"sytanor-{DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)}-{lenguaje}.db");
+            $"sytanor-{DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)}-{motivoLimpio}.db");
         using var c = Abrir();
         // VACUUM INTO writes a single self-contained file, including pages still held in the WAL.
         Ejecutar(c, null, "VACUUM INTO $d", ("$d", ruta)); // una copia COMPLETA, sin el wal a medias
@@ -1903,7 +1903,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         // becomes erp_numero. A null detalle keeps both. For "cliente", detalle is the ERP id as
         // text, and a null clears remoto_id. For "venta" and "devolucion", ecf_estado changes only
         // when detalle is given.
-        var tabla = tipo switch
+        var sql = tipo switch
         {
             "turno" => "UPDATE turnos SET sincronizado_en = $t, sync_error = NULL WHERE uuid = $u",
             "cierre" => "UPDATE turnos SET cierre_sincronizado_en = $t, sync_error = NULL WHERE uuid = $u",
@@ -1924,7 +1924,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using var c = Abrir();
         // $d is bound even where the SQL does not use it. Every branch matches by uuid, and an
         // unknown uuid updates nothing, without an error.
-        using var cmd = Cmd(c, tabla, null,
+        using var cmd = Cmd(c, sql, null,
             ("$t", DateTimeOffset.Now.ToString("O")), ("$u", uuid), ("$d", detalle));
         cmd.ExecuteNonQuery();
     }
