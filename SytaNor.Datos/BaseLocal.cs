@@ -999,7 +999,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             """, tx, ("$t", tipo));
         using var r = pedir.ExecuteReader();
         if (!r.Read()) throw new SinComprobantesException(tipo);
-        var (bloque, serie, secuencia, tipo2) = (r.GetString(0), r.GetString(1), r.GetInt64(2), r.GetString(3));
+        var (bloque, serie, secuencia, tipoBloque) = (r.GetString(0), r.GetString(1), r.GetInt64(2), r.GetString(3));
         // The reader is closed before the same row is written on this connection and transaction.
         r.Dispose();
 
@@ -1019,7 +1019,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using (var cnt = Cmd(c, "SELECT valor FROM contadores WHERE clave = $k", tx, ("$k", llave)))
             consecutivo = Convert.ToInt64(cnt.ExecuteScalar(), CultureInfo.InvariantCulture);
 
-        var encf = ArmarNcf(serie, tipo2, secuencia);
+        var encf = ArmarNcf(serie, tipoBloque, secuencia);
         // armar runs inside the transaction. If it throws, the block number, the "nota:" counter
         // and the stock changes all roll back.
         var devolucion = armar(new NumerosAsignados(encf, $"{prefijo}NC-{consecutivo:D6}", bloque, null));
@@ -1317,7 +1317,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             """, tx, ("$t", tipo));
         using var r = pedir.ExecuteReader();
         if (!r.Read()) throw new SinComprobantesException(tipo);
-        var (bloque, serie, secuencia, hasta, vence, tipo2) = (r.GetString(0), r.GetString(1),
+        var (bloque, serie, secuencia, hasta, vence, tipoBloque) = (r.GetString(0), r.GetString(1),
             r.GetInt64(2), r.GetInt64(3), r.IsDBNull(4) ? null : r.GetString(4), r.GetString(5));
         r.Dispose();
 
@@ -1336,9 +1336,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using (var cnt = Cmd(c, "SELECT valor FROM contadores WHERE clave = $k", tx, ("$k", "factura:" + prefijo)))
             consecutivo = Convert.ToInt64(cnt.ExecuteScalar(), CultureInfo.InvariantCulture);
 
-        // The full type comes from the block row (tipo2), not from the requested code. ArmarNcf
+        // The full type comes from the block row (tipoBloque), not from the requested code. ArmarNcf
         // needs the serie and type as stored.
-        var encf = ArmarNcf(serie, tipo2, secuencia);
+        var encf = ArmarNcf(serie, tipoBloque, secuencia);
         // Key "factura:" + prefix. The first sale with prefix "A" is "A-000001".
         var numero = $"{prefijo}-{consecutivo:D6}";
         // armar runs inside the open transaction. If it throws, no sale is kept and the taken
