@@ -1348,14 +1348,13 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         var t = venta.Totales;
 
         var p = venta.Pagos;
-        var res = venta.Referencias;
 
         // This record is serialized into ventas.datos and read back by property name. Renaming a
         // property of DatosVenta, or of the types it holds, leaves it unread in existing rows.
         // Tarjetas defaults to null, so rows without it still read. An empty card list is stored
         // as null.
         var d = new DatosVenta(t, p, venta.DescuentoGlobalPct, venta.ClienteNombre, venta.ClienteRnc,
-            res is null ? null : res.ToDictionary(k => k.Key, k => k.Value),
+            venta.Referencias is null ? null : venta.Referencias.ToDictionary(k => k.Key, k => k.Value),
             venta.Tarjetas is { Count: > 0 } tj ? [.. tj] : null);
 
         Ejecutar(c, tx, """
