@@ -619,7 +619,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
     /// </summary>
     public IReadOnlyList<VentaHora> VentasPorHora(string turnoUuid)
     {
-        var por = new SortedDictionary<int, (int Ventas, decimal Total)>();
+        var porHora = new SortedDictionary<int, (int Ventas, decimal Total)>();
         using var c = Abrir();
         using var cmd = Cmd(c, "SELECT fecha, total FROM ventas WHERE turno_uuid = $t",
             null, ("$t", turnoUuid));
@@ -631,10 +631,10 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             if (!DateTimeOffset.TryParse(r.GetString(0), CultureInfo.InvariantCulture, DateTimeStyles.None, out var f))
                 continue;
             var h = f.ToLocalTime().Hour;
-            var cur = por.GetValueOrDefault(h);
-            por[h] = (cur.Ventas + 1, cur.Total + Dec(r.GetString(1)));
+            var cur = porHora.GetValueOrDefault(h);
+            porHora[h] = (cur.Ventas + 1, cur.Total + Dec(r.GetString(1)));
         }
-        return por.Select(x => new VentaHora(x.Key, x.Value.Ventas, x.Value.Total)).ToList();
+        return porHora.Select(x => new VentaHora(x.Key, x.Value.Ventas, x.Value.Total)).ToList();
     }
 
     /// <summary>
@@ -643,7 +643,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
     /// </summary>
     public IReadOnlyList<ProductoVendido> MasVendidosDelTurno(string turnoUuid, int limite)
     {
-        var por = new Dictionary<long, (string Desc, decimal Cant, bool Pesado)>();
+        var porProducto = new Dictionary<long, (string Desc, decimal Cant, bool Pesado)>();
         using var c = Abrir();
         using var cmd = Cmd(c, """
             SELECT l.producto_id, COALESCE(p.descripcion, l.descripcion), l.cantidad, COALESCE(p.es_pesado, 0)
@@ -656,10 +656,10 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             var id = r.GetInt64(0);
             var cant = Dec(r.GetString(2));
             // The first description seen for a product is kept. Quantities add across lines.
-            por[id] = por.TryGetValue(id, out var ex) ? (ex.Desc, ex.Cant + cant, ex.Pesado)
+            porProducto[id] = porProducto.TryGetValue(id, out var ex) ? (ex.Desc, ex.Cant + cant, ex.Pesado)
                 : (r.GetString(1), cant, r.GetInt64(3) == 1);
         }
-        return por.OrderByDescending(x => x.Value.Cant).ThenBy(x => x.Value.Desc).Take(limite)
+        return porProducto.OrderByDescending(x => x.Value.Cant).ThenBy(x => x.Value.Desc).Take(limite)
             .Select(x => new ProductoVendido(x.Key, x.Value.Desc, x.Value.Cant, x.Value.Pesado)).ToList();
     }
 
@@ -1998,9 +1998,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
         using var c = Abrir();
         using var cmd = Cmd(c, "SELECT DISTINCT categoria_id FROM productos WHERE activo = 1 AND categoria_id IS NOT NULL");
         using var r = cmd.ExecuteReader();
-        var con = new HashSet<long>();
-        while (r.Read()) con.Add(r.GetInt64(0));
-        return con;
+        var categorias = new HashSet<long>();
+        while (r.Read()) categorias.Add(r.GetInt64(0));
+        return categorias;
     }
 
     #endregion
@@ -2021,9 +2021,9 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             GROUP BY 1
             """);
         using var r = cmd.ExecuteReader();
-        var por = new Dictionary<string, long>();
-        while (r.Read()) por[r.GetString(0)] = r.GetInt64(1);
-        return por;
+        var porTipo = new Dictionary<string, long>();
+        while (r.Read()) porTipo[r.GetString(0)] = r.GetInt64(1);
+        return porTipo;
     }
     #endregion
 
