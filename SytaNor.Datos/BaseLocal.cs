@@ -1712,7 +1712,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
             ? "DELETE FROM config"
             : "DELETE FROM config WHERE clave NOT IN (" + marcas + ")";
         Ejecutar(c, tx, config,
-            [.. conservar.Select((k, i) => ($"$k{i}", (object?)k))]);
+            [.. conservar.Select((k, i) => ($"$k{i}", k))]);
         tx.Commit();
 
         // VACUUM runs after Commit and outside any transaction, because SQLite refuses to vacuum
