@@ -1666,7 +1666,7 @@ public sealed class BaseLocal : IAlmacenLocal, IAlmacenClientes, IAlmacenSubida,
     }
 
     #endregion
-#region PROTEGIDO EL DISPOSITIVO Y CORTES
+#region MUEBLERÍA DE UNA VENTA, REINICIO Y RESPALDO
     // -------- Mueblería de una venta --------
 
     /// <summary>
