@@ -137,14 +137,14 @@ internal sealed partial class ControladorPos
                 // unexpired unlock slides forward by DuracionPantalla from now and keeps the
                 // supervisor who granted it. An expired one falls through and is replaced by a new
                 // authorization.
-                if (_pantallas.TryGetValue(pantalla, out var abierta) && abierta.Item3 > DateTimeOffset.Now)
+                if (_pantallas.TryGetValue(pantalla, out var abierta) && abierta.Hasta > DateTimeOffset.Now)
                 {
                     // The tuple is a value copy. Writing it back to the dictionary is what extends
                     // the entry.
                     var renovada = abierta;
-                    renovada.Item3 = DateTimeOffset.Now + DuracionPantalla;
+                    renovada.Hasta = DateTimeOffset.Now + DuracionPantalla;
                     _pantallas[pantalla] = renovada;
-                    return new { supervisor = abierta.Item2 };
+                    return new { supervisor = abierta.Nombre };
                 }
                 var (supId, supNombre) = Autorizacion(AccionPantalla, d, nombre + " requiere el PIN de un supervisor.");
                 _pantallas[pantalla] = (supId, supNombre, DateTimeOffset.Now + DuracionPantalla);
@@ -189,7 +189,7 @@ internal sealed partial class ControladorPos
                     "inv_conteo" => "Hacer conteos físicos requiere un supervisor.",
                     _ => "Crear o editar productos requiere un supervisor.",
                 };
-                return new { supervisor = PermisoInventario(d, permiso, mensaje).Item2 };
+                return new { supervisor = PermisoInventario(d, permiso, mensaje).Nombre };
             }
             case "invCatalogos":
                 Requerir();
@@ -213,7 +213,7 @@ internal sealed partial class ControladorPos
                 var cajero = Requerir();
                 var api = ApiRequerida();
                 var supId = PermisoInventario(d, "inv_productos",
-                    Entero("id") == null ? "Crear un producto requiere un supervisor." : "Editar un producto requiere un supervisor.").Item1;
+                    Entero("id") == null ? "Crear un producto requiere un supervisor." : "Editar un producto requiere un supervisor.").Id;
                 // user_id and autorizado_por are written after authorization and overwrite
                 // whatever the screen sent.
                 var producto = Objeto(d, "producto");
@@ -245,7 +245,7 @@ internal sealed partial class ControladorPos
                 var api = ApiRequerida();
                 var categoria = accion == "invCrearCategoria";
                 var supId = PermisoInventario(d, "inv_productos",
-                    categoria ? "Crear una categoría requiere un supervisor." : "Crear una unidad requiere un supervisor.").Item1;
+                    categoria ? "Crear una categoría requiere un supervisor." : "Crear una unidad requiere un supervisor.").Id;
                 // The whole request is copied as the body. The authorization fields are removed so
                 // they are not forwarded to the inventory API.
                 var datos = JsonNode.Parse(d.GetRawText())!.AsObject();
@@ -364,7 +364,7 @@ internal sealed partial class ControladorPos
                 if (s.Lineas.Count == 0)
                     throw new ArgumentException("El carrito está vacío.");
                 // Totals are recomputed here from the lines rather than taken from the screen.
-                var totales = vs.Cotizar(Lineas(s), s.DescuentoGlobalPct, s.ClienteId, s.Tipo).Item1;
+                var totales = vs.Cotizar(Lineas(s), s.DescuentoGlobalPct, s.ClienteId, s.Tipo).Totales;
                 var lineas = totales.Lineas.Select(l => LineaSubida.De(l)).ToList();
                 // Validity defaults to 15 days and is clamped to 1..365, so 0 becomes 1 and 400
                 // becomes 365.
@@ -625,7 +625,7 @@ internal sealed partial class ControladorPos
                 // Each grant gets its own token carrying the requested action and the supervisor,
                 // valid for two minutes. Expired tokens are purged whenever a new one is issued.
                 var token = Guid.NewGuid().ToString("N");
-                foreach (var vencida in _autorizaciones.Where(kv => kv.Value.Item4 < DateTimeOffset.Now).Select(kv => kv.Key).ToList())
+                foreach (var vencida in _autorizaciones.Where(kv => kv.Value.Hasta < DateTimeOffset.Now).Select(kv => kv.Key).ToList())
                     _autorizaciones.Remove(vencida);
                 _autorizaciones[token] = (pedida, supervisor.Id, supervisor.Name, DateTimeOffset.Now.AddMinutes(2));
                 return new { token, supervisor = supervisor.Name };
@@ -823,8 +823,8 @@ internal sealed partial class ControladorPos
                 // The earlier approval covers any percentage up to the approved one, but only for
                 // the same cashier. For example, 20% approved and then 15% reuses it, while 25%
                 // asks again.
-                if (_descuentos.TryGetValue(s.Uuid, out var previo) && previo.Item4 == cajero.Id && pct <= previo.Item1)
-                    return new { pct, supervisor = previo.Item3 };
+                if (_descuentos.TryGetValue(s.Uuid, out var previo) && previo.CajeroId == cajero.Id && pct <= previo.Maximo)
+                    return new { pct, supervisor = previo.Nombre };
                 var (supId, supNombre) = Autorizacion(AccionDescuento, d,
                     $"Un descuento de {pct:0.##}% supera el máximo del cajero ({tope:0.##}%). Requiere un supervisor.");
                 _descuentos[s.Uuid] = (pct, supId, supNombre, cajero.Id);
@@ -870,8 +870,8 @@ internal sealed partial class ControladorPos
                     // approval is demanded before the sale. A refusal stops the sale before
                     // anything is stored.
                     descuento = s.Uuid is { Length: > 0 } uuid && _descuentos.TryGetValue(uuid, out var previo)
-                                && previo.Item4 == cajero.Id && pct <= previo.Item1
-                        ? (previo.Item2, previo.Item3)
+                                && previo.CajeroId == cajero.Id && pct <= previo.Maximo
+                        ? (previo.SupervisorId, previo.Nombre)
                         : Autorizacion(AccionDescuento, d,
                             $"Un descuento de {pct:0.##}% supera el máximo del cajero ({tope:0.##}%). Requiere un supervisor.");
                 }
@@ -1099,7 +1099,7 @@ internal sealed partial class ControladorPos
                 var s = JsonSerializer.Deserialize<SolicitudPantalla>(solicitud.GetRawText(), Json)!;
                 if (s.Lineas.Count == 0)
                     throw new ArgumentException("El carrito está vacío.");
-                var totales = vs.Cotizar(Lineas(s), s.DescuentoGlobalPct, s.ClienteId, s.Tipo).Item1;
+                var totales = vs.Cotizar(Lineas(s), s.DescuentoGlobalPct, s.ClienteId, s.Tipo).Totales;
                 var etiqueta = Texto("etiqueta").Trim();
                 // A blank label becomes "Venta HH:mm", and labels are cut to 60 characters. The
                 // returned count includes the sale just saved.

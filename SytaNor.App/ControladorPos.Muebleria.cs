@@ -349,7 +349,7 @@ internal sealed partial class ControladorPos
                 Mueb();
                 // Only the supervisor id is kept. The name returned with it is not used here.
                 var idEntrada = PermisoInventario(d, "inv_entrada",
-                    "Recibir mercancía de otra tienda requiere un supervisor.").Item1;
+                    "Recibir mercancía de otra tienda requiere un supervisor.").Id;
                 var idTras = Uuid(d, "uuid");
                 // Receive lines are forwarded unfiltered, so zero quantities and product ids are
                 // passed as read. num_serie is null when it is absent or not a string.
