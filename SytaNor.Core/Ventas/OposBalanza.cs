@@ -75,8 +75,8 @@ public static class OposBalanza
             if (peso <= 0) return ResultadoPeso.Error("cero", "La balanza marca cero: coloque el producto.");
             // peso is in thousandths of the scale unit: 1250 with unidadOpos 2 becomes 1.25 kg,
             // then 1250 g, then 1.250 in kg.
-            var enUnidadConigurada = Convertir(peso / 1000m, unidadOpos, unidad);
-            return new ResultadoPeso(true, enUnidadConigurada);
+            var enUnidadConfigurada = Convertir(peso / 1000m, unidadOpos, unidad);
+            return new ResultadoPeso(true, enUnidadConfigurada);
         }
 
         if (rc == Extendido)
